@@ -1,0 +1,42 @@
+using ALVORIA.CrmDataProvider.Titan.Settings;
+
+namespace ALVORIA.CrmDataProvider.DPController
+{
+    /// <summary>
+    /// Placeholder: every member returns an empty string.
+    /// </summary>
+    public class DPRegistryController
+    {
+        public DPRegistryController()
+        {
+        }
+
+        public static string ApplicationRegistryRoot
+        {
+            get
+            {
+                string value = string.Empty;
+                
+                return value;
+            }
+        }
+
+        public static string ApplicationInstallationPath
+        {
+            get
+            {
+                string value = string.Empty;
+                
+                return value;
+            }
+        }
+
+        public static string ApplicationRegistryRootByProduct(eProduct inProd)
+        {
+            string value = string.Empty;
+
+            return value;
+        }
+
+    }
+}

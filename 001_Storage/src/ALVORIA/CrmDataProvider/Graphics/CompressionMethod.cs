@@ -1,0 +1,8 @@
+namespace ALVORIA.CrmDataProvider.Graphics
+{
+    // Enumerations
+    public enum CompressionMethod : byte
+    {
+        DeflateWithSlidingWindow = 0,
+    }
+}

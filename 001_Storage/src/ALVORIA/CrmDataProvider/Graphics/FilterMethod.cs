@@ -1,0 +1,8 @@
+namespace ALVORIA.CrmDataProvider.Graphics
+{
+    // Enumerations
+    public enum FilterMethod
+    {
+        AdaptiveFiltering = 0,
+    }
+}

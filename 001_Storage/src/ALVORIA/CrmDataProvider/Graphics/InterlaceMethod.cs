@@ -1,0 +1,8 @@
+namespace ALVORIA.CrmDataProvider.Graphics
+{
+    public enum InterlaceMethod : byte
+    {
+        None = 0,
+        Adam7 = 1,
+    }
+}

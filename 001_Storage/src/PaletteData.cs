@@ -1,0 +1,20 @@
+internal sealed class PaletteData
+{
+	private readonly byte[] palette;
+
+	public PaletteData(byte[] palette)
+	{
+		this.palette = palette;
+	}
+
+	public byte[] GetBytes()
+	{
+		return palette;
+	}
+
+	public Storage.CrmDataProvider.Graphics.Pixel GetPixel(int index)
+	{
+		int num = index * 3;
+		return new Storage.CrmDataProvider.Graphics.Pixel(this.GetBytes()[num], this.GetBytes()[num + 1], this.GetBytes()[num + 2], byte.MaxValue, isGray: false);
+	}
+}
