@@ -1,8 +1,8 @@
-using ALVORIA.CrmDataProvider;
-using ALVORIA.CrmDataProvider.Licensing;
-using ALVORIA.CrmDataProvider.PluginBase;
-using ALVORIA.CrmDataProvider.Titan.Settings;
-using ALVORIA.Plugins.CheckLicense;
+using Storage.CrmDataProvider;
+using Storage.CrmDataProvider.Licensing;
+using Storage.CrmDataProvider.PluginBase;
+using Storage.CrmDataProvider.Titan.Settings;
+using Storage.Plugins.CheckLicense;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,8 +15,8 @@ using System.Text;
 /// </summary>
 internal sealed class LicenseReportBuilder2
 {
-    private ALVORIA.CrmDataProvider.PluginBase.DefaultWorker<ManagedConnection> _worker;
-    private ALVORIA.CrmDataProvider.Licensing.LicenseResult _licenseResult;
+    private Storage.CrmDataProvider.PluginBase.DefaultWorker<ManagedConnection> _worker;
+    private Storage.CrmDataProvider.Licensing.LicenseResult _licenseResult;
     private eProduct _product = eProduct.Undefined;
     private bool _includeRoleInfo;
     private ManagedConnection _connection;

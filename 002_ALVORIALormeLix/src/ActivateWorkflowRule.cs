@@ -23,6 +23,12 @@ namespace ALVORIA.LormeLix
         private const int SCHEDULED_STATUS = 956670000;
         private const string preImageAlias = "PreImage";
 
+        public ActivateWorkflowRule()
+        {
+            RegisteredEvents.Add(Tuple.Create("Create", "alvoria_belmetix_scheduler", (Action<LocalPluginContext>)ExecuteActivateWorkflowRule));
+            RegisteredEvents.Add(Tuple.Create("Update", "alvoria_belmetix_scheduler", (Action<LocalPluginContext>)ExecuteActivateWorkflowRule));
+        }
+
         /// <summary>
         /// Runs on a scheduler record: when its statuscode is active it moves the next execution
         /// date on by the repeat interval, runs the stored workflow on each record from the stored

@@ -1,6 +1,6 @@
-using ALVORIA.CrmDataProvider.Compression;
-using ALVORIA.CrmDataProvider.Licensing;
-using ALVORIA.MSGraphAPI;
+using Storage.CrmDataProvider.Compression;
+using Storage.CrmDataProvider.Licensing;
+using Storage.MSGraphAPI;
 using System;
 using System.Collections.Generic;
 using System.IO;

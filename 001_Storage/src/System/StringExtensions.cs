@@ -1,4 +1,4 @@
-using ALVORIA.CrmDataProvider;
+using Storage.CrmDataProvider;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;

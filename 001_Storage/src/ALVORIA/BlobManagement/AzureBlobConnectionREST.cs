@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Collections.Specialized;
 using System.Collections.Generic;
 using System.Linq;
-namespace ALVORIA.BlobManagement
+namespace Storage.BlobManagement
 {
     /// <summary>
     /// Wraps the blob service REST interface; the key held in ABSSasKey is appended to every URL as

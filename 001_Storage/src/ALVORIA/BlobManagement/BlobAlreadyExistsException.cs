@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace ALVORIA.BlobManagement
+namespace Storage.BlobManagement
 {
     /// <summary>
     /// Properties is a live list that callers can change; SetProperties replaces the list outright,

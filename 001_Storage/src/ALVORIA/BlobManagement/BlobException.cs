@@ -1,6 +1,6 @@
 using System;
 
-namespace ALVORIA.BlobManagement
+namespace Storage.BlobManagement
 {
     public class BlobException : Exception
     {

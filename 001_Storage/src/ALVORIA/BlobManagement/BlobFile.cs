@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Xml.Linq;
 
-namespace ALVORIA.BlobManagement
+namespace Storage.BlobManagement
 {
     /// <summary>
     /// A file entry from a listing; its metadata comes from the children of the Properties

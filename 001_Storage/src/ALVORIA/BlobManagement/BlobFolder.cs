@@ -1,6 +1,6 @@
 using System.Xml.Linq;
 
-namespace ALVORIA.BlobManagement
+namespace Storage.BlobManagement
 {
     /// <summary>
     /// A folder entry from a listing. It adds nothing to BlobItem beyond its item type.

@@ -1,7 +1,7 @@
 using System.Xml.Linq;
 using System.Linq;
 
-namespace ALVORIA.BlobManagement
+namespace Storage.BlobManagement
 {
     /// <summary>
     /// Lazily reads the identity from a listing XML element; both ItemId and Name are cached after

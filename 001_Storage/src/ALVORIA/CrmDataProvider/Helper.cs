@@ -1,6 +1,6 @@
 using System;
 
-namespace ALVORIA.CrmDataProvider
+namespace Storage.CrmDataProvider
 {
     public class Helper
     {

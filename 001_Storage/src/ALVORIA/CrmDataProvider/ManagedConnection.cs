@@ -9,14 +9,14 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Sdk.Workflow;
-using ALVORIA.CrmDataProvider.MetaData;
-using ALVORIA.CrmDataProvider.PerfectCoding;
-using ALVORIA.CrmDataProvider.Titan.Settings;
-using ALVORIA.CrmDataProvider.WebService;
-using ALVORIA.CrmDataProvider.Licensing;
-using ALVORIA.MSGraphAPI;
+using Storage.CrmDataProvider.MetaData;
+using Storage.CrmDataProvider.PerfectCoding;
+using Storage.CrmDataProvider.Titan.Settings;
+using Storage.CrmDataProvider.WebService;
+using Storage.CrmDataProvider.Licensing;
+using Storage.MSGraphAPI;
 
-namespace ALVORIA.CrmDataProvider
+namespace Storage.CrmDataProvider
 {
     /// <summary>
     /// Adapter over an IOrganizationService and the plugin or workflow context. Several members
@@ -306,7 +306,7 @@ namespace ALVORIA.CrmDataProvider
                                                  // Runs after the settings entity is created or
                                                  // retrieved, so the upsert always has a parent
                                                  // record.
-                                                 return ALVORIA.CrmDataProvider.Titan.Settings.SimpleSettings.Upsert(Titan.Settings.eProduct.GlobalSettings,
+                                                 return Storage.CrmDataProvider.Titan.Settings.SimpleSettings.Upsert(Titan.Settings.eProduct.GlobalSettings,
                                                                                    settingsName,
                                                                                    this,
                                                                                    settingsKey);

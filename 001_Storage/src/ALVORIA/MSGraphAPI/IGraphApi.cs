@@ -1,10 +1,10 @@
-using ALVORIA.CrmDataProvider;
+using Storage.CrmDataProvider;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization.Json;
 using System.Web;
 
-namespace ALVORIA.MSGraphAPI
+namespace Storage.MSGraphAPI
 {
     public interface IGraphApi
     {

@@ -5,11 +5,11 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Script.Serialization;
 using Microsoft.Xrm.Sdk.Query;
-using ALVORIA.CrmDataProvider;
-using ALVORIA.CrmDataProvider.PerfectCoding;
-using ALVORIA.CrmDataProvider.Titan.Settings;
+using Storage.CrmDataProvider;
+using Storage.CrmDataProvider.PerfectCoding;
+using Storage.CrmDataProvider.Titan.Settings;
 
-namespace ALVORIA.MSGraphAPI
+namespace Storage.MSGraphAPI
 {
     public class MsGraphCache : IGraphApi
     {

@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace ALVORIA.MSGraphAPI
+namespace Storage.MSGraphAPI
 {
     public class PrepaidUnits
     {

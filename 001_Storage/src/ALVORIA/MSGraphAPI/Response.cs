@@ -1,5 +1,5 @@
 using System.Runtime.Serialization;
-namespace ALVORIA.MSGraphAPI
+namespace Storage.MSGraphAPI
 {
     /// <summary>
     /// The lower-case member names must match the wire JSON names of a Graph batch response.

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
-using ALVORIA.CrmDataProvider.Licensing;
+using Storage.CrmDataProvider.Licensing;
 using System.Runtime.Serialization;
 using System.Net.Http;
 using System.Net;
@@ -12,7 +12,7 @@ using System.Runtime.Serialization.Json;
 using System.Threading;
 
 
-namespace ALVORIA.MSGraphAPI
+namespace Storage.MSGraphAPI
 {
     public class SKULicenseModel
     {

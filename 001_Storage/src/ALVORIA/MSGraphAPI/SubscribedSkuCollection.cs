@@ -1,4 +1,4 @@
-namespace ALVORIA.MSGraphAPI {
+namespace Storage.MSGraphAPI {
     using System.Collections.Generic;
     using System.Runtime.Serialization;
 

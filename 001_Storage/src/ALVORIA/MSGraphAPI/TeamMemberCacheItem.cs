@@ -1,7 +1,7 @@
-namespace ALVORIA.MSGraphAPI
+namespace Storage.MSGraphAPI
 {
-    using ALVORIA.CrmDataProvider.BrimeZa;
-    using ALVORIA.CrmDataProvider.Titan.Settings;
+    using Storage.CrmDataProvider.BrimeZa;
+    using Storage.CrmDataProvider.Titan.Settings;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -1,15 +1,15 @@
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
-using ALVORIA.CrmDataProvider;
+using Storage.CrmDataProvider;
 using System;
 using System.Collections.Generic ;
 using System.Dynamic;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security;
 using System.Security.Cryptography;
-using ALVORIA.Plugins.CrmDataProvider.LineItemCount;
+using Storage.Plugins.CrmDataProvider.LineItemCount;
 
-namespace ALVORIA.Plugins
+namespace Storage.Plugins
 {
     /// <summary>
     /// Main class wrapping all plugin globals in one single, driving class

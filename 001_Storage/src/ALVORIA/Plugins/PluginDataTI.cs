@@ -2,14 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 
-namespace ALVORIA.Plugins
+namespace Storage.Plugins
 {
     /// <summary>
     /// Container for global Titan Integration
     /// </summary>
     public class PluginDataTI
     {
-        private ALVORIA.CrmDataProvider.PluginBase.DefaultWorker<PluginDataTI> plugin;
+        private Storage.CrmDataProvider.PluginBase.DefaultWorker<PluginDataTI> plugin;
 
         private IEnumerable<string> _optionalDialOutStrings;
 
@@ -20,7 +20,7 @@ namespace ALVORIA.Plugins
         /// </summary>
         public Dictionary<string, List<string>> searchFields = new Dictionary<string, List<string>>();
 
-        public PluginDataTI(ALVORIA.CrmDataProvider.PluginBase.DefaultWorker<PluginDataTI> inWP)
+        public PluginDataTI(Storage.CrmDataProvider.PluginBase.DefaultWorker<PluginDataTI> inWP)
         {
             plugin = inWP;
         }

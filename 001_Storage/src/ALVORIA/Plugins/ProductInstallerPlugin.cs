@@ -1,7 +1,7 @@
 using Microsoft.Xrm.Sdk;
 using System;
 
-namespace ALVORIA.Plugins
+namespace Storage.Plugins
 {
     public class ProductInstallerPlugin : IPlugin
     {

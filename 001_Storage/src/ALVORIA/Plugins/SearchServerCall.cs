@@ -1,11 +1,11 @@
 using Microsoft.Xrm.Sdk;
 using System;
-using ALVORIA.CrmDataProvider;
-using ALVORIA.CrmDataProvider.Performance;
-using ALVORIA.Plugins.CrmDataProvider.LineItemCount.Debugging;
-using ALVORIA.Plugins.SPQueryService;
+using Storage.CrmDataProvider;
+using Storage.CrmDataProvider.Performance;
+using Storage.Plugins.CrmDataProvider.LineItemCount.Debugging;
+using Storage.Plugins.SPQueryService;
 
-namespace ALVORIA.Plugins
+namespace Storage.Plugins
 {
     public class SearchServerCall : IPlugin
     {

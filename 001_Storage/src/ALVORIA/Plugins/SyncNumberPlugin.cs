@@ -1,14 +1,14 @@
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
-using ALVORIA.CrmDataProvider;
-using ALVORIA.CrmDataProvider.PerfectCoding;
-using ALVORIA.CrmDataProvider.Performance;
-using ALVORIA.CrmDataProvider.PluginBase;
-using ALVORIA.Plugins.CrmDataProvider.LineItemCount;
-using ALVORIA.Plugins.CrmDataProvider.LineItemCount.Debugging;
+using Storage.CrmDataProvider;
+using Storage.CrmDataProvider.PerfectCoding;
+using Storage.CrmDataProvider.Performance;
+using Storage.CrmDataProvider.PluginBase;
+using Storage.Plugins.CrmDataProvider.LineItemCount;
+using Storage.Plugins.CrmDataProvider.LineItemCount.Debugging;
 using System;
 
-namespace ALVORIA.Plugins
+namespace Storage.Plugins
 {
     public class SyncNumberPlugin : IPlugin
     {

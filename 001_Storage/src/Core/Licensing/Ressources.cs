@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 
-using ALVORIA.CrmDataProvider.Licensing;
+using Storage.CrmDataProvider.Licensing;
 
 namespace Core.Licensing {
 

@@ -5,10 +5,10 @@ using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Metadata.Query;
 using Microsoft.Xrm.Sdk.Query;
-using ALVORIA.CrmDataProvider;
-using ALVORIA.CrmDataProvider.PerfectCoding;
-using ALVORIA.CrmDataProvider.PluginBase;
-using ALVORIA.CrmDataProvider.Titan;
+using Storage.CrmDataProvider;
+using Storage.CrmDataProvider.PerfectCoding;
+using Storage.CrmDataProvider.PluginBase;
+using Storage.CrmDataProvider.Titan;
 using System;
 using System.Globalization;
 using System.IO;
@@ -160,7 +160,7 @@ namespace Storage.Plugins
             inWP.Debugger?.Information("Time Started - " + DateTime.UtcNow.Ticks.ToString());
 
 
-            var proxyExtractor = new ManagedConnection(ALVORIA.CrmDataProvider.Titan.Settings.eProduct.Undefined, ALVORIA.CrmDataProvider.Titan.Settings.eProductType.server);
+            var proxyExtractor = new ManagedConnection(Storage.CrmDataProvider.Titan.Settings.eProduct.Undefined, Storage.CrmDataProvider.Titan.Settings.eProductType.server);
             proxyExtractor.Init(
             inWP.PluginManager.Context, inWP.PluginManager.Service);
             inWP.Tag = proxyExtractor;

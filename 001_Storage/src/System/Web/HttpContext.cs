@@ -1,6 +1,6 @@
 using System;
 using System.Web;
-using ALVORIA.CrmDataProvider;
+using Storage.CrmDataProvider;
 
 namespace System.Web
 {

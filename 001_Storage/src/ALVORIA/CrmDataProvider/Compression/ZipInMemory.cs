@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
 
-namespace ALVORIA.CrmDataProvider.Compression
+namespace Storage.CrmDataProvider.Compression
 {
     /// <summary>
     /// Builds and reads zip archives entirely in memory, without touching disk.

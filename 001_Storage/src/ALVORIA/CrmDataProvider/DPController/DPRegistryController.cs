@@ -1,6 +1,6 @@
-using ALVORIA.CrmDataProvider.Titan.Settings;
+using Storage.CrmDataProvider.Titan.Settings;
 
-namespace ALVORIA.CrmDataProvider.DPController
+namespace Storage.CrmDataProvider.DPController
 {
     /// <summary>
     /// Placeholder: every member returns an empty string.

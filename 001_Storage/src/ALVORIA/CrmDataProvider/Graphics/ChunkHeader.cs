@@ -1,6 +1,6 @@
 using System;
 
-namespace ALVORIA.CrmDataProvider.Graphics
+namespace Storage.CrmDataProvider.Graphics
 {
     /// <summary>
     /// Holds information about a single chunk within a PNG image

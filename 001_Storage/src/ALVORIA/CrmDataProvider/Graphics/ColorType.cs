@@ -1,4 +1,4 @@
-namespace ALVORIA.CrmDataProvider.Graphics
+namespace Storage.CrmDataProvider.Graphics
 {
     using System;
 

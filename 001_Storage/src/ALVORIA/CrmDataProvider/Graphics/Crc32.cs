@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace ALVORIA.CrmDataProvider.Graphics
+namespace Storage.CrmDataProvider.Graphics
 {
     /// <summary>
     /// Provides CRC32 calculation routines

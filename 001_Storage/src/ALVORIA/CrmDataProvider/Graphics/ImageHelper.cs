@@ -5,7 +5,7 @@ using System.Drawing.Imaging;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
-namespace ALVORIA.CrmDataProvider.Graphics
+namespace Storage.CrmDataProvider.Graphics
 {
     /// <summary>
     /// Every public method returns a new image and leaves its input untouched; callers own and

@@ -10,18 +10,18 @@ using System.Threading;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
-using ALVORIA.CrmDataProvider;
-using ALVORIA.CrmDataProvider.DPController;
-using ALVORIA.CrmDataProvider.Helper;
-using ALVORIA.CrmDataProvider.PerfectCoding;
-using ALVORIA.CrmDataProvider.Titan.Settings;
-using ALVORIA.CrmDataProvider.WebService;
-using ALVORIA.MSGraphAPI;
+using Storage.CrmDataProvider;
+using Storage.CrmDataProvider.DPController;
+using Storage.CrmDataProvider.Helper;
+using Storage.CrmDataProvider.PerfectCoding;
+using Storage.CrmDataProvider.Titan.Settings;
+using Storage.CrmDataProvider.WebService;
+using Storage.MSGraphAPI;
 using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Win32;
 
-namespace ALVORIA.CrmDataProvider.Licensing
+namespace Storage.CrmDataProvider.Licensing
 {
     /// <summary>
     /// Static entry points that gather license usage figures for one CRM connection into a

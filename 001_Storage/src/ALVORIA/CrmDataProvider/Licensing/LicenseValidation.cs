@@ -1,12 +1,12 @@
 using System;
 using System.Linq;
 
-using ALVORIA.CrmDataProvider;
-using ALVORIA.CrmDataProvider.PerfectCoding;
-using ALVORIA.CrmDataProvider.Helper;
-using ALVORIA.CrmDataProvider.Titan.Settings;
+using Storage.CrmDataProvider;
+using Storage.CrmDataProvider.PerfectCoding;
+using Storage.CrmDataProvider.Helper;
+using Storage.CrmDataProvider.Titan.Settings;
 
-namespace ALVORIA.CrmDataProvider.Licensing
+namespace Storage.CrmDataProvider.Licensing
 {
     public sealed class LicenseValidation
     {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Microsoft.Xrm.Sdk.Metadata;
 
-namespace ALVORIA.CrmDataProvider.MetaData
+namespace Storage.CrmDataProvider.MetaData
 {
     /// <summary>
     /// Holds entity metadata. The list starts empty and is never null after construction.

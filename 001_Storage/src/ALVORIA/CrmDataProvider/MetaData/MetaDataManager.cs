@@ -1,6 +1,6 @@
 using System;
 
-namespace ALVORIA.CrmDataProvider.MetaData
+namespace Storage.CrmDataProvider.MetaData
 {
     public class MetaDataManager
     {

@@ -1,4 +1,4 @@
-namespace ALVORIA.CrmDataProvider.PerfectCoding
+namespace Storage.CrmDataProvider.PerfectCoding
 {
     using System;
     using System.Text;

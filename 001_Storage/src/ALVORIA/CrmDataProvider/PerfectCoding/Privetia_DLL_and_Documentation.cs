@@ -2,23 +2,23 @@ using System;
 using System.IO;
 using System.Reflection;
 
-namespace ALVORIA.CrmDataProvider.PerfectCoding
+namespace Storage.CrmDataProvider.PerfectCoding
 {
 	/// <summary>
 	/// Debugger for one member call: it builds tagged log lines and sends them to event subscribers
 	/// and to a per-identity log file, rotated by size and named by date.
 	/// </summary>
 	[System.SerializableAttribute()]
-	public class TaggedDebugger : ALVORIA.CrmDataProvider.PerfectCoding.IDebugger, ALVORIA.CrmDataProvider.PerfectCoding.IStaticDebugger
+	public class TaggedDebugger : Storage.CrmDataProvider.PerfectCoding.IDebugger, Storage.CrmDataProvider.PerfectCoding.IStaticDebugger
 	{
 
-		private ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine OnWriteLogLineEvent;
+		private Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine OnWriteLogLineEvent;
 
-		private ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension OnWriteLogLineExtensionEvent;
+		private Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension OnWriteLogLineExtensionEvent;
 
-		private ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject OnWriteLogObjectEvent;
+		private Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject OnWriteLogObjectEvent;
 
-		private ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension OnWriteLogObjectExtensionEvent;
+		private Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension OnWriteLogObjectExtensionEvent;
 
 		private string _indentLevel = string.Empty;
 
@@ -38,22 +38,22 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 		/// </summary>
 		internal string callingAssemblyName = System.Reflection.Assembly.GetCallingAssembly().FullName;
 
-		private ALVORIA.CrmDataProvider.PerfectCoding.UserDebug parent = null;
+		private Storage.CrmDataProvider.PerfectCoding.UserDebug parent = null;
 
-		public event ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine OnWriteLogLine
+		public event Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine OnWriteLogLine
 		{
 			add
 			{
 				// Lock-free subscribe: the new delegate list is stored only if the field still
 				// holds the list read at the start; otherwise the loop retries with the fresh
 				// value.
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine inst = this.OnWriteLogLineEvent;
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine slot;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine inst = this.OnWriteLogLineEvent;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine slot;
 				do
 				{
 					slot = inst;
-					ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine value2 = (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine)System.Delegate.Combine(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine>(ref this.OnWriteLogLineEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine)System.Delegate.Combine(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine>(ref this.OnWriteLogLineEvent, value2, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
@@ -61,103 +61,103 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 			{
 				// Same compare-and-swap retry as add, so concurrent removes and adds never lose a
 				// handler.
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine inst = this.OnWriteLogLineEvent;
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine slot;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine inst = this.OnWriteLogLineEvent;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine slot;
 				do
 				{
 					slot = inst;
-					ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine value2 = (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine)System.Delegate.Remove(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine>(ref this.OnWriteLogLineEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine)System.Delegate.Remove(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine>(ref this.OnWriteLogLineEvent, value2, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
 		}
 
-		public event ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension OnWriteLogLineExtension
+		public event Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension OnWriteLogLineExtension
 		{
 			add
 			{
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension inst = this.OnWriteLogLineExtensionEvent;
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension slot;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension inst = this.OnWriteLogLineExtensionEvent;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension slot;
 				do
 				{
 					slot = inst;
-					ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension value2 = (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension)System.Delegate.Combine(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension>(ref this.OnWriteLogLineExtensionEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension)System.Delegate.Combine(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension>(ref this.OnWriteLogLineExtensionEvent, value2, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
 			remove
 			{
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension inst = this.OnWriteLogLineExtensionEvent;
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension slot;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension inst = this.OnWriteLogLineExtensionEvent;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension slot;
 				do
 				{
 					slot = inst;
-					ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension value2 = (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension)System.Delegate.Remove(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension>(ref this.OnWriteLogLineExtensionEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension)System.Delegate.Remove(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension>(ref this.OnWriteLogLineExtensionEvent, value2, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
 		}
 
-		public event ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject OnWriteLogObject
+		public event Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject OnWriteLogObject
 		{
 			add
 			{
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject inst = this.OnWriteLogObjectEvent;
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject slot;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject inst = this.OnWriteLogObjectEvent;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject slot;
 				do
 				{
 					slot = inst;
-					ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject value2 = (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject)System.Delegate.Combine(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject>(ref this.OnWriteLogObjectEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject)System.Delegate.Combine(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject>(ref this.OnWriteLogObjectEvent, value2, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
 			remove
 			{
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject inst = this.OnWriteLogObjectEvent;
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject slot;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject inst = this.OnWriteLogObjectEvent;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject slot;
 				do
 				{
 					slot = inst;
-					ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject value2 = (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject)System.Delegate.Remove(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject>(ref this.OnWriteLogObjectEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject)System.Delegate.Remove(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject>(ref this.OnWriteLogObjectEvent, value2, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
 		}
 
-		public event ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension OnWriteLogObjectExtension
+		public event Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension OnWriteLogObjectExtension
 		{
 			add
 			{
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension inst = this.OnWriteLogObjectExtensionEvent;
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension slot;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension inst = this.OnWriteLogObjectExtensionEvent;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension slot;
 				do
 				{
 					slot = inst;
-					ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension value2 = (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension)System.Delegate.Combine(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension>(ref this.OnWriteLogObjectExtensionEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension)System.Delegate.Combine(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension>(ref this.OnWriteLogObjectExtensionEvent, value2, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
 			remove
 			{
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension inst = this.OnWriteLogObjectExtensionEvent;
-				ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension slot;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension inst = this.OnWriteLogObjectExtensionEvent;
+				Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension slot;
 				do
 				{
 					slot = inst;
-					ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension value2 = (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension)System.Delegate.Remove(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension>(ref this.OnWriteLogObjectExtensionEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension)System.Delegate.Remove(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension>(ref this.OnWriteLogObjectExtensionEvent, value2, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
 		}
 
-		internal TaggedDebugger(ALVORIA.CrmDataProvider.PerfectCoding.UserDebug inParent,  int inDepth, bool isNew = true)
+		internal TaggedDebugger(Storage.CrmDataProvider.PerfectCoding.UserDebug inParent,  int inDepth, bool isNew = true)
 		{
 			this.parent = inParent;
 			// Passing isNew as false skips this subscription, so nested debuggers do not make the
@@ -165,8 +165,8 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 			if (isNew)
 			{
 				// 1st level debugger must subscribe to the static methods(useful if debugger used to debug just the one dll only)
-				this.OnWriteLogObject += new ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject(ALVORIA.CrmDataProvider.PerfectCoding.Debugger.Debugger_OnLogObjectCollectorEvent);
-				this.OnWriteLogObjectExtension += new ALVORIA.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension(ALVORIA.CrmDataProvider.PerfectCoding.Debugger.Debugger_OnLogObjectExtensionCollectorEvent);
+				this.OnWriteLogObject += new Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject(Storage.CrmDataProvider.PerfectCoding.Debugger.Debugger_OnLogObjectCollectorEvent);
+				this.OnWriteLogObjectExtension += new Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension(Storage.CrmDataProvider.PerfectCoding.Debugger.Debugger_OnLogObjectExtensionCollectorEvent);
 			}
 		}
 
@@ -234,7 +234,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 			System.String outputLine;
 			// Outputting the invoked Method
 			outputLine = string.Empty;
-			if (string.IsNullOrEmpty(inOptionalMethodName) || ALVORIA.CrmDataProvider.PerfectCoding.Debugger.FullStackTrace)
+			if (string.IsNullOrEmpty(inOptionalMethodName) || Storage.CrmDataProvider.PerfectCoding.Debugger.FullStackTrace)
 			{
 				InvokingStackTrace = new System.Diagnostics.StackTrace();
 				startStackFrame = 3;
@@ -265,7 +265,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 				MethodHeader = inOptionalMethodName;
 			}
 
-			if (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.FullStackTrace)
+			if (Storage.CrmDataProvider.PerfectCoding.Debugger.FullStackTrace)
 			{
 				// Skips the method already named above, so the listed stack starts at its caller.
 				startStackFrame = startStackFrame + 1;
@@ -273,7 +273,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 
 				// Upper bound is the smaller of start plus StackTraceLogDepth and FrameCount.
 				// Example: start 4, depth 10, 9 frames gives frames 4 to 8.
-				for (int stackframe = startStackFrame; stackframe < (((startStackFrame + ALVORIA.CrmDataProvider.PerfectCoding.Debugger.StackTraceLogDepth) > InvokingStackTrace.FrameCount) ? InvokingStackTrace.FrameCount : (startStackFrame + ALVORIA.CrmDataProvider.PerfectCoding.Debugger.StackTraceLogDepth)); stackframe++)
+				for (int stackframe = startStackFrame; stackframe < (((startStackFrame + Storage.CrmDataProvider.PerfectCoding.Debugger.StackTraceLogDepth) > InvokingStackTrace.FrameCount) ? InvokingStackTrace.FrameCount : (startStackFrame + Storage.CrmDataProvider.PerfectCoding.Debugger.StackTraceLogDepth)); stackframe++)
 				{
 					inf = InvokingStackTrace.GetFrame(stackframe).GetMethod();
 					stackOutput = stackOutput + "< " + inf.Name;
@@ -289,7 +289,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 				outputLine += stackOutput;
 				MethodHeader = outputLine;
 			}
-			DebugLine debug = DebugLine.Create(ALVORIA.CrmDataProvider.PerfectCoding.Debugger.eMsgType.StartBlock, IndentLevel, instanceID, this.MethodName + inMessage, this.callingAssemblyName, this.ParentTag);
+			DebugLine debug = DebugLine.Create(Storage.CrmDataProvider.PerfectCoding.Debugger.eMsgType.StartBlock, IndentLevel, instanceID, this.MethodName + inMessage, this.callingAssemblyName, this.ParentTag);
 			// Overwrites the message given to Create, so the start line carries the header text,
 			// which is empty when a method name was passed and full stack tracing is off.
 			debug.Message = outputLine;
@@ -401,7 +401,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 
 		public void Information(String inMsg)
 		{
-			ALVORIA.CrmDataProvider.PerfectCoding.DebugLine debug = ALVORIA.CrmDataProvider.PerfectCoding.DebugLine.Create(ALVORIA.CrmDataProvider.PerfectCoding.Debugger.eMsgType.Information, IndentLevel, instanceID, this.MethodName, this.callingAssemblyName, ParentTag);
+			Storage.CrmDataProvider.PerfectCoding.DebugLine debug = Storage.CrmDataProvider.PerfectCoding.DebugLine.Create(Storage.CrmDataProvider.PerfectCoding.Debugger.eMsgType.Information, IndentLevel, instanceID, this.MethodName, this.callingAssemblyName, ParentTag);
 			debug.Message = inMsg.Replace(System.Environment.NewLine, "<-BR->");
 			this.WriteToTargets(debug);
 		}
@@ -412,7 +412,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 			outputLine = outputLine + " Duration:" + (System.DateTime.Now - methodStartTS).TotalSeconds.ToString();
 
 
-			ALVORIA.CrmDataProvider.PerfectCoding.DebugLine debug = ALVORIA.CrmDataProvider.PerfectCoding.DebugLine.Create(ALVORIA.CrmDataProvider.PerfectCoding.Debugger.eMsgType.EndBlock, IndentLevel, instanceID, this.MethodName, this.callingAssemblyName, ParentTag);
+			Storage.CrmDataProvider.PerfectCoding.DebugLine debug = Storage.CrmDataProvider.PerfectCoding.DebugLine.Create(Storage.CrmDataProvider.PerfectCoding.Debugger.eMsgType.EndBlock, IndentLevel, instanceID, this.MethodName, this.callingAssemblyName, ParentTag);
 
 			debug.Message = outputLine;
 			this.WriteToTargets(debug);
@@ -425,7 +425,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 			System.String outputLine = "Stopping " + this.MethodName + ": " + dbgFinallyMessage + ")";
 			outputLine = outputLine + " Duration:" + (System.DateTime.Now - methodStartTS).TotalSeconds.ToString();
 
-			ALVORIA.CrmDataProvider.PerfectCoding.DebugLine debug = ALVORIA.CrmDataProvider.PerfectCoding.DebugLine.Create(ALVORIA.CrmDataProvider.PerfectCoding.Debugger.eMsgType.EndBlock, IndentLevel, instanceID, this.MethodName, this.callingAssemblyName, ParentTag);
+			Storage.CrmDataProvider.PerfectCoding.DebugLine debug = Storage.CrmDataProvider.PerfectCoding.DebugLine.Create(Storage.CrmDataProvider.PerfectCoding.Debugger.eMsgType.EndBlock, IndentLevel, instanceID, this.MethodName, this.callingAssemblyName, ParentTag);
 			debug.Message = outputLine;
 			WriteToTargets(debug);
 			parent.IndentLevel = parent.IndentLevel - 1;
@@ -433,10 +433,10 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 
 		public bool Active
 		{
-			get { return ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebuggingIsActive; }
+			get { return Storage.CrmDataProvider.PerfectCoding.Debugger.DebuggingIsActive; }
 		}
 
-		private void WriteToTargets(ALVORIA.CrmDataProvider.PerfectCoding.DebugLine inDebugMsg)
+		private void WriteToTargets(Storage.CrmDataProvider.PerfectCoding.DebugLine inDebugMsg)
 		{
 			try
 			{
@@ -460,7 +460,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 					inDebugMsg.LegacyColumnInvokes = ParentTag.ToString();
 				}
 
-				if ((ALVORIA.CrmDataProvider.PerfectCoding.Debugger.Debugtarget & ALVORIA.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eEvent) == ALVORIA.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eEvent)
+				if ((Storage.CrmDataProvider.PerfectCoding.Debugger.Debugtarget & Storage.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eEvent) == Storage.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eEvent)
 
 				{
 					if (OnWriteLogLineEvent != null)
@@ -474,7 +474,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 					};
 				}
 
-				if ((ALVORIA.CrmDataProvider.PerfectCoding.Debugger.Debugtarget & ALVORIA.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eObjectEvent) == ALVORIA.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eObjectEvent)
+				if ((Storage.CrmDataProvider.PerfectCoding.Debugger.Debugtarget & Storage.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eObjectEvent) == Storage.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eObjectEvent)
 				{
 					if (OnWriteLogObjectEvent != null)
 					{
@@ -490,32 +490,32 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 
 				// File output runs only when the eFile flag is set and debugging or fetch
 				// debugging is active.
-				if ((ALVORIA.CrmDataProvider.PerfectCoding.Debugger.Debugtarget & ALVORIA.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eFile) != ALVORIA.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eFile)
+				if ((Storage.CrmDataProvider.PerfectCoding.Debugger.Debugtarget & Storage.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eFile) != Storage.CrmDataProvider.PerfectCoding.Debugger.eDebugTarget.eFile)
 				{
 					return;
 				}
-				if (Active == false && !ALVORIA.CrmDataProvider.PerfectCoding.Debugger.FetchDebuggingIsActive)
+				if (Active == false && !Storage.CrmDataProvider.PerfectCoding.Debugger.FetchDebuggingIsActive)
 				{
 					return;
 				};
-				if (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFolderLocation == string.Empty)
+				if (Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFolderLocation == string.Empty)
 				{
-					if (!ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugToTempOnNoFolder)
+					if (!Storage.CrmDataProvider.PerfectCoding.Debugger.DebugToTempOnNoFolder)
 					{
 						return;
 					}
 					// Stored in the shared static setting, so later writes from any instance also
 					// go to the temp folder.
-					ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFolderLocation = System.IO.Path.GetTempPath();
+					Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFolderLocation = System.IO.Path.GetTempPath();
 
 				};
 
 				try
 				{
-					FileName = System.IO.Path.Combine(ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFolderLocation, parent.DebugFileName);
+					FileName = System.IO.Path.Combine(Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFolderLocation, parent.DebugFileName);
 					System.String AssemblyWithDebugSignature = parent.Identity;
 					// Delete left over debug files from prior process runs.
-					if (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache.Count == 0)
+					if (Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache.Count == 0)
 					{
 						// ".txt" becomes "." so only files of the form base.* match, not other
 						// names that merely share the prefix.
@@ -536,12 +536,12 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 							foreach (System.IO.FileInfo afile in (System.IO.FileInfo[])miGetFiles.Invoke(rootdir, new object[2] { "*.txt", SearchOption.TopDirectoryOnly }))
 								if (!afile.Name.ToLower().Contains("_detail.txt".ToLower()))
 									if (afile.Name.StartsWith(orignalfilename))
-										if (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager(afile.FullName))
+										if (Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager(afile.FullName))
 											System.IO.File.Delete(afile.FullName);
 						}
 					};
 
-					if (!ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache.ContainsKey(AssemblyWithDebugSignature))
+					if (!Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache.ContainsKey(AssemblyWithDebugSignature))
 					{
 						mFileName = string.Empty;
 						System.IO.FileInfo newfile;
@@ -562,31 +562,31 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 						// Example: debug.txt becomes debug.<UserIdentity>.20240131.txt in the
 						// debuglogs folder.
 						mFileName = mFileName.Replace(".txt", "." + parent.UserIdentity + "." + System.DateTime.Now.ToString("yyyyMMdd") + ".txt");
-						ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache.Add(AssemblyWithDebugSignature, new DebugFileInfo(mFileName, 0));
+						Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache.Add(AssemblyWithDebugSignature, new DebugFileInfo(mFileName, 0));
 						FileName = mFileName;
 					}
 					else
 					{
 						// Rotates once the tracked size passes 10485760 bytes (10 MB). The size is
 						// the sum of bytes written by this process, not the real file length.
-						if (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileSize() > 10485760) // 10 megabytes
+						if (Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileSize() > 10485760) // 10 megabytes
 						{
-							System.IO.FileInfo oldfile = new System.IO.FileInfo(ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileName());
+							System.IO.FileInfo oldfile = new System.IO.FileInfo(Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileName());
 							System.IO.FileInfo newfile = new System.IO.FileInfo(FileName);
 							mFileName = string.Empty;
 							mFileName = System.IO.Path.Combine(oldfile.DirectoryName, newfile.Name.Replace(".txt", "." + parent.UserIdentity + "." + System.DateTime.Now.ToString("yyyyMMdd") + ".txt"));
 
-							ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[key: AssemblyWithDebugSignature].fileName(mFileName);
-							ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileSize(0);
+							Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[key: AssemblyWithDebugSignature].fileName(mFileName);
+							Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileSize(0);
 							// The old file is deleted only when DebugFileManager returns true for
 							// its dated name.
-							if (ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager(oldfile.FullName.Replace(".txt", System.DateTime.Now.ToString("yyyyMMdd") + ".txt")))
+							if (Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager(oldfile.FullName.Replace(".txt", System.DateTime.Now.ToString("yyyyMMdd") + ".txt")))
 							{
 								System.IO.File.Delete(oldfile.FullName);
 							}
 						}
 
-						FileName = ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileName();
+						FileName = Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileName();
 					}
 					String dir = System.IO.Path.GetDirectoryName(FileName);
 					System.IO.DirectoryInfo ddir = new System.IO.DirectoryInfo(dir);
@@ -608,7 +608,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 					outputFile.Close();
 					// The cache entry must exist here; both branches above either add it or read
 					// it.
-					ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileSize(ALVORIA.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileSize() + data.Length);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileSize(Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileSize() + data.Length);
 				}
 				catch (System.Exception)
 				{
@@ -624,7 +624,7 @@ namespace ALVORIA.CrmDataProvider.PerfectCoding
 	/// <summary>
 	/// Adds the member-start call to the IDebugger contract.
 	/// </summary>
-	public interface IStaticDebugger : ALVORIA.CrmDataProvider.PerfectCoding.IDebugger
+	public interface IStaticDebugger : Storage.CrmDataProvider.PerfectCoding.IDebugger
 	{
 		void StartMemberDebugging(string memberName, string additionalMessage);
 	}

@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using System.IO;
 
-namespace ALVORIA.CrmDataProvider.PerfectCoding
+namespace Storage.CrmDataProvider.PerfectCoding
 {
     /// <summary>
     /// Zips log files through SharpZipLib, loaded by reflection from the folder of this assembly so

@@ -2,14 +2,14 @@ using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
-using ALVORIA.CrmDataProvider;
-using ALVORIA.CrmDataProvider.PerfectCoding;
+using Storage.CrmDataProvider;
+using Storage.CrmDataProvider.PerfectCoding;
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Security.Policy;
 
-namespace ALVORIA.Plugins.CheckLicense
+namespace Storage.Plugins.CheckLicense
 {
 	/// <summary>
 	/// Holds the per-request state of the licence-check plugin: the organization service, request
@@ -33,7 +33,7 @@ namespace ALVORIA.Plugins.CheckLicense
 
 		public static bool coreDebugison;
 
-		public List<ALVORIA.Plugins.CrmDataProvider.LineItemCount.Mainsettings> mainSettings;
+		public List<Storage.Plugins.CrmDataProvider.LineItemCount.Mainsettings> mainSettings;
 
 		public IServiceProvider serviceProvider;
 
@@ -49,7 +49,7 @@ namespace ALVORIA.Plugins.CheckLicense
 
 		private Guid _requestId;
 
-		private ALVORIA.Plugins.CrmDataProvider.LineItemCount.CRMCommunicator _crmComm;
+		private Storage.Plugins.CrmDataProvider.LineItemCount.CRMCommunicator _crmComm;
 
 		public IOrganizationService Service
 		{
@@ -75,7 +75,7 @@ namespace ALVORIA.Plugins.CheckLicense
 			}
 		}
 
-		public ALVORIA.Plugins.CrmDataProvider.LineItemCount.CRMCommunicator CrmComm
+		public Storage.Plugins.CrmDataProvider.LineItemCount.CRMCommunicator CrmComm
 		{
 			get
 			{
@@ -106,13 +106,13 @@ namespace ALVORIA.Plugins.CheckLicense
 		{
 			// The list must exist before the communicator is built, because the communicator
 			// receives this same list reference.
-			this.mainSettings = new List<ALVORIA.Plugins.CrmDataProvider.LineItemCount.Mainsettings>();
+			this.mainSettings = new List<Storage.Plugins.CrmDataProvider.LineItemCount.Mainsettings>();
 			this.serviceProvider = inServiceProvider;
 			this.Service = inService;
 			this.RequestID = inRequestID;
 			// Built last, after Service and RequestID are assigned, so it gets the values passed
 			// in rather than defaults.
-			this.CrmComm = new ALVORIA.Plugins.CrmDataProvider.LineItemCount.CRMCommunicator(this.Service, this.RequestID, this.mainSettings, this.serviceProvider);
+			this.CrmComm = new Storage.Plugins.CrmDataProvider.LineItemCount.CRMCommunicator(this.Service, this.RequestID, this.mainSettings, this.serviceProvider);
 		}
 	}
 }

@@ -1,4 +1,4 @@
-namespace ALVORIA.Plugins.Properties {
+namespace Storage.Plugins.Properties {
     
     
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]

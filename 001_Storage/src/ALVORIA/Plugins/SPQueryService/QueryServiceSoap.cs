@@ -1,4 +1,4 @@
-namespace ALVORIA.Plugins.SPQueryService {
+namespace Storage.Plugins.SPQueryService {
     using System;
     using System.Data;
     using System.CodeDom.Compiler;

@@ -1,4 +1,4 @@
-namespace ALVORIA.Plugins.SPQueryService {
+namespace Storage.Plugins.SPQueryService {
     using System.Data;
     using System.ServiceModel;
     using System.ComponentModel;
@@ -7,7 +7,7 @@ namespace ALVORIA.Plugins.SPQueryService {
     /// <remarks/>
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     [global::System.Diagnostics.DebuggerStepThroughAttribute()]
-    public partial class QueryServiceSoapClient : System.ServiceModel.ClientBase<ALVORIA.Plugins.SPQueryService.QueryServiceSoap>, ALVORIA.Plugins.SPQueryService.QueryServiceSoap {
+    public partial class QueryServiceSoapClient : System.ServiceModel.ClientBase<Storage.Plugins.SPQueryService.QueryServiceSoap>, Storage.Plugins.SPQueryService.QueryServiceSoap {
         /// <remarks/>
         public QueryServiceSoapClient() {
         }
@@ -34,15 +34,15 @@ namespace ALVORIA.Plugins.SPQueryService {
         
         /// <remarks/>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        ALVORIA.Plugins.SPQueryService.QueryResponse ALVORIA.Plugins.SPQueryService.QueryServiceSoap.Query(ALVORIA.Plugins.SPQueryService.QueryRequest request) {
+        Storage.Plugins.SPQueryService.QueryResponse Storage.Plugins.SPQueryService.QueryServiceSoap.Query(Storage.Plugins.SPQueryService.QueryRequest request) {
             return base.Channel.Query(request);
         }
         
         /// <remarks/>
         public string Query(string queryXml) {
-            ALVORIA.Plugins.SPQueryService.QueryRequest inValue = new ALVORIA.Plugins.SPQueryService.QueryRequest();
+            Storage.Plugins.SPQueryService.QueryRequest inValue = new Storage.Plugins.SPQueryService.QueryRequest();
             inValue.queryXml = queryXml;
-            ALVORIA.Plugins.SPQueryService.QueryResponse retVal = ((ALVORIA.Plugins.SPQueryService.QueryServiceSoap)(this)).Query(inValue);
+            Storage.Plugins.SPQueryService.QueryResponse retVal = ((Storage.Plugins.SPQueryService.QueryServiceSoap)(this)).Query(inValue);
             return retVal.QueryResult;
         }
         
@@ -53,28 +53,28 @@ namespace ALVORIA.Plugins.SPQueryService {
         
         /// <remarks/>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        ALVORIA.Plugins.SPQueryService.RegistrationResponse ALVORIA.Plugins.SPQueryService.QueryServiceSoap.Registration(ALVORIA.Plugins.SPQueryService.RegistrationRequest request) {
+        Storage.Plugins.SPQueryService.RegistrationResponse Storage.Plugins.SPQueryService.QueryServiceSoap.Registration(Storage.Plugins.SPQueryService.RegistrationRequest request) {
             return base.Channel.Registration(request);
         }
         
         /// <remarks/>
         public string Registration(string registrationXml) {
-            ALVORIA.Plugins.SPQueryService.RegistrationRequest inValue = new ALVORIA.Plugins.SPQueryService.RegistrationRequest();
+            Storage.Plugins.SPQueryService.RegistrationRequest inValue = new Storage.Plugins.SPQueryService.RegistrationRequest();
             inValue.registrationXml = registrationXml;
-            ALVORIA.Plugins.SPQueryService.RegistrationResponse retVal = ((ALVORIA.Plugins.SPQueryService.QueryServiceSoap)(this)).Registration(inValue);
+            Storage.Plugins.SPQueryService.RegistrationResponse retVal = ((Storage.Plugins.SPQueryService.QueryServiceSoap)(this)).Registration(inValue);
             return retVal.RegistrationResult;
         }
         
         /// <remarks/>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        ALVORIA.Plugins.SPQueryService.StatusResponse ALVORIA.Plugins.SPQueryService.QueryServiceSoap.Status(ALVORIA.Plugins.SPQueryService.StatusRequest request) {
+        Storage.Plugins.SPQueryService.StatusResponse Storage.Plugins.SPQueryService.QueryServiceSoap.Status(Storage.Plugins.SPQueryService.StatusRequest request) {
             return base.Channel.Status(request);
         }
         
         /// <remarks/>
         public string Status() {
-            ALVORIA.Plugins.SPQueryService.StatusRequest inValue = new ALVORIA.Plugins.SPQueryService.StatusRequest();
-            ALVORIA.Plugins.SPQueryService.StatusResponse retVal = ((ALVORIA.Plugins.SPQueryService.QueryServiceSoap)(this)).Status(inValue);
+            Storage.Plugins.SPQueryService.StatusRequest inValue = new Storage.Plugins.SPQueryService.StatusRequest();
+            Storage.Plugins.SPQueryService.StatusResponse retVal = ((Storage.Plugins.SPQueryService.QueryServiceSoap)(this)).Status(inValue);
             return retVal.StatusResult;
         }
         
@@ -90,15 +90,15 @@ namespace ALVORIA.Plugins.SPQueryService {
         
         /// <remarks/>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        ALVORIA.Plugins.SPQueryService.RecordClickResponse ALVORIA.Plugins.SPQueryService.QueryServiceSoap.RecordClick(ALVORIA.Plugins.SPQueryService.RecordClickRequest request) {
+        Storage.Plugins.SPQueryService.RecordClickResponse Storage.Plugins.SPQueryService.QueryServiceSoap.RecordClick(Storage.Plugins.SPQueryService.RecordClickRequest request) {
             return base.Channel.RecordClick(request);
         }
         
         /// <remarks/>
         public void RecordClick(string clickInfoXml) {
-            ALVORIA.Plugins.SPQueryService.RecordClickRequest inValue = new ALVORIA.Plugins.SPQueryService.RecordClickRequest();
+            Storage.Plugins.SPQueryService.RecordClickRequest inValue = new Storage.Plugins.SPQueryService.RecordClickRequest();
             inValue.clickInfoXml = clickInfoXml;
-            ((ALVORIA.Plugins.SPQueryService.QueryServiceSoap)(this)).RecordClick(inValue);
+            ((Storage.Plugins.SPQueryService.QueryServiceSoap)(this)).RecordClick(inValue);
         }
         
         /// <remarks/>

@@ -1,6 +1,6 @@
 using System;
 using System.Reflection;
-using ALVORIA.CrmDataProvider.Licensing;
+using Storage.CrmDataProvider.Licensing;
 
 namespace Core.Licensing.Ressources
 {

@@ -6,7 +6,7 @@ using Microsoft.Xrm.Sdk.Client;
 using Microsoft.Xrm.Sdk.Discovery;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.WebServiceClient;
-using ALVORIA.CrmDataProvider.Titan.Settings;
+using Storage.CrmDataProvider.Titan.Settings;
 
 namespace Storage.CrmDataProvider.WebService {
 	/// <summary>

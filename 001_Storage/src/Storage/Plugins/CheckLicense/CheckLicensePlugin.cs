@@ -16,7 +16,7 @@ using Storage.CrmDataProvider.PerfectCoding;
 using Storage.CrmDataProvider.PluginBase;
 using Storage.MSGraphAPI;
 using Storage.Plugins.Common;
-using Settings = ALVORIA.CrmDataProvider.Titan.Settings;
+using Settings = Storage.CrmDataProvider.Titan.Settings;
 
 namespace Storage.Plugins.CheckLicense
 {

@@ -1,7 +1,7 @@
 namespace Storage.Plugins.CheckLicense
 {
     #region Using
-    using ALVORIA.CrmDataProvider.Titan.Settings;
+    using Storage.CrmDataProvider.Titan.Settings;
     using System;
     #endregion
 

@@ -6,7 +6,7 @@ using System.Security;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography.X509Certificates;
 
-namespace ALVORIA.CrmDataProvider.ADAL.Server2Server
+namespace Storage.CrmDataProvider.ADAL.Server2Server
 {
     /// <summary>
     /// Placeholder sign-in class: LoadConnection always returns null whatever the input.

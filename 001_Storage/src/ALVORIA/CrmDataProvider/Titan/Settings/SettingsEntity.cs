@@ -6,17 +6,17 @@ using System.Linq;
 using System.Text;
 using System.Web.Services.Protocols;
 using System.Xml;
-using ALVORIA.CrmDataProvider.Licensing;
-using ALVORIA.CrmDataProvider.Properties;
+using Storage.CrmDataProvider.Licensing;
+using Storage.CrmDataProvider.Properties;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using System.IO;
-using ALVORIA.CrmDataProvider.ADAL.Server2Server;
-using Debugger = ALVORIA.CrmDataProvider.PerfectCoding;
-using UserDebugger = ALVORIA.CrmDataProvider.PerfectCoding.Debugger.UserDebugger;
+using Storage.CrmDataProvider.ADAL.Server2Server;
+using Debugger = Storage.CrmDataProvider.PerfectCoding;
+using UserDebugger = Storage.CrmDataProvider.PerfectCoding.Debugger.UserDebugger;
 
-namespace ALVORIA.CrmDataProvider.Titan.Settings
+namespace Storage.CrmDataProvider.Titan.Settings
 {
     [Serializable]
     public class SettingsEntity

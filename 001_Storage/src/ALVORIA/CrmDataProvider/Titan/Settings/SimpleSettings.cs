@@ -1,10 +1,10 @@
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
-using ALVORIA.CrmDataProvider.PerfectCoding;
+using Storage.CrmDataProvider.PerfectCoding;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-namespace ALVORIA.CrmDataProvider.Titan.Settings
+namespace Storage.CrmDataProvider.Titan.Settings
 {
     [System.Serializable]
     public partial class SimpleSettings

@@ -1,4 +1,4 @@
-namespace ALVORIA.CrmDataProvider.Titan.Settings
+namespace Storage.CrmDataProvider.Titan.Settings
 {
   public enum eLicenseNames
   {
