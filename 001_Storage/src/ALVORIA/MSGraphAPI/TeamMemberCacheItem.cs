@@ -1,6 +1,6 @@
 namespace Storage.MSGraphAPI
 {
-    using Storage.CrmDataProvider.BrimeZa;
+    using Storage.CrmDataProvider.PerfectCoding;
     using Storage.CrmDataProvider.Titan.Settings;
     using System;
     using System.Collections.Generic;

@@ -2,7 +2,7 @@ using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
-using Storage.CrmDataProvider.BrimeZa;
+using Storage.CrmDataProvider.PerfectCoding;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,10 +1,9 @@
 using System;
 using Microsoft.Xrm.Sdk;
-using DataEntityLayer;
 using Microsoft.Xrm.Sdk.Messages;
 using System.ServiceModel;
 using Microsoft.Xrm.Sdk.Query;
-using Storage.CrmDataProvider.BrimeZa;
+using Storage.CrmDataProvider.PerfectCoding;
 using Microsoft.Crm.Sdk.Messages;
 
 namespace Storage.Plugins

@@ -167,7 +167,7 @@ namespace Storage.CrmDataProvider.Licensing
         /// <summary>
         /// This property has no DataMember attribute, so it is never written to or read from JSON.
         /// </summary>
-        public BrimeZa.IDebugDataExtensionBase IDebugDataExtensionBasePassthrough { get; set; }
+        public PerfectCoding.IDebugDataExtensionBase IDebugDataExtensionBasePassthrough { get; set; }
     }
 
     /// <summary>

@@ -27,5 +27,32 @@ namespace Storage.CrmDataProvider.PerfectCoding {
             // Always returns null as written.
             return null;
         }
+        /// <summary>
+        /// The ways callers ask for the debugger of one member; each hands over to CreateDebugger.
+        /// </summary>
+        public IDebugger Init(string memberName, object parent) {
+            return this.CreateDebugger(memberName, parent);
+        }
+        public IDebugger StartMemberDebugging(string memberName, object parent) {
+            return this.CreateDebugger(memberName, parent);
+        }
+        public IDebugger SetMemberDebugging(string memberName, object parent) {
+            return this.CreateDebugger(memberName, parent);
+        }
+        public IDebugger GetDebugger(string memberName, object parent) {
+            return this.CreateDebugger(memberName, parent);
+        }
+        public IDebugger Debugger(string memberName, object parent) {
+            return this.CreateDebugger(memberName, parent);
+        }
+        public IDebugger abm(string memberName, object parent) {
+            return this.CreateDebugger(memberName, parent);
+        }
+        public IDebugger InBetweenGetDebugMember(string memberName) {
+            return this.CreateDebugger(memberName, null);
+        }
+        public IDebugger MethodEnter(System.Reflection.MethodBase method) {
+            return this.CreateDebugger(method.Name, null);
+        }
     }
 }

@@ -1,6 +1,6 @@
 using Microsoft.Xrm.Sdk;
 using Storage.CrmDataProvider.PerfectCoding;
-using Storage.CrmDataProvider.PerfectCoding.Debugger;
+using static Storage.CrmDataProvider.PerfectCoding.Debugger;
 using System;
 using System.Linq;
 

@@ -14,7 +14,7 @@ using Microsoft.Xrm.Sdk.Query;
 using System.IO;
 using Storage.CrmDataProvider.ADAL.Server2Server;
 using Debugger = Storage.CrmDataProvider.PerfectCoding;
-using UserDebugger = Storage.CrmDataProvider.PerfectCoding.Debugger.UserDebugger;
+using static Storage.CrmDataProvider.PerfectCoding.Debugger;
 
 namespace Storage.CrmDataProvider.Titan.Settings
 {
