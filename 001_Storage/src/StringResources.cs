@@ -47,3 +47,17 @@ internal static class str
         internal const string _01c = "";
         internal const string _01d = "";
 }
+
+namespace Storage.CrmDataProvider.PerfectCoding
+{
+    /// <summary>
+    /// Hidden names written in the code's own encoding: not decoded here, so every name comes out empty.
+    /// </summary>
+    internal static class Splitter
+    {
+        internal static string InSplit(string hidden)
+        {
+            return string.Empty;
+        }
+    }
+}

@@ -343,7 +343,7 @@ namespace Storage.CrmDataProvider
             _organizationService = factory.CreateOrganizationService(context.UserId);
         }
 
-        public void Init(IPluginExecutionContext inContext, IOrganizationService inServiceProvider)
+        public void Init(IExecutionContext inContext, IOrganizationService inServiceProvider)
         {
             context = inContext;
             _organizationService = inServiceProvider;
@@ -524,7 +524,7 @@ namespace Storage.CrmDataProvider
                 query.LinkEntities.Add(link);
                 query.Distinct = true;
             }
-            return new List<string>(inParsedConnection.CrmCommunicator.RetrieveMultiple(query).Entities.Select(a => a.GetAttributeValue<string>(Titan.PerfectCoding.Splitter.InSplit("SqlpNpqqt"))));
+            return new List<string>(inParsedConnection.CrmCommunicator.RetrieveMultiple(query).Entities.Select(a => a.GetAttributeValue<string>(PerfectCoding.Splitter.InSplit("SqlpNpqqt"))));
         }
 
         /// <summary>

@@ -1042,9 +1042,10 @@ namespace Storage.Plugins
 						// Rows are matched on entity name, entity id as a string, and field name.
 						// The create below writes the same three values, so an update finds the
 						// row that an earlier create made.
-						query.Criteria.AddFilter(LogicalOperator.And).AddCondition("entityname", ConditionOperator.Equal, inPrimaryEntityName)
-							.AddCondition("entityid", ConditionOperator.Equal, inPrimaryEntityId.ToString())
-							.AddCondition("attributename", ConditionOperator.Equal, strCurrentNumberField);
+						var rowFilter = query.Criteria.AddFilter(LogicalOperator.And);
+						rowFilter.AddCondition("entityname", ConditionOperator.Equal, inPrimaryEntityName);
+						rowFilter.AddCondition("entityid", ConditionOperator.Equal, inPrimaryEntityId.ToString());
+						rowFilter.AddCondition("attributename", ConditionOperator.Equal, strCurrentNumberField);
 
 						Debugger?.Information("before retrieve");
 
@@ -1183,8 +1184,9 @@ namespace Storage.Plugins
 				inWP.Debugger?.Information("DELETE NUMBERS " + inEntityReference.LogicalName + " " + inEntityReference.Id.ToString());
 				QueryExpression query = new QueryExpression("phonenumber");
 				query.ColumnSet = new ColumnSet("phonenumberId");
-				query.Criteria.AddFilter(LogicalOperator.And).AddCondition("entityname", ConditionOperator.Equal, inEntityReference.LogicalName)
-					.AddCondition("entityid", ConditionOperator.Equal, inEntityReference.Id.ToString());
+				var rowFilter = query.Criteria.AddFilter(LogicalOperator.And);
+				rowFilter.AddCondition("entityname", ConditionOperator.Equal, inEntityReference.LogicalName);
+				rowFilter.AddCondition("entityid", ConditionOperator.Equal, inEntityReference.Id.ToString());
 
 				var res = inWP.PluginManager.Service.RetrieveMultiple(query);
 				foreach (var e in res.Entities)
