@@ -82,10 +82,9 @@ namespace ALVORIA.LormeLix
                         Entity useroptions = localContext.OrganizationService.Retrieve("usersettings", ((IExecutionContext)localContext.PluginExecutionContext).UserId, new ColumnSet("timezonecode", "timezonebias", "timezonedaylightbias"));
                         localContext.Trace("usersettings(timezonecode|timezonebias|timezonedaylightbias): " + useroptions["timezonecode"] + "|" + useroptions["timezonebias"] + "|" + useroptions["timezonedaylightbias"] + "\n");
                         debugMessage += "usersettings(timezonecode|timezonebias|timezonedaylightbias): " + useroptions["timezonecode"] + "|" + useroptions["timezonebias"] + "|" + useroptions["timezonedaylightbias"] + "\n";
-                        // The bias is stored as a signed number of minutes, and Math.Abs drops the
-                        // sign. A zone west of UTC is therefore still shifted forward here, unless
-                        // the name-parsing branch below runs.
-                        offsetMinutes = Math.Abs(useroptions.GetAttributeValue<int>("timezonebias"));
+                        // The bias is UTC minus local time in minutes, so the offset to the user's
+                        // clock is its negation.
+                        offsetMinutes = -useroptions.GetAttributeValue<int>("timezonebias");
                         offsetMinutes_dst = Math.Abs(useroptions.GetAttributeValue<int>("timezonedaylightbias"));
 
                         QueryExpression query_tzdef = new QueryExpression("timezonedefinition");
@@ -115,7 +114,7 @@ namespace ALVORIA.LormeLix
                                     }
                                     else // West/West
                                     {
-                                        offsetMinutes = ((-Convert.ToInt32(g.Split(':')[0])) * 60) + (-Convert.ToInt32(g.Split(':')[1]));
+                                        offsetMinutes = (Convert.ToInt32(g.Split(':')[0]) * 60) + (-Convert.ToInt32(g.Split(':')[1]));
                                     }
                                 }
                             }
@@ -278,9 +277,7 @@ namespace ALVORIA.LormeLix
                                         fetchCount = short.Parse(fetchXmlDoc.Item(0).Attributes["count"].Value);
                                     }
 
-                                    // This return value is discarded, so the query sent below is
-                                    // the stored text unchanged.
-                                    Helper.CreateXml(sFetchXml, pagingCookie, fetchPage, fetchCount);
+                                    sFetchXml = Helper.CreateXml(sFetchXml, pagingCookie, fetchPage, fetchCount);
                                 }
 
                                 RetrieveMultipleRequest multipleRequest = new RetrieveMultipleRequest()
