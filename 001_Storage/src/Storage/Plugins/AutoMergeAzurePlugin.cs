@@ -212,15 +212,15 @@ namespace Storage.Plugins
                 {
                     inWP.Debugger?.Information("connecting to sftp server - " + proxyExtractor.OrganisationName);
 
-                    inWP.Debugger?.Information("option value - " + (((targetEntity.Attributes["alvoria_reasonForUpdate"]) as OptionSetValue).Value).ToString());
+                    inWP.Debugger?.Information("option value - " + (((targetEntity.Attributes["alvoria_reasonforupdate"]) as OptionSetValue).Value).ToString());
                     // Only this reason-for-update option sets an entity name; the id is read only
                     // under that option as well.
-                    if ("757010002" == (((targetEntity.Attributes["alvoria_reasonForUpdate"]) as OptionSetValue).Value).ToString())
+                    if ("757010002" == (((targetEntity.Attributes["alvoria_reasonforupdate"]) as OptionSetValue).Value).ToString())
                     {
                         _entityName = "alvoria_userrole";
                         try
                         {
-                            _entityId = (((targetEntity.Attributes["alvoria_changeUserRoleId"]) as EntityReference).Id).ToString();
+                            _entityId = (((targetEntity.Attributes["alvoria_changeuserroleid"]) as EntityReference).Id).ToString();
                             inWP.Debugger?.Information($@"trying to document EntityName = ""alvoria_userrole"" with EntityId ={_entityId}");
                         }
                         catch (Exception)

@@ -57,9 +57,9 @@ namespace Storage.Plugins
 				{
 					Dictionary<string, Common.strConditions> fetchExpression = FetchAnalysis.GetConditions("alvoria_ToDoManually", false);
 					FetchAnalysis.FindCondition(inWP, fetchExpression, e => e.Criteria.Conditions.Any(a => a?.AttributeName == "alvoria_resultxml" && a?.Values[0]?.ToString() == "alvoria_PhoneClean"));
-					if (fetchExpression["entities"].found && fetchExpression["attribute"].found)
+					if (fetchExpression["name"].found && fetchExpression["displayrequestinxaml"].found)
 					{
-						string strInXML = fetchExpression["attribute"].returnXML;
+						string strInXML = fetchExpression["displayrequestinxaml"].returnXML;
 						inWP.Debugger?.Information("strInXML: " + strInXML);
 						if (!string.IsNullOrEmpty(strInXML))
 						{

@@ -39,7 +39,7 @@ namespace Storage.Plugins.Common
             var dicConditions = new Dictionary<String, strConditions>();
             dicConditions.Add("name", new strConditions
             {
-                op = "NOP",
+                op = "Equal",
                 value = inNameValue,
                 found = false
             });
@@ -131,7 +131,7 @@ namespace Storage.Plugins.Common
 
         /// <summary>
         /// Scans the query and fetch expressions in the input parameters and marks the conditions that are found.
-        /// Queries for which the filter returns true are skipped.
+        /// Only the queries that the filter accepts are scanned.
         /// </summary>
         public static void FindCondition<T>(DefaultWorker<T> inWP, Dictionary<String, strConditions> dicConditions, Func<QueryExpression, Boolean> inFilterQuery = null)
         {
@@ -162,7 +162,7 @@ namespace Storage.Plugins.Common
                     }
 
                     inWP.Debugger?.Information("QE Found Conditions:" + tmpQ.Criteria.Conditions.Count());
-                    if (inFilterQuery != null && inFilterQuery(tmpQ))
+                    if (inFilterQuery != null && !inFilterQuery(tmpQ))
                     {
                         continue;
                     }
