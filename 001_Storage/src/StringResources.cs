@@ -46,4 +46,7 @@ internal static class str
         internal const string _01b = "";
         internal const string _01c = "";
         internal const string _01d = "";
+        internal const string alvoria_setting = "";
+        internal const string domainList = "";
+        internal const string processresult = "";
 }

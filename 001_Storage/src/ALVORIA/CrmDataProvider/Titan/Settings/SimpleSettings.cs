@@ -1074,7 +1074,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
                 {
                     // The value comes from a setting record read through
                     // RetrieveSingleSettingsKey, with an empty string as default.
-                    inMC._tenantIdCache = RetrieveSingleSettingsKey(inProduct, Settings.TenatID, inMC, string.Empty);
+                    inMC._tenantIdCache = RetrieveSingleSettingsKey(inProduct, eSettings.GraphTenantId.ToString(), inMC, string.Empty);
                     inMC._tenantIdCacheTimeStamp = DateTime.UtcNow;
                 }
                 return inMC._tenantIdCache;

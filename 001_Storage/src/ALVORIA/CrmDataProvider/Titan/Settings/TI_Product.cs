@@ -117,7 +117,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
 
   public enum eProductType
     {
-        client2011 = 0 , standAloneClient = 1 , server = 2 }
+        client = 0 , standAloneClient = 1 , server = 2 }
 
   public enum eProductAbbreviation
   {
