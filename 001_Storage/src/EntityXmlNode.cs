@@ -33,3 +33,17 @@ internal sealed class EntityXmlNode : ValueElement<Entity>
         }
     }
 }
+
+/// <summary>
+/// The root of a result set: one EntityXmlNode per entity of the collection.
+/// </summary>
+internal sealed class EntityCollectionNode : ValueElement<EntityCollection>
+{
+    public EntityCollectionNode(EntityCollection collection, XmlDocument doc) : base("resultset", collection, doc)
+    {
+        foreach (var entity in collection.Entities)
+        {
+            AppendChild(new EntityXmlNode(entity, doc));
+        }
+    }
+}

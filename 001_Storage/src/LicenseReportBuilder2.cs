@@ -195,7 +195,7 @@ internal sealed class LicenseReportBuilder2
         // Business units must match exactly. Holding more than required is still an error.
         array[3] = _licenseResult.GrantedLicensedBU == _licenseResult.LicenseRequestInfo.RequiredLicensedBU ? _statusOk : _statusError;
         _mainRows.Add(array);
-        if (_licenseResult.UserAccessType != LicenseResult.eUserAccessType.NotUsed)
+        if (_licenseResult.UserAccessType != LicenseResult.eUserAccessType.legacyLicense)
         {
             // The access row takes a different key and label for per-device licences, and in that
             // case shows the client device name as the granted value.
@@ -223,9 +223,9 @@ internal sealed class LicenseReportBuilder2
                 _mainRows.Add(array);
             }
         }
-        // For an unspecified licence type, zero required seats is always an error, even though
-        // zero granted would otherwise pass the comparison.
-        if (_licenseResult.LicenseType == LicenseResult.eLicenseType.unspecified)
+        // For a legacy (unspecified) licence type, zero required seats is always an error, even
+        // though zero granted would otherwise pass the comparison.
+        if (_licenseResult.LicenseType == LicenseResult.eLicenseType.legacyLicense)
         {
             array = new object[5];
             array[4] = StringResources.GetString(-1797542226);

@@ -116,9 +116,9 @@ namespace Storage.MSGraphAPI
                     // throws IndexOutOfRange. The catch below then returns the unfiltered list
                     // chosen above.
                     if (inCreateUserOverview)
-                        retVal = TeamMemberCache.AAD_UPNs.Where(u => upns.Contains(u.UPN.Split(new char[] { '@' })[1].ToLower())).ToList();
+                        retVal = TeamMemberCache.AAD_UPNs.Where(u => upns.Contains(u.userPrincipalName.Split(new char[] { '@' })[1].ToLower())).ToList();
                     else
-                        retVal = TeamMemberCache.TeamMembersUPNs.Where(u => upns.Contains(u.UPN.Split(new char[] { '@' })[1].ToLower())).ToList();
+                        retVal = TeamMemberCache.TeamMembersUPNs.Where(u => upns.Contains(u.userPrincipalName.Split(new char[] { '@' })[1].ToLower())).ToList();
 
                     if (Debugger.DebuggingIsActive && debugger != null)
                         debugger.Information(retVal?.Count() + " Team Members Found Located on relevant domain(s)");

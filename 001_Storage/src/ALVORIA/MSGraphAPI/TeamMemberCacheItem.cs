@@ -374,6 +374,22 @@ namespace Storage.MSGraphAPI
                 }
             }
         }
+
+        /// <summary>
+        /// Has the remote function rebuild the cache, then takes the rebuilt copy from the blob
+        /// store and writes it to CRM. Returns the message for the sink.
+        /// </summary>
+        internal string UpdateFromRemote(Func<string, string, bool> inSettingsWriter)
+        {
+            _updateGraphRequestHandler?.Invoke();
+            var tmcBLOB = ReadBlobCache();
+            if (tmcBLOB == null)
+                return "Updating /users cache failed, no cache in the blob store";
+
+            bool inCrm = inSettingsWriter?.Invoke(CacheSettingsName, tmcBLOB.Base64Cipher) ?? false;
+            UpdateSelf(tmcBLOB, inCrm, true);
+            return $"Updated /users cache {this.CreatedOn}";
+        }
     }
 
     /// <summary>
@@ -449,6 +465,27 @@ namespace Storage.MSGraphAPI
 
         public string PapalSummary { get; set; }
 
+        /// <summary>
+        /// Graph's accountEnabled. An account counts as enabled unless Graph says otherwise, also
+        /// after deserialization, which skips the initializer (see SetDefaults).
+        /// </summary>
+        [DataMember(Name = "accountEnabled")]
+        public bool AccountEnabled { get; set; } = true;
+
+        public bool? IsGuestUser { get; set; }
+
+        public DateTime? RefreshTokensValidFromDateTime { get; set; }
+
+        public eOtherCountedAccount IsOtherCountedAccount { get; set; }
+
+        /// <summary>
+        /// The Graph id as a Guid; Guid.Empty when id is missing or no Guid.
+        /// </summary>
+        public Guid Id => Guid.TryParse(id, out Guid guid) ? guid : Guid.Empty;
+
+        [OnDeserializing]
+        private void SetDefaults(StreamingContext context) => AccountEnabled = true;
+
 
         /// <summary>
         /// Unknown names give an empty string instead of throwing.
@@ -483,12 +520,12 @@ namespace Storage.MSGraphAPI
 
         /// <summary>
         /// Matches plan names ignoring case and marks each match with the category in Reason. A
-        /// plan found in several categories keeps the last mark set. assignedLicenses must not be
-        /// null.
+        /// plan found in several categories keeps the last mark set. assignedLicenses and their
+        /// servicePlans must not be null.
         /// </summary>
         private List<ServicePlan> GetServicePlanStatus(IEnumerable<string> matchList, string markup = null)
         {
-            var result = this.assignedLicenses.SelectMany(_ => _.Expanded).Where(_ => matchList.Any(f => f.ToLower() == _.servicePlanName.ToLower())).ToList();
+            var result = this.assignedLicenses.SelectMany(_ => _.servicePlans).Where(_ => matchList.Any(f => f.ToLower() == _.servicePlanName.ToLower())).ToList();
             if (!string.IsNullOrWhiteSpace(markup))
             {
                 foreach (var plan in result)
@@ -499,6 +536,17 @@ namespace Storage.MSGraphAPI
             return result;
         }
 
+    }
+
+    /// <summary>
+    /// The kind of account a user is counted as besides the licensed ones.
+    /// </summary>
+    public enum eOtherCountedAccount
+    {
+        None,
+        Queue,
+        ApplicationUser,
+        TeamAppPerUser
     }
 
     [DataContract]

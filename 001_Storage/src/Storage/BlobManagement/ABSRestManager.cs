@@ -502,7 +502,7 @@ namespace Storage.BlobManagement
 			// The seed goes up until no listed name matches, ignoring case. Example: with
 			// "report.pdf" and "report (1).pdf" present, the result is "report (2).pdf". The
 			// pattern is tried only once something with the prefix exists.
-			while (list.Where((BlobFile s) => s.BlobName.Equals(blobFileName + string.Format(inSeedPattern, seed) + extension, StringComparison.CurrentCultureIgnoreCase)).FirstOrDefault<BlobFile>() != null)
+			while (list.Where((BlobFile s) => s.ItemId.Equals(blobFileName + string.Format(inSeedPattern, seed) + extension, StringComparison.CurrentCultureIgnoreCase)).FirstOrDefault<BlobFile>() != null)
 			{
 				long num2 = seed;
 				seed = num2 + 1L;

@@ -22,6 +22,6 @@ namespace Storage.MSGraphAPI
         public List<T> ResponseContent { get; set; }
 
         [DataMember(Name = "error")]
-        public Error error { get; set; }
+        public JSONBatchError error { get; set; }
     }
 }

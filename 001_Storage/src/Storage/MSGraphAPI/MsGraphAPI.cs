@@ -1700,15 +1700,15 @@ namespace Storage.MSGraphAPI
 
                             if (debug != null)
                             {
-                                debug.Information("Debug - hasAssignedPapSkus - " + (hasAssignedPapSkus ? string.Join(StringResources.GetString(-1797611165), assignedPapLics != null ? assignedPapLics.Select(s => s.skuPartNumber) : null) : "just IGNORED SKUs"));
+                                debug.Information("Debug - hasAssignedPapSkus - " + (hasAssignedPapSkus ? string.Join(StringResources.GetString(-1797611165), assignedPapLics != null ? assignedPapLics.Select(s => s.ParentSKU.skuPartNumber) : null) : "just IGNORED SKUs"));
                             }
                             if (debug != null)
                             {
-                                debug.Information("Debug - hasCrmSkus - " + (hasCrmSkus ? string.Join(StringResources.GetString(-1797611165), cPapLics != null ? cPapLics.Select(s => s.skuPartNumber) : null) : "just IGNORED SKUs"));
+                                debug.Information("Debug - hasCrmSkus - " + (hasCrmSkus ? string.Join(StringResources.GetString(-1797611165), cPapLics != null ? cPapLics.Select(s => s.ParentSKU.skuPartNumber) : null) : "just IGNORED SKUs"));
                             }
                             if (debug != null)
                             {
-                                debug.Information("Debug - hasCPapLics - " + (hasCPapLics ? string.Join(StringResources.GetString(-1797611165), cCrmApplicableServicpPlans != null ? cCrmApplicableServicpPlans.Select(s => s.skuPartNumber) : null) : "just IGNORED SKUs"));
+                                debug.Information("Debug - hasCPapLics - " + (hasCPapLics ? string.Join(StringResources.GetString(-1797611165), cCrmApplicableServicpPlans != null ? cCrmApplicableServicpPlans.Select(s => s.ParentSKU.skuPartNumber) : null) : "just IGNORED SKUs"));
                             }
 
                             //No machine accounts for TM
@@ -1742,7 +1742,7 @@ namespace Storage.MSGraphAPI
                             // per-app role assignment and CRM licenses.
                             if (hasCPapLics)
                             {
-                                List<string> papSkuIds = cCrmApplicableServicpPlans.Select(s => s.SubscribedSku).Distinct().Select(s => s.skuId).ToList();
+                                List<string> papSkuIds = cCrmApplicableServicpPlans.Select(s => s.ParentSKU).Distinct().Select(s => s.skuId).ToList();
                                 foreach (AssignedLicense al in srcUsr.assignedLicenses.Where(w => papSkuIds.Contains(w.skuId, StringComparer.OrdinalIgnoreCase)))
                                 {
                                     al.ExtReason = "- plan #1 -";
@@ -1782,7 +1782,7 @@ namespace Storage.MSGraphAPI
                                     {
                                         if (debug != null)
                                         {
-                                            debug.Information(StringResources.GetString(-1797649798) + (hasAssignedPapSkus ? string.Join(StringResources.GetString(-1797611165), assignedPapLics != null ? assignedPapLics.Select(s => s.skuPartNumber) : null) : "just IGNORED SKUs"));
+                                            debug.Information(StringResources.GetString(-1797649798) + (hasAssignedPapSkus ? string.Join(StringResources.GetString(-1797611165), assignedPapLics != null ? assignedPapLics.Select(s => s.ParentSKU.skuPartNumber) : null) : "just IGNORED SKUs"));
                                         }
                                         if (hasAssignedPapSkus)
                                         {
@@ -1816,7 +1816,7 @@ namespace Storage.MSGraphAPI
                                         }
                                         if (hasAssignedPapSkus)
                                         {
-                                            List<string> papSkuIds = assignedPapLics.Select(s => s.SubscribedSku).Distinct().Select(s => s.skuId).ToList();
+                                            List<string> papSkuIds = assignedPapLics.Select(s => s.ParentSKU).Distinct().Select(s => s.skuId).ToList();
                                             foreach (AssignedLicense al in srcUsr.assignedLicenses.Where(w => papSkuIds.Contains(w.skuId, StringComparer.OrdinalIgnoreCase)))
                                             {
                                                 al.ExtReason = StringResources.GetString(-1797648726);
@@ -1890,7 +1890,7 @@ namespace Storage.MSGraphAPI
                                 }
                                 if (hasAssignedPapSkus & relevantRoleAssigned && !hasCrmSkus)
                                 {
-                                    List<string> papSkuIds = assignedPapLics.Select(s => s.SubscribedSku).Distinct().Select(s => s.skuId).ToList();
+                                    List<string> papSkuIds = assignedPapLics.Select(s => s.ParentSKU).Distinct().Select(s => s.skuId).ToList();
                                     foreach (AssignedLicense al in srcUsr.assignedLicenses.Where(w => papSkuIds.Contains(w.skuId, StringComparer.OrdinalIgnoreCase)))
                                     {
                                         al.ExtReason = StringResources.GetString(-1797649479);
@@ -1955,7 +1955,7 @@ namespace Storage.MSGraphAPI
                             }
                             if (hasCrmSkus)
                             {
-                                List<string> crmSkuIds = cPapLics.Select(s => s.SubscribedSku).Distinct().Select(s => s.skuId).ToList();
+                                List<string> crmSkuIds = cPapLics.Select(s => s.ParentSKU).Distinct().Select(s => s.skuId).ToList();
                                 foreach (AssignedLicense al in srcUsr.assignedLicenses.Where(w => crmSkuIds.Contains(w.skuId, StringComparer.OrdinalIgnoreCase)))
                                 {
                                     al.ExtReason = StringResources.GetString(-1797649921);

@@ -1,17 +1,21 @@
 using Microsoft.Xrm.Sdk;
 using Storage.MSGraphAPI;
 using System;
+using System.Collections.Generic;
 namespace Storage.CrmDataProvider.Licensing
 {
     /// <summary>
     /// Wraps either a CRM entity or a Graph user. Each constructor sets only one of them, so at
-    /// most one is non-null.
+    /// most one is non-null. The licence report fills the plain fields below.
     /// </summary>
     public class DataContainer
     {
         private Entity crmUser;
         private User ldapUser;
 
+        public DataContainer()
+        {
+        }
         public DataContainer(Entity inData)
         {
             CrmUser = inData;
@@ -36,7 +40,15 @@ namespace Storage.CrmDataProvider.Licensing
 
         private Entity CrmUser { get => crmUser; set => crmUser = value; }
         private User LdapUser { get => ldapUser; set => ldapUser = value; }
-        public User GraphUser { get { return LdapUser; } }
+        public User GraphUser { get { return LdapUser; } set { LdapUser = value; } }
+
+        public string Name { get; set; }
+        public string Email { get; set; }
+        public Guid SystemUserId { get; set; }
+        public string TeamMemberReason { get; set; }
+        public List<UserRole> Roles { get; set; }
+        public bool IsLicensed { get; set; }
+        public bool IsOther { get; set; }
 
         /// <summary>
         /// The CRM entity takes precedence. With no source the container holds default(T).

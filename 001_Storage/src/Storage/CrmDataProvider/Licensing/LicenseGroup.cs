@@ -56,5 +56,10 @@ namespace Storage.CrmDataProvider.Licensing
             get { return _includeHdrCnt; }
             set { _includeHdrCnt = value; }
         }
+
+        /// <summary>
+        /// False for user groups: the report counts them as licensed users and lists them.
+        /// </summary>
+        public bool NeverLicensed { get; set; }
     }
 }

@@ -333,7 +333,7 @@ namespace Storage.CrmDataProvider.Licensing
                     {
                         // A failure here, for example duplicate Gid keys after Distinct, is only
                         // logged, and specialRolesByGuid stays empty.
-                        specialRolesByGuid = usr.SelectMany(u => u.Roles).Distinct(new UserRoleComparer()).ToDictionary(x => x.Gid, x => x.RoleName);
+                        specialRolesByGuid = usr.SelectMany(u => u.UserRoles).Distinct(new UserRoleComparer()).ToDictionary(x => x.RoleId, x => x.RoleName);
                     }
                     catch (Exception ex)
                     {
@@ -359,12 +359,12 @@ namespace Storage.CrmDataProvider.Licensing
                         usr.Select(
                             u => new DataContainer
                             {
-                                Name = u.FullName,
-                                Email = u.UserName,
+                                Name = u.displayName,
+                                Email = u.userPrincipalName,
                                 SystemUserId = u.Id,
                                 TeamMemberReason = u.TeamMemberReason,
-                                Roles = u.Roles,
-                                IsLicensed = u.IsLicensed
+                                Roles = u.UserRoles,
+                                IsLicensed = u.IsCrmLicensed
                             })
                             .Where(u => u.IsLicensed)
                             .OrderBy(d => d.TeamMemberReason)
@@ -382,8 +382,8 @@ namespace Storage.CrmDataProvider.Licensing
                         usr.Select(
                             u => new DataContainer
                             {
-                                Name = u.FullName,
-                                Email = u.UserName,
+                                Name = u.displayName,
+                                Email = u.userPrincipalName,
                                 SystemUserId = u.Id,
                                 TeamMemberReason = u.TeamMemberReason,
                                 IsOther = u.IsOtherCountedAccount == eOtherCountedAccount.Queue
@@ -404,12 +404,12 @@ namespace Storage.CrmDataProvider.Licensing
                         usr.Select(
                             u => new DataContainer
                             {
-                                Name = u.FullName,
-                                Email = u.UserName,
+                                Name = u.displayName,
+                                Email = u.userPrincipalName,
                                 SystemUserId = u.Id,
                                 TeamMemberReason = u.TeamMemberReason,
                                 IsOther = u.IsOtherCountedAccount == eOtherCountedAccount.ApplicationUser,
-                                FullUser = u
+                                GraphUser = u
                             })
                             .Where(u => u.IsOther == true)
                             .OrderBy(d => d.TeamMemberReason)
@@ -427,12 +427,12 @@ namespace Storage.CrmDataProvider.Licensing
                         usr.Select(
                             u => new DataContainer
                             {
-                                Name = u.FullName,
-                                Email = u.UserName,
+                                Name = u.displayName,
+                                Email = u.userPrincipalName,
                                 SystemUserId = u.Id,
                                 TeamMemberReason = u.TeamMemberReason,
                                 IsOther = u.IsOtherCountedAccount == eOtherCountedAccount.TeamAppPerUser,
-                                FullUser = u
+                                GraphUser = u
                             })
                             .Where(u => u.IsOther == true)
                             .OrderBy(d => d.TeamMemberReason)

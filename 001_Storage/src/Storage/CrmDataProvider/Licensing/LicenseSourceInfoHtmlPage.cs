@@ -13,6 +13,13 @@ namespace Storage.CrmDataProvider.Licensing
 
         public static readonly Version ReportVersion = new Version("4.4.0");
 
+        /// <summary>
+        /// Attributes CreateUserRoleMap adds to each CRM user: whether Graph lists it as an
+        /// assigned team member, and the reason Graph gives.
+        /// </summary>
+        public const string cAssignedTeamMember = "assignedteammember";
+        public const string cAssignmentReason = "assignmentreason";
+
         private static string _resourceFileName = "Storage.CrmDataProvider.Licensing.LicenseSourceInfo.htm";
 
         private static Dictionary<string, LicenseChecker> _mapping = new Dictionary<string, LicenseChecker>()

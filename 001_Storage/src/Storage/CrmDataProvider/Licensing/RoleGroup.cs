@@ -20,5 +20,9 @@ namespace Storage.CrmDataProvider.Licensing
         public string GroupName { get; set; }
         public string DivName { get; set; }
         public bool IncludeCountInHeader { get; set; }
+        /// <summary>
+        /// Roles hold no licence, so role groups are listed apart from the user groups.
+        /// </summary>
+        public bool NeverLicensed { get; set; } = true;
     }
 }

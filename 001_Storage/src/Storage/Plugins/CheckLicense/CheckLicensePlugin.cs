@@ -58,8 +58,8 @@ namespace Storage.Plugins.CheckLicense
 
             try
             {
-                // The conditions found here decide the request type. Only queries with a
-                // titan_title condition are handled; all others pass through untouched.
+                // The conditions found here decide the request type. Only queries with the name
+                // condition are handled; all others pass through untouched.
                 Dictionary<string, strConditions> lookFor = FetchAnalysis.GetConditions(StringResources.GetString(-1797630745), true);
 
                 try
@@ -88,7 +88,7 @@ namespace Storage.Plugins.CheckLicense
                         inWP.Debugger?.Information("Analysing fetch");
                         FetchAnalysis.FindCondition(inWP, lookFor);
 
-                        if (lookFor["titan_title"].found)
+                        if (lookFor["name"].found)
                         {
                             if (inWP.Debugger != null)
                             {
@@ -268,7 +268,7 @@ namespace Storage.Plugins.CheckLicense
 
                                         inWP.Debugger?.Information(":::::" + productName.ToString());
 
-                                        inWP.Debugger?.Information("Die titan_MSGraphPluginSettings: " + Environment.NewLine + string.Join(Environment.NewLine, pluginSettings.Settings.Select(p => p.Key)));
+                                        inWP.Debugger?.Information("Die titan_MSGraphPluginSettings: " + Environment.NewLine + string.Join(Environment.NewLine, pluginSettings.Settings.Select(p => p.Name)));
 
                                         inWP.Debugger?.Information("Die titan_MSGraphAPI_ClientId:" + inWP.PluginManager.Context.OrganizationId.ToString() + StringResources.GetString(-1797631974));
                                         inWP.Debugger?.Information(StringResources.GetString(-1797632000) + inWP.PluginManager.Context.UserId.ToString() + StringResources.GetString(-1797631974));
@@ -361,7 +361,7 @@ namespace Storage.Plugins.CheckLicense
 
                     // Name analysis runs only for licence queries, and only with a debugger
                     // attached.
-                    if (lookFor["titan_title"].found && inWP.Debugger != null)
+                    if (lookFor["name"].found && inWP.Debugger != null)
                     {
                         FetchAnalysis.AnalyseALVORIAName(inWP, InitCrmProducts, EntityModifier, 200);
                     }
@@ -869,7 +869,7 @@ namespace Storage.Plugins.CheckLicense
         /// <summary>
         /// Runs one licence check and builds the report. It returns null without a report when the
         /// client id setting is empty, and null with a general message on any exception.
-        /// licenseValid is true only for authorised or trial states without denied user access.
+        /// licenseValid is true only for valid or trial states without denied user access.
         /// </summary>
         [MethodName("CLPlugin.CheckLicense")]
         private StringBuilder CheckLicense(DefaultWorker<ManagedConnection> inWP, PluginSettings attributes, out string errMessage, ref bool countUserInfoShort, out string countUserInfoShortHelperString, ref int grantedLicences, ref bool licenseValid, Settings.eProduct product, bool useLegacyAPICalls)
@@ -925,7 +925,7 @@ namespace Storage.Plugins.CheckLicense
                     result = LicenseValidation.CheckLicense(requiredInformation, false, inWP);
 
                     grantedLicences = result.GrantedLicences;
-                    licenseValid = (result.LicenseState == LicenseResult.eLicenseStates.authorised || result.LicenseState == LicenseResult.eLicenseStates.trial) && result.UserAccessState != LicenseResult.eUserAccessStatus.accessDenied;
+                    licenseValid = (result.LicenseState == LicenseResult.eLicenseStates.valid || result.LicenseState == LicenseResult.eLicenseStates.trial) && result.UserAccessState != LicenseResult.eUserAccessStatus.accessDenied;
 
                     errMessage = result.LicenseMessage;
 
