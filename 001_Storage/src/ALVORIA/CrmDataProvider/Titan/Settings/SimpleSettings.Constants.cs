@@ -7,7 +7,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
         // attributes are named nowhere in the repository, so they stay empty.
         private const string entityName_settings = alvoria_setting.EntityLogicalName;
         private const string field_id = "alvoria_settingid";
-        private const string field_name = "alvoria_name";
+        private const string field_name = alvoria_setting.Fields.alvoria_name;
         private const string field_producttype = alvoria_setting.Fields.alvoria_productType;
         private const string field_createdon = "createdon";
         private const string entityName_settingsvalue = "";
