@@ -126,7 +126,11 @@ namespace CrmStub
                     return Response(new ExecuteFetchResponse(), "FetchXmlResult", FetchXml.ResultSet(FetchXml.Run(r.FetchXml, Table)));
                 case ExecuteWorkflowRequest _:
                     return Response(new ExecuteWorkflowResponse(), "Id", Guid.NewGuid());
-                case BulkDeleteRequest _:
+                case BulkDeleteRequest r:
+                    foreach (var record in r.QuerySet.SelectMany(q => QueryEngine.Select(q, Table)).ToList())
+                    {
+                        Table(record.LogicalName).RemoveAll(e => e.Id == record.Id);
+                    }
                     return Response(new BulkDeleteResponse(), "JobId", Guid.NewGuid());
                 case RetrieveVersionRequest _:
                     return Response(new RetrieveVersionResponse(), "Version", "9.0.0.0");

@@ -89,18 +89,24 @@ namespace Plugins.Tests
         }
 
         [Fact]
-        public void AnalyzeRequestCountsAndPreviewsThePhoneNumberQuery()
+        public void AnalyzeRequestCountsPreviewsAndDeletesThePhoneNumberQuery()
         {
             Row(Guid.NewGuid(), "telephone1", "1", "contact");
-            Row(Guid.NewGuid(), "telephone1", "2", "lead");
+            var lead = Row(Guid.NewGuid(), "telephone1", "2", "lead");
 
-            var result = Request("<request><type>analyze</type><and>contact,account</and></request>");
+            var result = System.Xml.Linq.XElement.Parse(Request("<request><type>analyze</type><and>contact,account</and></request>"));
 
-            Assert.Equal("<alvoria_resultxml type='preview'><success/><delete-job sent='false'/></alvoria_resultxml>", result);
+            var job = result.Element("delete-job");
+            Assert.Equal("true", (string)job.Attribute("sent"));
+            Assert.Equal(host.Service.ExecutedRequests.OfType<BulkDeleteRequest>().Single().RequestName, (string)job.Element("responso").Element("crmrespname"));
+            Assert.Equal(new[] { lead }, Rows().Select(r => r.Id));
             var fetches = host.Service.ExecutedRequests.OfType<ExecuteFetchRequest>().Select(r => r.FetchXml).ToList();
             Assert.Equal(2, fetches.Count);
             Assert.Contains("aggregate=\"countcolumn\" alias=\"NumberOfRolePlayers\"", fetches[0]);
             Assert.Contains("<condition attribute=\"entityname\" operator=\"eq\" value=\"account\" />", fetches[1]);
+
+            Assert.Equal("<alvoria_resultxml type='preview'><success/><delete-job sent='false'/></alvoria_resultxml>", Request("<request><type>analyze</type><and>contact,account</and></request>"));
+            Assert.Single(host.Service.ExecutedRequests.OfType<BulkDeleteRequest>());
         }
 
         [Fact]

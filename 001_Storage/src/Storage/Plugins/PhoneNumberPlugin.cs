@@ -504,9 +504,8 @@ namespace Storage.Plugins
 											previewResponse = (ExecuteFetchResponse)inWP.PluginManager.Service.Execute(efr);
 											// A bulk delete is started only when the preview
 											// result contains at least one row, which is
-											// recognised by a alvoria_resultxml element in the
-											// result.
-											if (previewResponse.FetchXmlResult == "<resultset></resultset>" || !previewResponse.FetchXmlResult.Contains("<alvoria_resultxml"))
+											// recognised by a result element in the resultset.
+											if (previewResponse.FetchXmlResult == "<resultset></resultset>" || !previewResponse.FetchXmlResult.Contains("<result>"))
 											{
 												iDeleteJobsStarted = 0;
 											}
@@ -600,13 +599,14 @@ namespace Storage.Plugins
 
 										if (iDeleteJobsStarted > 0)
 										{
-											// Opens a responso element that is never closed, so
-											// the returned string is not well-formed XML.
+											// The responso element holds the CRM response name,
+											// if any, and is closed with the delete-job element.
 											strParamOut += "<delete-job sent='true' jobid='" + responseDeleteResult.JobId + "'><responso>";
 											if (responseDeleteResult.ResponseName != null)
 											{
 												strParamOut += "<crmrespname>" + General.GetXmlEncodedString(responseDeleteResult.ResponseName, false) + "</crmrespname>";
 											}
+											strParamOut += "</responso></delete-job>";
 										}
 										else
 										{
