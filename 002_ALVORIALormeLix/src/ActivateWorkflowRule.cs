@@ -25,7 +25,6 @@ namespace ALVORIA.LormeLix
 
         public ActivateWorkflowRule()
         {
-            RegisteredEvents.Add(Tuple.Create("Create", "alvoria_belmetix_scheduler", (Action<LocalPluginContext>)ExecuteActivateWorkflowRule));
             RegisteredEvents.Add(Tuple.Create("Update", "alvoria_belmetix_scheduler", (Action<LocalPluginContext>)ExecuteActivateWorkflowRule));
         }
 

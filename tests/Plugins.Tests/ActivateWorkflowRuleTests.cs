@@ -117,6 +117,18 @@ namespace Plugins.Tests
         }
 
         [Fact]
+        public void LeavesACreateAlone()
+        {
+            host.Context.MessageName = "Create";
+            host.Context.PrimaryEntityName = Scheduler;
+            host.Context.InputParameters["Target"] = new Entity(Scheduler) { ["alvoria_name"] = "New", ["statuscode"] = new OptionSetValue(Scheduled) };
+
+            new ActivateWorkflowRule().Execute(host);
+
+            Assert.Empty(host.Service.ExecutedRequests);
+        }
+
+        [Fact]
         public void RefusesATargetOfAnotherEntity()
         {
             var ex = Assert.Throws<InvalidPluginExecutionException>(() => Run(ActiveContacts, entity: "account"));
