@@ -114,7 +114,7 @@ internal sealed class LicenseReportBuilder
                         // Read failures leave the record treated as a member.
                         try
                         {
-                            isGuestUser = entity1.Contains("userid.osp_requestedusertype") ? (String)entity1.GetAttributeValue<string>("userid.osp_requestedusertype") == "B2B" : false;
+                            isGuestUser = entity1.Contains("userid.osp_requestedusertype") ? ((AliasedValue)entity1["userid.osp_requestedusertype"]).Value?.ToString() == "B2B" : false;
                         }
                         catch (Exception) { }
 
@@ -141,9 +141,9 @@ internal sealed class LicenseReportBuilder
                     }
                 }
 
-                // With a non-default separator, roles are joined with a newline-prefixed text,
-                // which splits the roles cell across lines.
-                String klass = this.rolesSeparator != ";" ? "sep=\n" : "sep=";
+                // Roles are joined with ',' under the default ';' separator and with ';' under any
+                // other, so the list stays in its one cell.
+                String klass = this.rolesSeparator != ";" ? ";" : ",";
                 builder.AppendLine(String.Concat(new object[] { g.Key, rolesSeparator, isAdmin ? "Yes" : "No", rolesSeparator, isExpired ? "Yes" : "No", rolesSeparator, count, rolesSeparator, guests, rolesSeparator, string.Join(klass, roles) }));
             }
         }
