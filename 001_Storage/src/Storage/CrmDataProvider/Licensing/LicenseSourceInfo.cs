@@ -21,7 +21,8 @@ namespace Storage.CrmDataProvider.Licensing
         private static Object obj = new Object();
 
         /// <summary>
-        /// Returns the settings as a map whose keys are lower-cased. If a key occurs more than
+        /// Returns the settings as a map whose keys are lower-cased and looked up ignoring case,
+        /// so the callers' mixed-case names find them. If a key occurs more than
         /// once, the first value is kept unless a later value is "true" (in any case), which then
         /// replaces it. So a setting that is "true" on any matching record wins over "false".
         /// </summary>
@@ -70,7 +71,7 @@ namespace Storage.CrmDataProvider.Licensing
             fetchbase.Append(StringResources.GetString(-1797593864));
 
             var ec = mc?.CrmCommunicator.RetrieveMultiple(new FetchExpression(fetchbase.ToString()));
-            var setting = new Dictionary<string, string>();
+            var setting = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var e in ec.Entities)
             {
                 var key = e["dorsavio_settingkey"].ToString().ToLower();
