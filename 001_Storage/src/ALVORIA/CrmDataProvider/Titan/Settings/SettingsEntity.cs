@@ -852,7 +852,11 @@ namespace Storage.CrmDataProvider.Titan.Settings
                                 ?? eProduct.Undefined.ToString();
                             if (inBackups)
                             {
-                                prodName.Replace("Backup", string.Empty);
+                                // Only backup records, named after the product with a "Backup"
+                                // suffix, are loaded as backups.
+                                if (!prodName.EndsWith("Backup"))
+                                    continue;
+                                prodName = prodName.Replace("Backup", string.Empty);
                             }
 
                             // A name that does not parse as a display name throws, and the record
