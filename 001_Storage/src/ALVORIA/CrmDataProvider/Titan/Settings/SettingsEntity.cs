@@ -760,6 +760,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
 
                         // Clears the list so that the next read includes the new upload.
                         ResetCrmBackedConfigurations();
+                        return true;
                     }
                     catch (Exception ex)
                     {
@@ -779,9 +780,16 @@ namespace Storage.CrmDataProvider.Titan.Settings
                 }
                 catch
                 {
+                    if (Debugger.Debugger.ThrowOnException)
+                        throw;
+                }
+                finally
+                {
+                    infile.Close();
                 }
             }
-            // Returns false on every path, even after a successful upload.
+            // Returns false when the file is missing, or when the read or upload failed and
+            // ThrowOnException is off.
             return false;
         }
 
