@@ -11,7 +11,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
     {
         private eProduct product;
         private eProductType productType;
-        private Dictionary<string, Entity> settingsCache;
+        private Dictionary<string, Entity> settingsCache = new Dictionary<string, Entity>();
         private Entity settingsEntity;
         private PerfectCoding.IDebugger _localCachedDebugger;
         private SimpleSettings()
