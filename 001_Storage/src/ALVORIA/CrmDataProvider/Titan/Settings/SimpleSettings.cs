@@ -667,12 +667,19 @@ namespace Storage.CrmDataProvider.Titan.Settings
                 // The organization name is lower-cased so that cache lookups ignore its case.
                 string sOrganizationName = ManagedConnection.InitParameters.OrganisationName.ToLower();
                 Dictionary<eProduct, SimpleSettings> dictSettings = null;
+                lock (_singlesettingslock)
+                {
+                    if (!_singlesettings.TryGetValue(sOrganizationName, out dictSettings))
+                        _singlesettings.Add(sOrganizationName, dictSettings = new Dictionary<eProduct, SimpleSettings>());
+                    if (dictSettings.ContainsKey(product))
+                        return dictSettings[product];
+                }
                 if (createIfSettingsAreNotAvailable)
                 {
                     var instanceSettings = new SimpleSettings(product, ManagedConnection, false);
                     if (instanceSettings.settingsEntity == null)
                         return null;
-                    dictSettings.Add(product, instanceSettings);
+                    lock (_singlesettingslock) dictSettings[product] = instanceSettings;
                 }
                 else
                 {
@@ -782,7 +789,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
             {
                 // The cached value may be stale if another process changed the record since the
                 // cache was loaded.
-                return settingsCache[inKey.ToLower()].Attributes[field_value].ToString();
+                return settingsCache[inKey.ToLower()].Attributes[field_value]?.ToString();
             }
             return GetValue(inKey, inDefault, updateInCache: updateInCache);
         }
