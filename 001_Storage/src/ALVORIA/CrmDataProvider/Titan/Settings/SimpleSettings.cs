@@ -628,11 +628,11 @@ namespace Storage.CrmDataProvider.Titan.Settings
                 // registered for this organization and product.
                 string result = instanceSettings.GetCachedValue(inSettingsName, inDefault, true); 
 
-                if (!instanceSettings.settingsCache.ContainsKey(inSettingsName))
+                if (!instanceSettings.settingsCache.ContainsKey(inSettingsName.ToLower()))
                 {
                     var newValue = new Entity(string.Empty);
                     newValue.Attributes.Add(field_value, inDefault);
-                    instanceSettings.settingsCache.Add(inSettingsName, newValue);
+                    instanceSettings.settingsCache.Add(inSettingsName.ToLower(), newValue);
                 }
 
                 return result;
@@ -884,8 +884,8 @@ namespace Storage.CrmDataProvider.Titan.Settings
             string sOrganizationName = ParsedConnection.InitParameters.OrganisationName.ToLower();
 
             // A cached entity is updated directly. It must carry the logical name and id of a real
-            // value record for Update to target it.
-            if (settingsCache.ContainsKey(inKey.ToLower()))
+            // value record for Update to target it, so a cached default without an id is skipped.
+            if (settingsCache.ContainsKey(inKey.ToLower()) && settingsCache[inKey.ToLower()].Id != Guid.Empty)
                 value = settingsCache[inKey.ToLower()];
 
             if (value == null)
@@ -957,7 +957,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
 
             string sOrganizationName = ParsedConnection.InitParameters.OrganisationName.ToLower();
 
-            if (settingsCache.ContainsKey(inKey.ToLower()))
+            if (settingsCache.ContainsKey(inKey.ToLower()) && settingsCache[inKey.ToLower()].Id != Guid.Empty)
                 value = settingsCache[inKey.ToLower()];
 
             if (value == null)
