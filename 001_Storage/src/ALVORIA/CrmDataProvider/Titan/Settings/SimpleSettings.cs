@@ -1247,8 +1247,8 @@ namespace Storage.CrmDataProvider.Titan.Settings
             return Upsert(inProduct, inSettingsName, inCrmConnection, inValue, out OriginalValueAway);
         }
         /// <summary>
-        /// The method returns true on every path, including after a caught exception. OriginalValue
-        /// is null unless an existing value was found.
+        /// The method returns true when the value was updated or created, and false after a caught
+        /// exception. OriginalValue is null unless an existing value was found.
         /// </summary>
         public static bool Upsert(eProduct inProduct, string inSettingsName, ManagedConnection inCrmConnection, string inValue, out string OriginalValue)
         {
@@ -1328,7 +1328,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
                     }
                 }
                 if (debugMember != null) debugMember.LastException = ex;
-                return true;
+                return false;
             }
             finally
             {
