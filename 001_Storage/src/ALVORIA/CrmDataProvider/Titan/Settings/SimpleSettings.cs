@@ -11,7 +11,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
     {
         private eProduct product;
         private eProductType productType;
-        private Dictionary<string, Entity> settingsCache;
+        private Dictionary<string, Entity> settingsCache = new Dictionary<string, Entity>();
         private Entity settingsEntity;
         private PerfectCoding.IDebugger _localCachedDebugger;
         private SimpleSettings()
@@ -628,11 +628,11 @@ namespace Storage.CrmDataProvider.Titan.Settings
                 // registered for this organization and product.
                 string result = instanceSettings.GetCachedValue(inSettingsName, inDefault, true); 
 
-                if (!instanceSettings.settingsCache.ContainsKey(inSettingsName))
+                if (!instanceSettings.settingsCache.ContainsKey(inSettingsName.ToLower()))
                 {
                     var newValue = new Entity(string.Empty);
                     newValue.Attributes.Add(field_value, inDefault);
-                    instanceSettings.settingsCache.Add(inSettingsName, newValue);
+                    instanceSettings.settingsCache.Add(inSettingsName.ToLower(), newValue);
                 }
 
                 return result;
@@ -667,12 +667,19 @@ namespace Storage.CrmDataProvider.Titan.Settings
                 // The organization name is lower-cased so that cache lookups ignore its case.
                 string sOrganizationName = ManagedConnection.InitParameters.OrganisationName.ToLower();
                 Dictionary<eProduct, SimpleSettings> dictSettings = null;
+                lock (_singlesettingslock)
+                {
+                    if (!_singlesettings.TryGetValue(sOrganizationName, out dictSettings))
+                        _singlesettings.Add(sOrganizationName, dictSettings = new Dictionary<eProduct, SimpleSettings>());
+                    if (dictSettings.ContainsKey(product))
+                        return dictSettings[product];
+                }
                 if (createIfSettingsAreNotAvailable)
                 {
                     var instanceSettings = new SimpleSettings(product, ManagedConnection, false);
                     if (instanceSettings.settingsEntity == null)
                         return null;
-                    dictSettings.Add(product, instanceSettings);
+                    lock (_singlesettingslock) dictSettings[product] = instanceSettings;
                 }
                 else
                 {
@@ -782,7 +789,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
             {
                 // The cached value may be stale if another process changed the record since the
                 // cache was loaded.
-                return settingsCache[inKey.ToLower()].Attributes[field_value].ToString();
+                return settingsCache[inKey.ToLower()].Attributes[field_value]?.ToString();
             }
             return GetValue(inKey, inDefault, updateInCache: updateInCache);
         }
@@ -877,8 +884,8 @@ namespace Storage.CrmDataProvider.Titan.Settings
             string sOrganizationName = ParsedConnection.InitParameters.OrganisationName.ToLower();
 
             // A cached entity is updated directly. It must carry the logical name and id of a real
-            // value record for Update to target it.
-            if (settingsCache.ContainsKey(inKey.ToLower()))
+            // value record for Update to target it, so a cached default without an id is skipped.
+            if (settingsCache.ContainsKey(inKey.ToLower()) && settingsCache[inKey.ToLower()].Id != Guid.Empty)
                 value = settingsCache[inKey.ToLower()];
 
             if (value == null)
@@ -950,7 +957,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
 
             string sOrganizationName = ParsedConnection.InitParameters.OrganisationName.ToLower();
 
-            if (settingsCache.ContainsKey(inKey.ToLower()))
+            if (settingsCache.ContainsKey(inKey.ToLower()) && settingsCache[inKey.ToLower()].Id != Guid.Empty)
                 value = settingsCache[inKey.ToLower()];
 
             if (value == null)
@@ -1240,8 +1247,8 @@ namespace Storage.CrmDataProvider.Titan.Settings
             return Upsert(inProduct, inSettingsName, inCrmConnection, inValue, out OriginalValueAway);
         }
         /// <summary>
-        /// The method returns true on every path, including after a caught exception. OriginalValue
-        /// is null unless an existing value was found.
+        /// The method returns true when the value was updated or created, and false after a caught
+        /// exception. OriginalValue is null unless an existing value was found.
         /// </summary>
         public static bool Upsert(eProduct inProduct, string inSettingsName, ManagedConnection inCrmConnection, string inValue, out string OriginalValue)
         {
@@ -1321,7 +1328,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
                     }
                 }
                 if (debugMember != null) debugMember.LastException = ex;
-                return true;
+                return false;
             }
             finally
             {
