@@ -76,12 +76,12 @@ namespace Storage.CrmDataProvider.PluginBase
                 {
                     // new entity
                     // Creating new Entity for configuration
-                    dbRow = new Entity("trs_tracesettings");
+                    dbRow = new Entity("alvoria_setting");
                     // Attributes.Add throws on duplicate keys; a new Entity has none, so these
                     // adds are safe only on this path.
-                    dbRow.Attributes.Add("trs_settingname", Name);
-                    dbRow.Attributes.Add("trs_tracertransaction", new EntityReference("trs_tracertransaction", Parent.SettingsID));
-                    dbRow.Attributes.Add("trs_settingvalue", Value);
+                    dbRow.Attributes.Add("alvoria_name", Name);
+                    dbRow.Attributes.Add("alvoria_settingownerid", new EntityReference("alvoria_settingowner", Parent.SettingsID));
+                    dbRow.Attributes.Add("alvoria_value", Value);
 
                     // Saving
                     Id = Parent.PluginManager.Service.Create(dbRow);
@@ -89,10 +89,9 @@ namespace Storage.CrmDataProvider.PluginBase
                 else
                 {
                     // Retrieving existing configuration entity
-                    dbRow = Parent.PluginManager.Service.Retrieve("trs_tracesettings", Id, this.Parent.settingsColumns);
-                    // Add throws when settingsColumns already includes trs_settingvalue; the catch
-                    // then returns false and nothing is updated.
-                    dbRow.Attributes.Add("trs_settingvalue", Value);
+                    dbRow = Parent.PluginManager.Service.Retrieve("alvoria_setting", Id, this.Parent.settingsColumns);
+                    // The retrieved row may already hold alvoria_value, so the value is set, not added.
+                    dbRow["alvoria_value"] = Value;
 
                     Parent.PluginManager.Service.Update(dbRow);
                 }
@@ -100,9 +99,10 @@ namespace Storage.CrmDataProvider.PluginBase
                 // True only after the Create or Update call has returned.
                 return true; // ok
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // fail
+                // fail: the cause goes to the log
+                Parent?.PluginManager?.Error(nameof(this.Update), ex);
             }
 
             return false;
