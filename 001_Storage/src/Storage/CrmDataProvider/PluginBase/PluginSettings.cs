@@ -232,7 +232,7 @@ namespace Storage.CrmDataProvider.PluginBase
           this.PluginManager.Information(nameof(this.Query), " Done Adding Filters");
         }
         catch(Exception ex)
-        { this.PluginManager.Error(nameof(this.Query), ex); }
+        { this.PluginManager.Error(nameof(this.Query), ex); throw; }
         return query;
       }
     }
