@@ -127,9 +127,7 @@ namespace Storage.CrmDataProvider.PluginBase
             var queryEnt = new QueryExpression(this.LogicalName);
 
             //<$SOURCE_NAME$_id">
-            queryEnt.Criteria.AddCondition($"{LogicalName}_id", ConditionOperator.Equal, Source.Id);
-            // Queries by "<logicalname>_id" and ignores EntityIDAtrributeName, so entities whose
-            // key has another name return null.
+            queryEnt.Criteria.AddCondition(EntityIDAtrributeName, ConditionOperator.Equal, Source.Id);
             queryEnt.ColumnSet = new ColumnSet(inAttributeName);
 
             // Executando e enviando para o dicionário
@@ -280,13 +278,12 @@ namespace Storage.CrmDataProvider.PluginBase
                 var queryEnt = new QueryExpression(this.LogicalName);
 
                 //<$SOURCE_NAME$_id">
-                queryEnt.Criteria.AddCondition($"{LogicalName}_id", ConditionOperator.Equal, this.Id);
+                queryEnt.Criteria.AddCondition(EntityIDAtrributeName, ConditionOperator.Equal, this.Id);
 
                 // Inclusão de Filtro para evitar execução infinita de outros plugins, caso necessário
                 if (DisablePluginCondition != null)
                     queryEnt.Criteria.AddCondition(DisablePluginCondition);
 
-                // The query is keyed on "<logicalname>_id", not EntityIDAtrributeName.
                 queryEnt.ColumnSet = fldCollection;
 
                 // Executando e enviando para o dicionário
@@ -297,12 +294,12 @@ namespace Storage.CrmDataProvider.PluginBase
 
 
                 // Fetched values go into the custom list, never into the source entity, so they
-                // are not written back to CRM.
+                // are not written back to CRM; the key column, returned on every call, is set again.
                 var dicEntries = lstEntities?.Attributes;
 
                 // Inserir os atributos na classe
                 if (dicEntries != null)
-                    this._customAttributes.AddRange(dicEntries);
+                    foreach (var entry in dicEntries) this._customAttributes[entry.Key] = entry.Value;
             }
         }
         #endregion
