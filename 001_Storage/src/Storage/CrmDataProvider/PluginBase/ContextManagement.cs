@@ -316,33 +316,33 @@ namespace Storage.CrmDataProvider.PluginBase {
         }
 
         public static T PluginManagementFactory<T>(CodeActivityContext inExecutionContext,string inProductName, bool inIsConfiguration) where T: ContextManagement {
-            // Looks up a (CodeActivityContext, string) constructor on T; inIsConfiguration is not
-            // passed on.
+            // Looks up a (CodeActivityContext, string) constructor on T; inIsConfiguration is set
+            // on the created context.
             return PluginManagementFactory<T>(typeof(T).GetConstructor(new Type[] { typeof(CodeActivityContext),
                                                                                     typeof(string)}),
                                                new object[] { inExecutionContext, inProductName },
-                                               inExecutionContext?.GetExtension<ITracingService>());
+                                               inExecutionContext?.GetExtension<ITracingService>(), inIsConfiguration);
         }
 
         public static T PluginManagementFactory<T>(IServiceProvider inServiceProvider,string inProductName, bool inIsConfiguration) where T : ContextManagement {
             return PluginManagementFactory<T>(typeof(T).GetConstructor(new Type[] { typeof(IServiceProvider),
                                                                                     typeof(string)}),
                                                new object[] { inServiceProvider, inProductName },
-                                               (ITracingService)(inServiceProvider.GetService(typeof(ITracingService))));
+                                               (ITracingService)(inServiceProvider.GetService(typeof(ITracingService))), inIsConfiguration);
         }
 
         public static T PluginManagementFactory<T>(IOrganizationService inServiceProvider,string inProductName, bool inIsConfiguration) where T : ContextManagement {
             return PluginManagementFactory<T>(typeof(T).GetConstructor(new Type[] { typeof(IOrganizationService),
                                                                                     typeof(string)}),
                                                new object[] { inServiceProvider, inProductName },
-                                               (ITracingService)null);
+                                               (ITracingService)null, inIsConfiguration);
         }
 
         /// <summary>
-        /// Returns null when T lacks the matching constructor, and also when construction or the
-        /// first log call fails, since the outer catch swallows the exception.
+        /// Returns null when T lacks the matching constructor; an exception of the constructor is
+        /// traced and passed on.
         /// </summary>
-        private static T PluginManagementFactory<T>(ConstructorInfo inConstructorInfo, object[] inConstructorArgv, ITracingService inTracingService) where T : ContextManagement {
+        private static T PluginManagementFactory<T>(ConstructorInfo inConstructorInfo, object[] inConstructorArgv, ITracingService inTracingService, bool inIsConfiguration) where T : ContextManagement {
             if(inConstructorInfo != null){
                 try{
                     T lret = default(T);
@@ -353,13 +353,17 @@ namespace Storage.CrmDataProvider.PluginBase {
                         if(inTracingService != null) {
                             inTracingService.Trace("PluginManagementFactory: Interner Fehler: " + ex.Message);
                         }
-                        // Rethrows only so the outer catch can swallow it after tracing.
+                        // Rethrown after tracing; the outer catch passes it on.
                         throw;
                     }
+
+                    lret.IsConfigurationPlugin = inIsConfiguration;
 
                     lret.Information("PluginManagementFactory: Plugin wird initialisiert: " + lret?.ToString());
 
                     return lret;
+                }catch( TargetInvocationException ){
+                    throw;
                 }catch( Exception ){
                 }
             }
