@@ -108,12 +108,13 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
                                     debugger.Information("Got again value, i = " + i + " length of return key is = ");
                                     debugger.Information(moreReturnKey);
                                 }
-                                // A missing part is skipped rather than failing, so the joined
-                                // value can silently lack a chunk.
+                                // A missing part fails the read (catch below) rather than
+                                // giving a joined value that lacks a chunk.
                                 if (moreReturnKey != defaultReturnValue)
                                 {
                                     TempReturnkey = TempReturnkey + moreReturnKey;
                                 }
+                                else throw new Exception("Part " + i + " of split setting " + settingName + " is missing");
                                 if (Debugger.DebuggingIsActive && debugger != null) debugger.Information("More value got");
                             }
                             if (Debugger.DebuggingIsActive && debugger != null) debugger.Information("All more values got");
@@ -189,9 +190,9 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
                 conditionGuid.Values.Add(product);
                 Microsoft.Xrm.Sdk.Query.ConditionExpression conditionActive = new ConditionExpression();
                 conditionActive.AttributeName = "statuscode";
-                // Compares statuscode to the text "Active" with Like.
-                conditionActive.Operator = ConditionOperator.Like;
-                conditionActive.Values.Add("Active");
+                // statuscode is numeric; 1 is the status reason "Active".
+                conditionActive.Operator = ConditionOperator.Equal;
+                conditionActive.Values.Add(1);
 
                 Microsoft.Xrm.Sdk.Query.FilterExpression filter = new Microsoft.Xrm.Sdk.Query.FilterExpression();
                 filter.Conditions.Add(conditionSetting);
@@ -344,7 +345,8 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
                         updateEntity.Attributes.Add("df4ts_mainproductid", new EntityReference("df4ts_mainproduct", MainProductSettingsId));
 
                         #endregion
-                        this.service.Create(updateEntity);
+                        // The new row joins the cached list, so a second call updates it.
+                        MainSettings.Add(new Mainsettings { name = setName, value = value, Id = this.service.Create(updateEntity) });
                         returnValue = true;
                     }
                     else
@@ -357,6 +359,7 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
                         updateEntity.Attributes.Add(new KeyValuePair<string, object>("df4ts_value", value));
                   
                         this.service.Update(updateEntity);
+                        curSetting.value = value;
                         returnValue = true;
                     }
                 }
