@@ -94,6 +94,11 @@ namespace Storage.MSGraphAPI
         /// Synchronizes the retrieval of access tokens
         /// </summary>
         private object syncObj = new object();
+        /// <summary>
+        /// App id and secret of a Printing-scope instance; null keeps the static Licensing ones
+        /// </summary>
+        private string scopeAppId;
+        private string scopeAppSecret;
 
         /// <summary>
         /// Graph scopes an instance may be used for
@@ -121,11 +126,10 @@ namespace Storage.MSGraphAPI
             this.externalDebugger = inDebug;
             if (graphScope == MsGraphAPI.Scope.Printing)
             {
-                // App id and secret are static. Creating a Printing-scope instance changes the
-                // credentials for every instance in the process, including Licensing ones created
-                // later.
-                MsGraphAPI.AppId(StringResources.GetString(-1797636975));
-                MsGraphAPI.AppSecret(StringResources.GetString(-1797636740));
+                // A Printing-scope instance keeps its own app id and secret. The static
+                // credentials stay those of the Licensing registration.
+                this.scopeAppId = StringResources.GetString(-1797636975);
+                this.scopeAppSecret = StringResources.GetString(-1797636740);
             }
             if (inUseGraphBetaEndpoint)
             {
@@ -241,7 +245,7 @@ namespace Storage.MSGraphAPI
                             // The stored secret is Base64 text and is decoded to ASCII before it
                             // goes into the form body. A value that is not valid Base64 makes
                             // Convert throw on every attempt.
-                            string payLoad = string.Format(StringResources.GetString(-1797637014), Uri.EscapeUriString(StringResources.GetString(-1797637093)), Uri.EscapeUriString(MsGraphAPI.AppId()), Uri.EscapeUriString(Encoding.ASCII.GetString(Convert.FromBase64String(MsGraphAPI.AppSecret()))));
+                            string payLoad = string.Format(StringResources.GetString(-1797637014), Uri.EscapeUriString(StringResources.GetString(-1797637093)), Uri.EscapeUriString(this.scopeAppId ?? MsGraphAPI.AppId()), Uri.EscapeUriString(Encoding.ASCII.GetString(Convert.FromBase64String(this.scopeAppSecret ?? MsGraphAPI.AppSecret()))));
                             returnValue.Content = new StringContent(payLoad);
                             returnValue.Content.Headers.ContentType = new MediaTypeHeaderValue(StringResources.GetString(-1797636871));
                             return returnValue;
