@@ -243,9 +243,9 @@ namespace Storage.MSGraphAPI
                                 debug.Information(StringResources.GetString(-1797637002));
                             }
                             // The stored secret is Base64 text and is decoded to ASCII before it
-                            // goes into the form body. A value that is not valid Base64 makes
-                            // Convert throw on every attempt.
-                            string payLoad = string.Format(StringResources.GetString(-1797637014), Uri.EscapeUriString(StringResources.GetString(-1797637093)), Uri.EscapeUriString(this.scopeAppId ?? MsGraphAPI.AppId()), Uri.EscapeUriString(Encoding.ASCII.GetString(Convert.FromBase64String(this.scopeAppSecret ?? MsGraphAPI.AppSecret()))));
+                            // goes into the form body, each value escaped as form data. A value
+                            // that is not valid Base64 makes Convert throw on every attempt.
+                            string payLoad = string.Format(StringResources.GetString(-1797637014), Uri.EscapeDataString(StringResources.GetString(-1797637093)), Uri.EscapeDataString(this.scopeAppId ?? MsGraphAPI.AppId()), Uri.EscapeDataString(Encoding.ASCII.GetString(Convert.FromBase64String(this.scopeAppSecret ?? MsGraphAPI.AppSecret()))));
                             returnValue.Content = new StringContent(payLoad);
                             returnValue.Content.Headers.ContentType = new MediaTypeHeaderValue(StringResources.GetString(-1797636871));
                             return returnValue;
