@@ -403,12 +403,14 @@ namespace Storage.MSGraphAPI
                 {
                     debug.Information("Number of AAD users: " + users?.Users.Count);
                 }
-                AADDomains = new List<string>(users.Users.Select(s => s.userPrincipalName.Replace(@"@", @"#EXT#")));
+                // No domain rows give no users (null), and so an empty list.
+                AADDomains = new List<string>((users?.Users ?? new List<User>()).Select(s => s.userPrincipalName.Replace(@"@", @"#EXT#")));
                 if (debug != null)
                 {
                     debug.Information("Number of AAD external domains: " + AADDomains?.Count);
                 }
-                return AADDomains.Where(w => w.Contains("#EXT#")).Select(s => s.Substring(s.IndexOf(@"@") + 1)).Distinct();
+                // The domain follows the marker that replaced the '@'.
+                return AADDomains.Where(w => w.Contains("#EXT#")).Select(s => s.Substring(s.LastIndexOf(@"#EXT#") + @"#EXT#".Length)).Distinct();
             }
             catch (Exception er)
             {
@@ -489,7 +491,9 @@ namespace Storage.MSGraphAPI
                 {
                     debug.Information("Number of AAD users: " + users?.Users.Count);
                 }
-                AADDomains = new List<string>(users.Users.Select(s => s.userPrincipalName.Replace(@"@", @"#EXT#")));
+                // The domain part of each UPN is compared with the domain rows. No domain rows give
+                // no users (null), and so an empty list.
+                AADDomains = new List<string>((users?.Users ?? new List<User>()).Select(s => s.userPrincipalName.Substring(s.userPrincipalName.IndexOf(@"@") + 1)));
                 if (debug != null)
                 {
                     debug.Information("Number of AAD external domains: " + AADDomains?.Count);
