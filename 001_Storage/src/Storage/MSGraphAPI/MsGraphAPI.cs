@@ -910,7 +910,7 @@ namespace Storage.MSGraphAPI
             {
                 Func<HttpRequestMessage> requestCall = delegate ()
                 {
-                    string uri = MsGraphAPI.apiEndPoint + @"/" + this.apiVersion + @"/users/" + inUpn;
+                    string uri = MsGraphAPI.apiEndPoint + @"/" + this.apiVersion + @"/users/" + Uri.EscapeDataString(inUpn);
                     HttpRequestMessage returnValue = new HttpRequestMessage(HttpMethod.Get, uri);
                     returnValue.Headers.Authorization = new AuthenticationHeaderValue("Bearer", this.GetAccessToken());
                     return returnValue;
