@@ -2260,9 +2260,10 @@ namespace Storage.MSGraphAPI
                     Tuple<bool, string> requestResult = MsGraphAPI.SendRequest(requestCall.Invoke(), debuggerGuid, tempStream, fireAndForget, debug, requestConfiguration);
                     if (!requestResult.Item1)
                     {
-                        // A failed attempt with no body (fire-and-forget) keeps the earlier
-                        // message instead of wiping it. The final failure tuple therefore carries
-                        // the last known error text, or null if none was ever seen.
+                        // A failed attempt with no body (fire-and-forget, or a transport error
+                        // inside SendRequest) keeps the earlier message instead of wiping it. The
+                        // final failure tuple therefore carries the last known error text, or null
+                        // if none was ever seen.
                         wastedResult = requestResult.Item2 ?? wastedResult;
                         i++;
                     }
@@ -2353,11 +2354,10 @@ namespace Storage.MSGraphAPI
                     {
                         internalDebug.Information(StringResources.GetString(-1797647257) + er.Message);
                     }
-                    // Transport failures show up as a false flag with their text, not an exception,
-                    // and SendWithRetries still retries them.
-                    return new Tuple<bool, string>(false, er.GetBaseException().Message);
                 }
-                // This is reached for a fire-and-forget error status.
+                // This is reached for a fire-and-forget error status and for any exception while
+                // sending. Transport failures therefore show up as a false flag, not an exception,
+                // and SendWithRetries still retries them.
                 return new Tuple<bool, string>(false, null);
             }
             catch (Exception er)
