@@ -200,25 +200,25 @@ namespace Storage.MSGraphAPI
         /// <returns></returns>
         internal AuthenticationResult GetAuthenticationResult()
         {
+            if (this.authenticationResult != null)
+            {
+                // If expires_in does not parse, TryParse writes 0 over the 3600 default, so the
+                // cached token is then dropped after only 120 seconds.
+                int expiresIn = 3600;
+                int.TryParse(this.authenticationResult.expires_in, out expiresIn);
+                // A 120-second margin is added to the lifetime before comparing. For example,
+                // expires_in "3599" keeps the token until CreatedOn plus 3719 seconds.
+                expiresIn += 120;
+                // The expiry test runs before the lock. The null check inside the lock makes sure
+                // only one thread fetches a new token once the cache is cleared.
+                if (this.authenticationResult.CreatedOn.AddSeconds(expiresIn) < DateTime.UtcNow)
+                {
+                    this.authenticationResult = null;
+                }
+            }
             //Prevent multithreaded collision
             lock (this.syncObj)
             {
-                if (this.authenticationResult != null)
-                {
-                    // If expires_in does not parse, TryParse writes 0 over the 3600 default, so the
-                    // cached token is then dropped after only 120 seconds.
-                    int expiresIn = 3600;
-                    int.TryParse(this.authenticationResult.expires_in, out expiresIn);
-                    // A 120-second margin is added to the lifetime before comparing. For example,
-                    // expires_in "3599" keeps the token until CreatedOn plus 3719 seconds.
-                    expiresIn += 120;
-                    // The expiry test runs inside the lock, so no thread clears a token that
-                    // another has just fetched, and only one thread fetches a new one.
-                    if (this.authenticationResult.CreatedOn.AddSeconds(expiresIn) < DateTime.UtcNow)
-                    {
-                        this.authenticationResult = null;
-                    }
-                }
                 if (this.authenticationResult == null)
                 {
                     IDebugger debug = null;
