@@ -23,11 +23,8 @@ namespace Storage.MSGraphAPI
             errMessage = string.Empty;
             try
             {
-                JSONGraphCacheResponse oResponse;
-                using (WebClient oClient = new WebClient())
-                {
-                    oResponse = (JSONGraphCacheResponse)oClient.DownloadString(string.Format(StringResources.GetString(-1797636583), inTenantId.ToString(StringResources.GetString(-1797607242)), inFireAndForget, StringResources.GetString(-1797636437)));
-                }
+                WebClient oClient = new WebClient();
+                JSONGraphCacheResponse oResponse = (JSONGraphCacheResponse)oClient.DownloadString(string.Format(StringResources.GetString(-1797636583), inTenantId.ToString(StringResources.GetString(-1797607242)), inFireAndForget, StringResources.GetString(-1797636437)));
                 // A reply with an error field becomes an exception. The general catch below copies
                 // its text into errMessage and rethrows.
                 if (!string.IsNullOrWhiteSpace(oResponse.error))
