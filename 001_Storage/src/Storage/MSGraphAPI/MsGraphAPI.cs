@@ -94,6 +94,11 @@ namespace Storage.MSGraphAPI
         /// Synchronizes the retrieval of access tokens
         /// </summary>
         private object syncObj = new object();
+        /// <summary>
+        /// App id and secret of a Printing-scope instance; null keeps the static Licensing ones
+        /// </summary>
+        private string scopeAppId;
+        private string scopeAppSecret;
 
         /// <summary>
         /// Graph scopes an instance may be used for
@@ -121,11 +126,10 @@ namespace Storage.MSGraphAPI
             this.externalDebugger = inDebug;
             if (graphScope == MsGraphAPI.Scope.Printing)
             {
-                // App id and secret are static. Creating a Printing-scope instance changes the
-                // credentials for every instance in the process, including Licensing ones created
-                // later.
-                MsGraphAPI.AppId(StringResources.GetString(-1797636975));
-                MsGraphAPI.AppSecret(StringResources.GetString(-1797636740));
+                // A Printing-scope instance keeps its own app id and secret. The static
+                // credentials stay those of the Licensing registration.
+                this.scopeAppId = StringResources.GetString(-1797636975);
+                this.scopeAppSecret = StringResources.GetString(-1797636740);
             }
             if (inUseGraphBetaEndpoint)
             {
@@ -239,9 +243,9 @@ namespace Storage.MSGraphAPI
                                 debug.Information(StringResources.GetString(-1797637002));
                             }
                             // The stored secret is Base64 text and is decoded to ASCII before it
-                            // goes into the form body. A value that is not valid Base64 makes
-                            // Convert throw on every attempt.
-                            string payLoad = string.Format(StringResources.GetString(-1797637014), Uri.EscapeUriString(StringResources.GetString(-1797637093)), Uri.EscapeUriString(MsGraphAPI.AppId()), Uri.EscapeUriString(Encoding.ASCII.GetString(Convert.FromBase64String(MsGraphAPI.AppSecret()))));
+                            // goes into the form body, each value escaped as form data. A value
+                            // that is not valid Base64 makes Convert throw on every attempt.
+                            string payLoad = string.Format(StringResources.GetString(-1797637014), Uri.EscapeDataString(StringResources.GetString(-1797637093)), Uri.EscapeDataString(this.scopeAppId ?? MsGraphAPI.AppId()), Uri.EscapeDataString(Encoding.ASCII.GetString(Convert.FromBase64String(this.scopeAppSecret ?? MsGraphAPI.AppSecret()))));
                             returnValue.Content = new StringContent(payLoad);
                             returnValue.Content.Headers.ContentType = new MediaTypeHeaderValue(StringResources.GetString(-1797636871));
                             return returnValue;
@@ -399,12 +403,14 @@ namespace Storage.MSGraphAPI
                 {
                     debug.Information("Number of AAD users: " + users?.Users.Count);
                 }
-                AADDomains = new List<string>(users.Users.Select(s => s.userPrincipalName.Replace(@"@", @"#EXT#")));
+                // No domain rows give no users (null), and so an empty list.
+                AADDomains = new List<string>((users?.Users ?? new List<User>()).Select(s => s.userPrincipalName.Replace(@"@", @"#EXT#")));
                 if (debug != null)
                 {
                     debug.Information("Number of AAD external domains: " + AADDomains?.Count);
                 }
-                return AADDomains.Where(w => w.Contains("#EXT#")).Select(s => s.Substring(s.IndexOf(@"@") + 1)).Distinct();
+                // The domain follows the marker that replaced the '@'.
+                return AADDomains.Where(w => w.Contains("#EXT#")).Select(s => s.Substring(s.LastIndexOf(@"#EXT#") + @"#EXT#".Length)).Distinct();
             }
             catch (Exception er)
             {
@@ -485,7 +491,9 @@ namespace Storage.MSGraphAPI
                 {
                     debug.Information("Number of AAD users: " + users?.Users.Count);
                 }
-                AADDomains = new List<string>(users.Users.Select(s => s.userPrincipalName.Replace(@"@", @"#EXT#")));
+                // The domain part of each UPN is compared with the domain rows. No domain rows give
+                // no users (null), and so an empty list.
+                AADDomains = new List<string>((users?.Users ?? new List<User>()).Select(s => s.userPrincipalName.Substring(s.userPrincipalName.IndexOf(@"@") + 1)));
                 if (debug != null)
                 {
                     debug.Information("Number of AAD external domains: " + AADDomains?.Count);
@@ -902,7 +910,7 @@ namespace Storage.MSGraphAPI
             {
                 Func<HttpRequestMessage> requestCall = delegate ()
                 {
-                    string uri = MsGraphAPI.apiEndPoint + @"/" + this.apiVersion + @"/users/" + inUpn;
+                    string uri = MsGraphAPI.apiEndPoint + @"/" + this.apiVersion + @"/users/" + Uri.EscapeDataString(inUpn);
                     HttpRequestMessage returnValue = new HttpRequestMessage(HttpMethod.Get, uri);
                     returnValue.Headers.Authorization = new AuthenticationHeaderValue("Bearer", this.GetAccessToken());
                     return returnValue;
