@@ -203,5 +203,22 @@ namespace Plugins.Tests
         }
 
         private System.Collections.Generic.List<Entity> Rows() => host.Service.Records("phonenumber");
+
+        [Fact]
+        public void AMarkedQueryWithoutARequestDoesNotRepeatTheEarlierRequest()
+        {
+            Row(Guid.NewGuid(), "telephone1", "1");
+            Request("<request><type>analyze</type><and>contact</and></request>");
+            var added = Row(Guid.NewGuid(), "telephone1", "2");
+
+            var query = new QueryExpression("alvoria_phonecleanrequest");
+            query.Criteria.AddCondition("alvoria_resultxml", ConditionOperator.Equal, "alvoria_PhoneClean");
+            query.Criteria.AddCondition("name", ConditionOperator.Equal, "alvoria_ToDoManually");
+            host.Context.InputParameters["Query"] = query;
+            new PhoneNumberPlugin().Execute(host);
+
+            Assert.Equal(new[] { added }, Rows().Select(r => r.Id));
+            Assert.Single(host.Service.ExecutedRequests.OfType<BulkDeleteRequest>());
+        }
     }
 }

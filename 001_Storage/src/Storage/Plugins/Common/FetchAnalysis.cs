@@ -44,10 +44,10 @@ namespace Storage.Plugins.Common
                 found = false
             });
 
-            dicConditions.Add(dic_requestCondition.Key, dic_requestCondition.Value);
+            dicConditions.Add(dic_requestCondition.Key, new strConditions { op = dic_requestCondition.Value.op, value = dic_requestCondition.Value.value });
             if (includeDebugCondition)
             {
-                dicConditions.Add(dic_requestConditionDebug.Key, dic_requestConditionDebug.Value);
+                dicConditions.Add(dic_requestConditionDebug.Key, new strConditions { op = dic_requestConditionDebug.Value.op, value = dic_requestConditionDebug.Value.value });
             }
 
             return dicConditions;
@@ -216,7 +216,7 @@ namespace Storage.Plugins.Common
                         inWP.Debugger?.Information("outParam.collection: entities.LogicalName: " + etr.LogicalName);
                         foreach (var att in etr.Attributes)
                         {
-                            string attX = (att.Value.ToString());
+                            string attX = (att.Value?.ToString() ?? string.Empty);
                             if (attX.Length > inDebugMaxLength)
                             {
                                 attX = attX.Substring(0, inDebugMaxLength);
