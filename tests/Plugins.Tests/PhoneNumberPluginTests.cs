@@ -205,6 +205,18 @@ namespace Plugins.Tests
         private System.Collections.Generic.List<Entity> Rows() => host.Service.Records("phonenumber");
 
         [Fact]
+        public void OrSectionOfAnAnalyzeRequestDeletesTheRowsOfTheUnlistedEntitiesOnly()
+        {
+            var contact = Row(Guid.NewGuid(), "telephone1", "1", "contact");
+            var account = Row(Guid.NewGuid(), "telephone1", "2", "account");
+            Row(Guid.NewGuid(), "telephone1", "3", "lead");
+
+            Request("<request><type>analyze</type><or>contact,account</or></request>");
+
+            Assert.Equal(new[] { contact, account }, Rows().Select(r => r.Id));
+        }
+
+        [Fact]
         public void AMarkedQueryWithoutARequestDoesNotRepeatTheEarlierRequest()
         {
             Row(Guid.NewGuid(), "telephone1", "1");

@@ -421,12 +421,12 @@ namespace Storage.Plugins
 									else if (listOr.Count > 0)
 									{
 										inWP.Debugger?.Information("or != null " + listOr.ToString());
-										FilterExpression fe = new FilterExpression(LogicalOperator.Or);
+										FilterExpression fe = new FilterExpression(LogicalOperator.And);
 										foreach (string val in listOr)
 										{
-											// An OR of NotEqual conditions is true for every row
-											// once two or more names are given. With a single
-											// name, it matches all other entities.
+											// The NotEqual conditions are joined with AND, so the
+											// query matches the rows of every entity that is not
+											// listed.
 											fe.AddCondition("entityname", ConditionOperator.NotEqual, val.ToLower());
 										}
 										query.Criteria.AddFilter(fe);
