@@ -217,6 +217,19 @@ namespace Plugins.Tests
         }
 
         [Fact]
+        public void ListRequestAnswersEachFailingIdAsAnErrorElementOfValidXml()
+        {
+            Setting("GetPhoneNumberFields", Fields);
+            var missing = new Guid("0b000000-0000-4000-8000-0000000000ff");
+
+            var result = System.Xml.Linq.XElement.Parse(Request("<request><type>list</type><Entity>contact</Entity><Attribute>contact</Attribute><param><id>" + Contact("0441234567", null) + "</id><id>" + missing + "</id></param></request>"));
+
+            var error = result.Element("listerror").Elements("error").Single();
+            Assert.Equal(missing.ToString(), (string)error.Attribute("id"));
+            Assert.Equal("Error retrieving all columns: contact With Id = " + missing + " Does Not Exist", error.Value);
+        }
+
+        [Fact]
         public void AMarkedQueryWithoutARequestDoesNotRepeatTheEarlierRequest()
         {
             Row(Guid.NewGuid(), "telephone1", "1");

@@ -169,14 +169,14 @@ namespace Storage.Plugins
 									{
 										strSuccessOutputXml += "<failure/>";
 										// The top-level error shows the last failing id's message.
-										// Per-id messages in listerror are not XML-encoded, and
-										// the element names are the GUIDs themselves.
-										strSuccessOutputXml += "<error>" + General.GetXmlEncodedString(dicErrors.Last().Value, false) + "</error>";
+										// In listerror each message is an error element that
+										// carries its id as an attribute.
+										strSuccessOutputXml += "<error>" + General.GetXmlEncodedString(System.Security.SecurityElement.Escape(dicErrors.Last().Value), false) + "</error>";
 										strSuccessOutputXml += "<listerror>";
 
 										foreach (var item in dicErrors)
 										{
-											strSuccessOutputXml += "<" + item.Key + ">" + item.Value + "</" + item.Key + ">";
+											strSuccessOutputXml += "<error id='" + item.Key + "'>" + General.GetXmlEncodedString(System.Security.SecurityElement.Escape(item.Value), false) + "</error>";
 										}
 										strSuccessOutputXml += "</listerror>";
 									}
