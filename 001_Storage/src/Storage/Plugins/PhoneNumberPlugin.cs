@@ -753,8 +753,8 @@ namespace Storage.Plugins
 		/// <summary>
 		/// Rewrites the preview fetch as an aggregate count on phonenumberId and runs it. Existing
 		/// attribute elements must be removed, because an aggregate fetch rejects plain attribute
-		/// columns next to the aggregate one. It returns 50000 when the server reports "maximum
-		/// record limit exceeded", and throws on any other error.
+		/// columns next to the aggregate one. It returns Int32.MaxValue when the server reports
+		/// "maximum record limit exceeded", and throws on any other error.
 		/// </summary>
 		private int GetCountFromFetchXml(string inFetchXml, DefaultWorker<PluginDataTI> inWP)
 		{
@@ -824,9 +824,8 @@ namespace Storage.Plugins
 				if (ex.Message != null && ex.Message.Contains("maximum record limit exceeded"))
 				{
 					inWP.Debugger?.Information("too many records to preview"); // happens when the query is STILL more than 50000
-					// The caller treats only Int32.MaxValue as "too many". With this value of
-					// 50000, the job name shows "This preview returned 50000".
-					return 50000;
+					// The caller treats Int32.MaxValue as "too many".
+					return Int32.MaxValue;
 				}
 				else
 				{
@@ -1052,15 +1051,16 @@ namespace Storage.Plugins
 						EntityCollection results = new EntityCollection();
 						try
 						{
-							// If this query fails, results stays an empty collection. The code
-							// then creates a row even when one may already exist, and the error is
-							// still reported through strResultText.
+							// If this query fails, the field is skipped, so no row is created
+							// when one may already exist; the error is reported through
+							// strResultText.
 							results = inWP.PluginManager.Service.RetrieveMultiple(query);
 						}
 						catch (Exception ex)
 						{
 							Debugger?.Information("Error retrieving " + ex.Message);
 							strResultText = "Error retrieving cleanphonenumber " + ex.Message;
+							continue;
 						}
 
 						// add number
