@@ -203,5 +203,47 @@ namespace Plugins.Tests
         }
 
         private System.Collections.Generic.List<Entity> Rows() => host.Service.Records("phonenumber");
+
+        [Fact]
+        public void OrSectionOfAnAnalyzeRequestDeletesTheRowsOfTheUnlistedEntitiesOnly()
+        {
+            var contact = Row(Guid.NewGuid(), "telephone1", "1", "contact");
+            var account = Row(Guid.NewGuid(), "telephone1", "2", "account");
+            Row(Guid.NewGuid(), "telephone1", "3", "lead");
+
+            Request("<request><type>analyze</type><or>contact,account</or></request>");
+
+            Assert.Equal(new[] { contact, account }, Rows().Select(r => r.Id));
+        }
+
+        [Fact]
+        public void ListRequestAnswersEachFailingIdAsAnErrorElementOfValidXml()
+        {
+            Setting("GetPhoneNumberFields", Fields);
+            var missing = new Guid("0b000000-0000-4000-8000-0000000000ff");
+
+            var result = System.Xml.Linq.XElement.Parse(Request("<request><type>list</type><Entity>contact</Entity><Attribute>contact</Attribute><param><id>" + Contact("0441234567", null) + "</id><id>" + missing + "</id></param></request>"));
+
+            var error = result.Element("listerror").Elements("error").Single();
+            Assert.Equal(missing.ToString(), (string)error.Attribute("id"));
+            Assert.Equal("Error retrieving all columns: contact With Id = " + missing + " Does Not Exist", error.Value);
+        }
+
+        [Fact]
+        public void AMarkedQueryWithoutARequestDoesNotRepeatTheEarlierRequest()
+        {
+            Row(Guid.NewGuid(), "telephone1", "1");
+            Request("<request><type>analyze</type><and>contact</and></request>");
+            var added = Row(Guid.NewGuid(), "telephone1", "2");
+
+            var query = new QueryExpression("alvoria_phonecleanrequest");
+            query.Criteria.AddCondition("alvoria_resultxml", ConditionOperator.Equal, "alvoria_PhoneClean");
+            query.Criteria.AddCondition("name", ConditionOperator.Equal, "alvoria_ToDoManually");
+            host.Context.InputParameters["Query"] = query;
+            new PhoneNumberPlugin().Execute(host);
+
+            Assert.Equal(new[] { added }, Rows().Select(r => r.Id));
+            Assert.Single(host.Service.ExecutedRequests.OfType<BulkDeleteRequest>());
+        }
     }
 }
