@@ -23,7 +23,7 @@ namespace Plugins.Tests
         {
             host.Context.MessageName = "Update";
             host.Context.PrimaryEntityName = "alvoria_userrolerestricted";
-            solutionId = host.Service.Create(new Entity("solution") { ["uniquename"] = "alvoria_PLATFORMDB", ["alvoria_name"] = "PAPAL" });
+            solutionId = host.Service.Create(new Entity("solution") { ["uniquename"] = "alvoria_PLATFORMDB" });
         }
 
         public void Dispose() => listener.Dispose();

@@ -64,7 +64,6 @@ namespace Storage.Plugins
             queryGlobalSetting.ColumnSet = new ColumnSet("alvoria_name", "alvoria_num");
             var linkGlobalSetting = new LinkEntity("alvoria_globalmeasurements", "solution", "solutionid", "solutionid", JoinOperator.Inner);
             var filterLinkGlobalSetting = linkGlobalSetting.LinkCriteria.AddFilter(LogicalOperator.And);
-            filterLinkGlobalSetting.AddCondition("alvoria_name", ConditionOperator.Equal, "PAPAL");
             filterLinkGlobalSetting.AddCondition("uniquename", ConditionOperator.Equal, "alvoria_PLATFORMDB");
             queryGlobalSetting.LinkEntities.Add(linkGlobalSetting);
 
