@@ -451,14 +451,14 @@ namespace Storage.Plugins
                             }
                             if (wex.Status == System.Net.WebExceptionStatus.Timeout)
                             {
-                                // This and the message below are thrown inside the try, so the
-                                // empty catch replaces both with the generic message.
+                                // This and the message below pass the catch below, which
+                                // gives the generic message only for other failures.
                                 throw new InvalidPluginExecutionException("Dataload failed. Please contact your administrator.", wex);
                             }
                             throw new InvalidPluginExecutionException(
                                 String.Format(CultureInfo.InvariantCulture, "Web error : '{0}' Exception detail : '{1}'", wex.Message, resp), wex);
                         }
-                        catch
+                        catch (Exception e) when (!(e is InvalidPluginExecutionException))
                         {
                             throw new InvalidPluginExecutionException(
                                         "Dataload failed. Please contact your administrator.", wex);
