@@ -143,23 +143,21 @@ namespace Storage.Plugins
                 if (inIntermediateDebugger != null)
                 {
                     inIntermediateDebugger.Information("Records retrieved for LC-IsLogActive Productsettings: " + retrieveedEntityResult.Entities.Count.ToString());
-                    // The value is only examined when a debugger is passed, so with a null
-                    // debugger the result is always false.
-                    if (retrieveedEntityResult.Entities.Count == 1)
+                }
+                if (retrieveedEntityResult.Entities.Count == 1)
+                {
+                    try
                     {
-                        try
+                        // A missing "new_value" attribute throws here and is treated as false.
+                        if (retrieveedEntityResult.Entities[0].Attributes["new_value"].ToString().ToLower() == "yes")
                         {
-                            // A missing "new_value" attribute throws here and is treated as false.
-                            if (retrieveedEntityResult.Entities[0].Attributes["new_value"].ToString().ToLower() == "yes")
-                            {
-                                returnvalue = true;
-                            }
+                            returnvalue = true;
                         }
-                        catch
-                        {
-                            inIntermediateDebugger.Information("Product setting for LC-IsLogActive was not readable therefore setted to false. New Record created.");
-                            returnvalue = false;
-                        }
+                    }
+                    catch
+                    {
+                        inIntermediateDebugger?.Information("Product setting for LC-IsLogActive was not readable therefore setted to false. New Record created.");
+                        returnvalue = false;
                     }
                 }
                 // When logging is off, debugging is switched off globally and member debugging is
@@ -168,7 +166,7 @@ namespace Storage.Plugins
                 {
                     //if ProductSettings Log Status is equal to Not
                     Debugger.DebuggingIsActive = false;
-                    inIntermediateDebugger.StopMemberDebugging(null);
+                    inIntermediateDebugger?.StopMemberDebugging(null);
                 }
                 else if (productName == "PerfectTaxMatrix")
                 {
@@ -251,9 +249,11 @@ namespace Storage.Plugins
                 ms.Position = 0;
                 using (var zip = new GZipStream(ms, CompressionMode.Decompress))
                 {
-                    // A single Read call fills the buffer only as far as the stream returns in one
-                    // pass.
-                    zip.Read(buffer, 0, buffer.Length);
+                    // Read is called until the buffer is full or the stream ends, since one call
+                    // may return fewer bytes.
+                    int offset = 0, read;
+                    while (offset < buffer.Length && (read = zip.Read(buffer, offset, buffer.Length - offset)) > 0)
+                        offset += read;
                 }
 
                 return Encoding.UTF8.GetString(buffer);
