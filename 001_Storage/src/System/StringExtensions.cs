@@ -79,7 +79,7 @@ namespace System
             NameValueCollection queryParameters = new NameValueCollection();
             if (!String.IsNullOrWhiteSpace(uri.Query))
             {
-                var querySegments = uri.Query.Remove(0, 1).Split('&').Select(segment => segment.Split('=').ToArray());
+                var querySegments = uri.Query.Remove(0, 1).Split('&').Select(segment => segment.Split(new[] { '=' }, 2).ToArray());
                 foreach (string[] segment in querySegments)
                 {
                     queryParameters.Add(segment[0], segment.Length > 1 ? WebUtility.UrlDecode(segment[1]) : string.Empty);
