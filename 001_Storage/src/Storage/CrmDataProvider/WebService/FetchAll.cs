@@ -267,9 +267,8 @@ namespace Storage.CrmDataProvider.WebService
                 return sb.ToString();
             }
             catch { }
-            // Unlike the other overloads, a failure while paging returns an empty string, and the
-            // first page is lost as well.
-            return string.Empty;
+            // As in the other overloads, a failure while paging returns the first page unchanged.
+            return ret;
         }
     }
 }
