@@ -169,7 +169,7 @@ namespace Storage.CrmDataProvider.PerfectCoding {
             pipeLine.Append('|');
             pipeLine.Append(this.Attribute[eColumn.EOLIdentifier].ToString());
             // translate the "Windows Carriage Return" into a "Linux Linefeed"
-            pipeLine.Replace(@"\r\n", @"\n");
+            pipeLine.Replace("\r\n", "\n");
             return pipeLine.ToString();
         }
         #endregion Public properties...
