@@ -9,8 +9,9 @@ using System.Linq;
 namespace Storage.BlobManagement
 {
     /// <summary>
-    /// Wraps the blob service REST interface; the key held in ABSSasKey is appended to every URL as
-    /// a query string, so requests carry no Authorization header.
+    /// Wraps the blob service REST interface. A SAS query held in ABSSasKey is appended to every URL;
+    /// an account key instead goes into no URL and signs each request with a Shared Key
+    /// Authorization header.
     /// </summary>
     public class AzureBlobConnectionREST
     {
@@ -70,9 +71,9 @@ namespace Storage.BlobManagement
         public AzureBlobConnectionREST(string inABSAccountName, string inABSAccountKey, string inABSDefaultContainer)
         {
             SetAccountName(inABSAccountName);
-            // The account key goes into the same slot as the query key, so ApiEndPoint will append
-            // it to URLs as if it were a query string.
-            SetSasKey(inABSAccountKey);
+            // The account key is kept apart from the SAS query: it signs requests (SignRequest) and
+            // is never appended to a URL.
+            ABSAccountKey = inABSAccountKey;
             ABSDefaultContainer = inABSDefaultContainer;
         }
 
@@ -88,6 +89,8 @@ namespace Storage.BlobManagement
         }
 
         public string ABSSasKey { get; private set; }
+
+        private string ABSAccountKey { get; set; }
 
         internal void SetSasKey(string sasKey)
         {
@@ -106,7 +109,12 @@ namespace Storage.BlobManagement
         // Create REST API endpoint for Azure Blob Storage
         public string ApiEndPoint(string resource)
         {
-            // Throws IndexOutOfRangeException when the key is empty and NullReferenceException
+            // With an account key the URL carries no key; the request is signed instead.
+            if (ABSAccountKey != null)
+            {
+                return EndPoint + resource;
+            }
+            // Throws IndexOutOfRangeException when the SAS key is empty and NullReferenceException
             // when it is null.
             var endPointFormatted = ABSSasKey;
             if(endPointFormatted[0] != '?')
@@ -174,11 +182,16 @@ namespace Storage.BlobManagement
                     request.Headers.Add("x-ms-blob-type", "BlockBlob");
 
                     byte[] bytes = Encoding.UTF8.GetBytes((string)requestBody);
+                    SignRequest(request, bytes.Length);
                     using (var stream = request.GetRequestStream())
                     {
                         stream.Write(bytes, 0, bytes.Length);
                     }
                     Trace("CreateRestRequestStringBuilder", "Serializing content - done; content length=" + bytes.Length + " bytes");
+                }
+                else
+                {
+                    SignRequest(request, 0);
                 }
 
                 Trace("CreateRestRequestStringBuilder", "done");
@@ -192,8 +205,9 @@ namespace Storage.BlobManagement
         }
 
         /// <summary>
-        /// blockID is appended after the key with '&amp;', so it must be a ready query fragment
-        /// such as "comp=block&amp;blockid=..."; a leading '&amp;' is not doubled.
+        /// blockID is appended to the query with '&amp;' (with '?' when the URL has no query, as
+        /// with an account key), so it must be a ready query fragment such as
+        /// "comp=block&amp;blockid=..."; a leading '&amp;' is not doubled.
         /// </summary>
         public HttpWebRequest CreateRestRequestStringBuilder(string method, string resource, MemoryStream requestBody, SortedList<string, string> headers = null, string ifMatch = "", string md5 = "", string blockID = "")
         {
@@ -204,7 +218,7 @@ namespace Storage.BlobManagement
             var reqEndpointurl = ApiEndPoint(resource);
             if (!string.IsNullOrWhiteSpace(blockID))
             {
-                reqEndpointurl += blockID.StartsWith("&") ? blockID : "&" + blockID;
+                reqEndpointurl += (reqEndpointurl.Contains('?') ? "&" : "?") + blockID.TrimStart('&');
             }
             request = WebRequest.Create(reqEndpointurl) as HttpWebRequest;
 
@@ -240,11 +254,16 @@ namespace Storage.BlobManagement
                     // ToArray copies the whole stream whatever its Position, so the complete
                     // buffer is sent.
                     byte[] bytes = requestBody.ToArray();
+                    SignRequest(request, bytes.Length);
                     using (var stream = request.GetRequestStream())
                     {
                         stream.Write(bytes, 0, bytes.Length);
                     }
                     Trace("CreateRestRequestStringBuilder", "Serializing content - done; content length=" + bytes.Length + " bytes");
+                }
+                else
+                {
+                    SignRequest(request, 0);
                 }
 
                 Trace("CreateRestRequestStringBuilder", "done");
@@ -298,11 +317,16 @@ namespace Storage.BlobManagement
                     request.Headers.Add("x-ms-blob-type", "BlockBlob");
 
                     byte[] bytes = Encoding.UTF8.GetBytes(requestBody.ToString());
+                    SignRequest(request, bytes.Length);
                     using (var stream = request.GetRequestStream())
                     {
                         stream.Write(bytes, 0, bytes.Length);
                     }
                     Trace("CreateRestRequestStringBuilder", "Serializing content - done; content length=" + bytes.Length + " bytes");
+                }
+                else
+                {
+                    SignRequest(request, 0);
                 }
 
                 Trace("CreateRestRequestStringBuilder", "done");
@@ -360,11 +384,16 @@ namespace Storage.BlobManagement
                     request.Headers.Add("x-ms-blob-type", "BlockBlob");
 
                     byte[] bytes = Convert.FromBase64String(requestBody);
+                    SignRequest(request, bytes.Length);
                     using (var stream = request.GetRequestStream())
                     {
                         stream.Write(bytes, 0, bytes.Length);
                     }
                     Trace("CreateRestRequestStringBuilder", "Serializing content - done; content length=" + bytes.Length + " bytes");
+                }
+                else
+                {
+                    SignRequest(request, 0);
                 }
 
                 Trace("CreateRestRequestStringBuilder", "done");
@@ -492,6 +521,28 @@ namespace Storage.BlobManagement
                 }
             }
             return list;
+        }
+
+        /// <summary>
+        /// With an account key, adds the Shared Key Authorization header: the HMAC-SHA256, keyed
+        /// with the decoded account key, of the verb, the standard headers, the x-ms- headers and
+        /// the resource. Runs after the last header is set and before the body is written.
+        /// </summary>
+        /// <param name="request">REST API request</param>
+        /// <param name="contentLength">Length of the body that will be written, 0 for none</param>
+        protected void SignRequest(HttpWebRequest request, long contentLength)
+        {
+            if (ABSAccountKey == null)
+            {
+                return;
+            }
+            WebHeaderCollection h = request.Headers;
+            string stringToSign = string.Join("\n", request.Method, h["Content-Encoding"], h["Content-Language"], contentLength > 0 ? contentLength.ToString() : string.Empty, h["Content-MD5"], h["Content-Type"], h["Date"], h["If-Modified-Since"], h["If-Match"], h["If-None-Match"], h["If-Unmodified-Since"], h["Range"])
+                + "\n" + GetCanonicalizedHeaders(request) + GetCanonicalizedResource(request.RequestUri, ABSAccountName);
+            using (HMACSHA256 hmac = new HMACSHA256(Convert.FromBase64String(ABSAccountKey)))
+            {
+                h.Add("Authorization", "SharedKey " + ABSAccountName + ":" + Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(stringToSign))));
+            }
         }
 
         public delegate void RetryDelegate();
