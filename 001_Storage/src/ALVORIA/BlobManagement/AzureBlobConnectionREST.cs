@@ -79,7 +79,7 @@ namespace Storage.BlobManagement
 
         public string EndPoint
         {
-            get { return string.Format("https://{0}.blob.core.windows.net", ABSAccountName); }
+            get { return string.Format("https://{0}.blob.core.windows.net/", ABSAccountName); }
         }
 
         protected bool IsTableStorage
