@@ -100,9 +100,11 @@ namespace Storage.BlobManagement
 					base.Trace("ABSRestManager::GetBlob", "Start Request");
 					Stream responseStream = (base.CreateRestRequest("GET", container + "/" + blob, null, null, string.Empty, string.Empty).GetResponse() as HttpWebResponse).GetResponseStream();
 					// The body is copied in 16 KiB pieces into memory. The result holds the whole
-					// blob, so its size is bounded only by available memory.
+					// blob, so its size is bounded only by available memory. Closing the response
+					// stream releases the connection.
 					byte[] array2 = new byte[16384];
 					base.Trace("ABSRestManager::GetBlob", "Start Reading Data");
+					using (responseStream)
 					using (MemoryStream memoryStream = new MemoryStream())
 					{
 						int num;
@@ -254,6 +256,8 @@ namespace Storage.BlobManagement
 					}), null, null, string.Empty, string.Empty).GetResponse() as HttpWebResponse).GetResponseStream();
 					byte[] array = new byte[16384];
 					this.Trace("ABSRestManager::EnumerateContainer", "Start Reading Data");
+					// Closing the response stream releases the connection.
+					using (responseStream)
 					using (MemoryStream memoryStream = new MemoryStream())
 					{
 						int count;
@@ -644,6 +648,7 @@ namespace Storage.BlobManagement
 		{
 			base.LastExceptionText = string.Empty;
 			string blobAddress = "NULL";
+			long startPosition = requestBody.Position;
 			bool result = AzureBlobConnectionREST.Retry<bool>(delegate()
 			{
 				bool flag = false;
@@ -682,15 +687,17 @@ namespace Storage.BlobManagement
 					// A new GUID is made on every run of this delegate, so blocks from one attempt
 					// never share an id with blocks from another attempt on the same blob.
 					string blockIdBase = Guid.NewGuid().ToString("N") + "-";
-					// A stream already read to its end is rewound so the whole body is uploaded.
-					// Any other position is kept, so only the bytes after the current position are
-					// sent.
+					// Every run starts where the first one did, so a retry sends the same bytes
+					// again. A stream already read to its end is rewound so the whole body is
+					// uploaded. Any other position is kept, so only the bytes after the current
+					// position are sent.
+					requestBody.Position = startPosition;
 					if (requestBody.Position == requestBody.Length && requestBody.CanSeek)
 					{
 						requestBody.Seek(0L, SeekOrigin.Begin);
 					}
 					int num2 = 0;
-					string format = "blockid={0}";
+					string format = "comp=block&blockid={0}";
 					List<string> list = new List<string>();
 					// This is the size of the next block: the remaining byte count, capped at the
 					// block size. When it reaches 0 the loop ends, so an empty body sends no
@@ -739,11 +746,9 @@ namespace Storage.BlobManagement
 							inContentType ?? ("application/" + Path.GetExtension(blob))
 						}
 					};
-					StringBuilder stringBuilder = new StringBuilder("<BlockList><Uncommitted>{0}</Uncommitted></BlockList>");
-					stringBuilder.Append("{0}");
-					stringBuilder.Append("<Uncommitted>{1}</Uncommitted>");
-					stringBuilder.Append(string.Join("", list.ToArray()));
-					stringBuilder.Append("</Uncommitted>");
+					// Each block id gets its own element, in upload order.
+					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?><BlockList>");
+					stringBuilder.Append(string.Join("", list.Select(id => "<Uncommitted>" + id + "</Uncommitted>").ToArray()));
 					stringBuilder.Append("</BlockList>");
 					MemoryStream requestBody3 = new MemoryStream(Encoding.ASCII.GetBytes(stringBuilder.ToString()));
 					HttpWebResponse httpWebResponse2 = this.CreateRestRequestStringBuilder("PUT", container + "/" + blob, requestBody3, headers2, string.Empty, string.Empty, "comp=blocklist").GetResponse() as HttpWebResponse;
