@@ -251,7 +251,7 @@ namespace Storage.BlobManagement
 					{
 						container,
 						"?restype=container&comp=list",
-						string.IsNullOrEmpty(inPrefix) ? string.Empty : string.Format("&prefix={0}", Uri.EscapeUriString(inPrefix)),
+						string.IsNullOrEmpty(inPrefix) ? string.Empty : string.Format("&prefix={0}", Uri.EscapeDataString(inPrefix)),
 						string.IsNullOrEmpty(inDelimiter) ? string.Empty : string.Format("&delimiter={0}", Uri.EscapeUriString(inDelimiter))
 					}), null, null, string.Empty, string.Empty).GetResponse() as HttpWebResponse).GetResponseStream();
 					byte[] array = new byte[16384];
@@ -524,7 +524,7 @@ namespace Storage.BlobManagement
 			}
 			if (fileInfo.Length > maxUploadSize)
 			{
-				throw new ArgumentException(string.Format("File is too big ({0} bytes), the max. allowed size is {1} bytes.", fileInfo.Length, inFileName, maxUploadSize), "inFileName");
+				throw new ArgumentException(string.Format("File is too big ({0} bytes), the max. allowed size is {2} bytes.", fileInfo.Length, inFileName, maxUploadSize), "inFileName");
 			}
 			if (string.IsNullOrWhiteSpace(inOptionalBlobFileName))
 			{
@@ -630,6 +630,9 @@ namespace Storage.BlobManagement
 					// attempt sends the same bytes again.
 					content.Seek(position, SeekOrigin.Begin);
 				}
+				// A mismatch without an exception also leaves the stream at its end; it goes back
+				// too, so the next attempt compares against the same bytes.
+				content.Seek(position, SeekOrigin.Begin);
 				Thread.Sleep(5000);
 			}
 			return false;
@@ -743,7 +746,7 @@ namespace Storage.BlobManagement
 					{
 						{
 							"x-ms-blob-content-type",
-							inContentType ?? ("application/" + Path.GetExtension(blob))
+							inContentType ?? ("application/" + Path.GetExtension(blob).TrimStart('.'))
 						}
 					};
 					// Each block id gets its own element, in upload order.
