@@ -43,11 +43,13 @@ namespace Storage.CrmDataProvider.PerfectCoding
         {
             lock (_lockObject)
             {
+                System.IO.FileStream zipStream = null;
                 try
                 {
                     // Example: app.log.txt becomes app.log.zip, or app.log.20240131.zip when the
-                    // date is added. Every ".txt" in the path is replaced, not only the extension.
-                    String zipFileName = logFileName.Replace(".txt", ".zip");
+                    // date is added. Only the extension is replaced, so app.log becomes app.zip and
+                    // the log itself is never overwritten.
+                    String zipFileName = Path.ChangeExtension(logFileName, ".zip");
                     if (addDateToZipFileName)
                     {
                         zipFileName = zipFileName.Replace(".zip", "." + System.DateTime.Now.ToString("yyyyMMdd") + ".zip");
@@ -58,14 +60,15 @@ namespace Storage.CrmDataProvider.PerfectCoding
                     if (zipFileType != null)
                     {
                         System.Reflection.ConstructorInfo zciFileType = zipFileType.GetConstructor(new System.Type[1] { typeof(System.IO.Stream) });
-                        // File.Create overwrites an existing zip of the same name.
-                        object zipFile = zciFileType.Invoke(new object[1] { System.IO.File.Create(zipFileName) });
+                        // File.Create overwrites an existing zip of the same name. The stream is
+                        // disposed in finally, also when an exception follows.
+                        object zipFile = zciFileType.Invoke(new object[1] { zipStream = System.IO.File.Create(zipFileName) });
                         System.Reflection.MethodInfo miPutNextEntry = zipFile.GetType().GetMethod("PutNextEntry", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
                         if (miPutNextEntry != null)
                         {
-                            // The value 9 is passed to PutNextEntry before any entry exists; any
+                            // Compression level 9 (best) is set before any entry exists; any
                             // exception, including a missing DLL, makes the method return false.
-                            miPutNextEntry.Invoke(zipFile, new object[1] { 9 });
+                            zipFile.GetType().GetMethod("SetLevel", BindingFlags.Instance | BindingFlags.Public).Invoke(zipFile, new object[1] { 9 });
 
                             ConstructorInfo zciEntryType = zipEntryType.GetConstructor(new Type[1] { typeof(System.String) });
                             Object zipEntry = zciEntryType.Invoke(new object[1] { System.IO.Path.GetFileName(logFileName) });
@@ -104,7 +107,8 @@ namespace Storage.CrmDataProvider.PerfectCoding
                     }
                     return false;
                 }
-                catch (System.Exception) { return false; };
+                catch (System.Exception) { return false; }
+                finally { if (zipStream != null) zipStream.Dispose(); }
             }
         }
     }
