@@ -370,9 +370,9 @@ namespace Storage.CrmDataProvider.PerfectCoding
 			debug = DebugLine.Create(Debugger.eMsgType.StackTrace, this.IndentLevel + inIL, instanceID, this.MethodName, this.callingAssemblyName, this.ParentTag);
 			debug.Message = (errorstring).Replace(System.Environment.NewLine, "<-BR->");
 			WriteToTargets(debug);
-			// Reuses the stack-trace text, so this closing error line holds the trace followed by
-			// the exception type.
-			errorstring = errorstring + "***" + inException.GetType().ToString();
+			// The closing error line holds the exception type only; the trace has its own line
+			// above.
+			errorstring = "***" + inException.GetType().ToString();
 			debug = DebugLine.Create(Debugger.eMsgType.Error, IndentLevel, instanceID, this.MethodName, this.callingAssemblyName, ParentTag);
 			debug.Message = errorstring;
 			WriteToTargets(debug);
@@ -574,7 +574,9 @@ namespace Storage.CrmDataProvider.PerfectCoding
 							System.IO.FileInfo oldfile = new System.IO.FileInfo(Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileName());
 							System.IO.FileInfo newfile = new System.IO.FileInfo(FileName);
 							mFileName = string.Empty;
-							mFileName = System.IO.Path.Combine(oldfile.DirectoryName, newfile.Name.Replace(".txt", "." + parent.UserIdentity + "." + System.DateTime.Now.ToString("yyyyMMdd") + ".txt"));
+							// The time is part of the new name, so it differs from the current file
+							// also on the day that file was started.
+							mFileName = System.IO.Path.Combine(oldfile.DirectoryName, newfile.Name.Replace(".txt", "." + parent.UserIdentity + "." + System.DateTime.Now.ToString("yyyyMMddHHmmss") + ".txt"));
 
 							Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[key: AssemblyWithDebugSignature].fileName(mFileName);
 							Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileSize(0);
@@ -604,8 +606,14 @@ namespace Storage.CrmDataProvider.PerfectCoding
 					// it; GetBytes never adds one. Each entry starts with CRLF, so the file begins
 					// with a blank line.
 					byte[] data = new System.Text.UTF8Encoding(true).GetBytes("\r\n" + formattedOutput);
-					outputFile.Write(data, 0, data.Length);
-					outputFile.Close();
+					try
+					{
+						outputFile.Write(data, 0, data.Length);
+					}
+					finally
+					{
+						outputFile.Close();
+					}
 					// The cache entry must exist here; both branches above either add it or read
 					// it.
 					Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileSize(Storage.CrmDataProvider.PerfectCoding.Debugger.DebugFileManager().DebugFilesCache[AssemblyWithDebugSignature].fileSize() + data.Length);
