@@ -297,8 +297,7 @@ namespace Storage.CrmDataProvider.Graphics
         /// </summary>
         public static Image BlackWhiteByColorRange(Image inOriginal, int ThresholdFrom, int ThresholdTo)
         {
-            Bitmap SourceImageBitmap = new Bitmap(inOriginal);
-
+            using (Bitmap SourceImageBitmap = new Bitmap(inOriginal))
             unsafe
             {
                 // Every pixel is assumed to be 4 bytes; a 24bpp or indexed source makes the loop
@@ -365,8 +364,7 @@ namespace Storage.CrmDataProvider.Graphics
         /// </summary>
         public static Image BlackWhiteByBackgroundThreshold(Image inOriginal, int backgroundThreshold)
         {
-            Bitmap SourceImageBitmap = new Bitmap(inOriginal);
-
+            using (Bitmap SourceImageBitmap = new Bitmap(inOriginal))
             unsafe
             {
                 int PixelFormatSize = 4;
@@ -505,8 +503,7 @@ namespace Storage.CrmDataProvider.Graphics
         /// </summary>
         private static unsafe Image WeightedGrayscale(Image inOriginal, Dictionary<Color, int> inColors)
         {
-            Bitmap SourceImageBitmap = new Bitmap(inOriginal);
-
+            using (Bitmap SourceImageBitmap = new Bitmap(inOriginal))
             unsafe
             {
                 int PixelFormatSize = 4;
