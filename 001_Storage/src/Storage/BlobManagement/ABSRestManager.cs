@@ -100,9 +100,11 @@ namespace Storage.BlobManagement
 					base.Trace("ABSRestManager::GetBlob", "Start Request");
 					Stream responseStream = (base.CreateRestRequest("GET", container + "/" + blob, null, null, string.Empty, string.Empty).GetResponse() as HttpWebResponse).GetResponseStream();
 					// The body is copied in 16 KiB pieces into memory. The result holds the whole
-					// blob, so its size is bounded only by available memory.
+					// blob, so its size is bounded only by available memory. Closing the response
+					// stream releases the connection.
 					byte[] array2 = new byte[16384];
 					base.Trace("ABSRestManager::GetBlob", "Start Reading Data");
+					using (responseStream)
 					using (MemoryStream memoryStream = new MemoryStream())
 					{
 						int num;
@@ -249,11 +251,13 @@ namespace Storage.BlobManagement
 					{
 						container,
 						"?restype=container&comp=list",
-						string.IsNullOrEmpty(inPrefix) ? string.Empty : string.Format("&prefix={0}", Uri.EscapeUriString(inPrefix)),
+						string.IsNullOrEmpty(inPrefix) ? string.Empty : string.Format("&prefix={0}", Uri.EscapeDataString(inPrefix)),
 						string.IsNullOrEmpty(inDelimiter) ? string.Empty : string.Format("&delimiter={0}", Uri.EscapeUriString(inDelimiter))
 					}), null, null, string.Empty, string.Empty).GetResponse() as HttpWebResponse).GetResponseStream();
 					byte[] array = new byte[16384];
 					this.Trace("ABSRestManager::EnumerateContainer", "Start Reading Data");
+					// Closing the response stream releases the connection.
+					using (responseStream)
 					using (MemoryStream memoryStream = new MemoryStream())
 					{
 						int count;
@@ -520,7 +524,7 @@ namespace Storage.BlobManagement
 			}
 			if (fileInfo.Length > maxUploadSize)
 			{
-				throw new ArgumentException(string.Format("File is too big ({0} bytes), the max. allowed size is {1} bytes.", fileInfo.Length, inFileName, maxUploadSize), "inFileName");
+				throw new ArgumentException(string.Format("File is too big ({0} bytes), the max. allowed size is {2} bytes.", fileInfo.Length, inFileName, maxUploadSize), "inFileName");
 			}
 			if (string.IsNullOrWhiteSpace(inOptionalBlobFileName))
 			{
@@ -626,6 +630,9 @@ namespace Storage.BlobManagement
 					// attempt sends the same bytes again.
 					content.Seek(position, SeekOrigin.Begin);
 				}
+				// A mismatch without an exception also leaves the stream at its end; it goes back
+				// too, so the next attempt compares against the same bytes.
+				content.Seek(position, SeekOrigin.Begin);
 				Thread.Sleep(5000);
 			}
 			return false;
@@ -644,6 +651,7 @@ namespace Storage.BlobManagement
 		{
 			base.LastExceptionText = string.Empty;
 			string blobAddress = "NULL";
+			long startPosition = requestBody.Position;
 			bool result = AzureBlobConnectionREST.Retry<bool>(delegate()
 			{
 				bool flag = false;
@@ -682,15 +690,17 @@ namespace Storage.BlobManagement
 					// A new GUID is made on every run of this delegate, so blocks from one attempt
 					// never share an id with blocks from another attempt on the same blob.
 					string blockIdBase = Guid.NewGuid().ToString("N") + "-";
-					// A stream already read to its end is rewound so the whole body is uploaded.
-					// Any other position is kept, so only the bytes after the current position are
-					// sent.
+					// Every run starts where the first one did, so a retry sends the same bytes
+					// again. A stream already read to its end is rewound so the whole body is
+					// uploaded. Any other position is kept, so only the bytes after the current
+					// position are sent.
+					requestBody.Position = startPosition;
 					if (requestBody.Position == requestBody.Length && requestBody.CanSeek)
 					{
 						requestBody.Seek(0L, SeekOrigin.Begin);
 					}
 					int num2 = 0;
-					string format = "blockid={0}";
+					string format = "comp=block&blockid={0}";
 					List<string> list = new List<string>();
 					// This is the size of the next block: the remaining byte count, capped at the
 					// block size. When it reaches 0 the loop ends, so an empty body sends no
@@ -736,14 +746,12 @@ namespace Storage.BlobManagement
 					{
 						{
 							"x-ms-blob-content-type",
-							inContentType ?? ("application/" + Path.GetExtension(blob))
+							inContentType ?? ("application/" + Path.GetExtension(blob).TrimStart('.'))
 						}
 					};
-					StringBuilder stringBuilder = new StringBuilder("<BlockList><Uncommitted>{0}</Uncommitted></BlockList>");
-					stringBuilder.Append("{0}");
-					stringBuilder.Append("<Uncommitted>{1}</Uncommitted>");
-					stringBuilder.Append(string.Join("", list.ToArray()));
-					stringBuilder.Append("</Uncommitted>");
+					// Each block id gets its own element, in upload order.
+					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?><BlockList>");
+					stringBuilder.Append(string.Join("", list.Select(id => "<Uncommitted>" + id + "</Uncommitted>").ToArray()));
 					stringBuilder.Append("</BlockList>");
 					MemoryStream requestBody3 = new MemoryStream(Encoding.ASCII.GetBytes(stringBuilder.ToString()));
 					HttpWebResponse httpWebResponse2 = this.CreateRestRequestStringBuilder("PUT", container + "/" + blob, requestBody3, headers2, string.Empty, string.Empty, "comp=blocklist").GetResponse() as HttpWebResponse;
