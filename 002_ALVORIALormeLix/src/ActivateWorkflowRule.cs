@@ -51,9 +51,9 @@ namespace ALVORIA.LormeLix
                 // Target_Entity stays null when the input has no entity target. The first
                 // GetAttributeByName call below would then throw, so this step needs an entity
                 // target.
-                if (((IExecutionContext)localContext.PluginExecutionContext).InputParameters.Contains("Target") && ((IExecutionContext)localContext.PluginExecutionContext).InputParameters["Target"] is Entity)
+                if (localContext.PluginExecutionContext.InputParameters.Contains("Target") && localContext.PluginExecutionContext.InputParameters["Target"] is Entity)
                 {
-                    Target_Entity = (Entity)((IExecutionContext)localContext.PluginExecutionContext).InputParameters["Target"];
+                    Target_Entity = (Entity)localContext.PluginExecutionContext.InputParameters["Target"];
                     if (Target_Entity.LogicalName != "alvoria_belmetix_scheduler")
                     {
                         throw new InvalidPluginExecutionException("wrong target entity: " + Target_Entity.LogicalName);
@@ -78,7 +78,7 @@ namespace ALVORIA.LormeLix
                     #region Add TimeZone
                     try
                     {
-                        Entity useroptions = localContext.OrganizationService.Retrieve("usersettings", ((IExecutionContext)localContext.PluginExecutionContext).UserId, new ColumnSet("timezonecode", "timezonebias", "timezonedaylightbias"));
+                        Entity useroptions = localContext.OrganizationService.Retrieve("usersettings", localContext.PluginExecutionContext.UserId, new ColumnSet("timezonecode", "timezonebias", "timezonedaylightbias"));
                         localContext.Trace("usersettings(timezonecode|timezonebias|timezonedaylightbias): " + useroptions["timezonecode"] + "|" + useroptions["timezonebias"] + "|" + useroptions["timezonedaylightbias"] + "\n");
                         debugMessage += "usersettings(timezonecode|timezonebias|timezonedaylightbias): " + useroptions["timezonecode"] + "|" + useroptions["timezonebias"] + "|" + useroptions["timezonedaylightbias"] + "\n";
                         // The bias is UTC minus local time in minutes, so the offset to the user's
