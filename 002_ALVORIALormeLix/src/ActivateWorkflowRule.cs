@@ -100,20 +100,20 @@ namespace ALVORIA.LormeLix
                             // a colon makes Split(':')[1] throw.
                             if (useroptions.GetAttributeValue<int>("timezonebias") == 0)
                             {
-                                string g = "";
+                                string gmtOffset = "";
                                 localContext.Trace("userinterfacename: " + tzd.Entities[0].GetAttributeValue<string>("userinterfacename"));
                                 debugMessage += "userinterfacename: " + tzd.Entities[0].GetAttributeValue<string>("userinterfacename") + "\n";
-                                g = tzd.Entities[0].GetAttributeValue<string>("userinterfacename").Split(' ')[0];
-                                g = g.Replace("(GMT", "").Replace(")", "");
-                                if (g != "")
+                                gmtOffset = tzd.Entities[0].GetAttributeValue<string>("userinterfacename").Split(' ')[0];
+                                gmtOffset = gmtOffset.Replace("(GMT", "").Replace(")", "");
+                                if (gmtOffset != "")
                                 {
-                                    if (g.StartsWith("+")) // East/Ost
+                                    if (gmtOffset.StartsWith("+")) // East/Ost
                                     {
-                                        offsetMinutes = (Convert.ToInt32(g.Split(':')[0]) * 60) + Convert.ToInt32(g.Split(':')[1]);
+                                        offsetMinutes = (Convert.ToInt32(gmtOffset.Split(':')[0]) * 60) + Convert.ToInt32(gmtOffset.Split(':')[1]);
                                     }
                                     else // West/West
                                     {
-                                        offsetMinutes = (Convert.ToInt32(g.Split(':')[0]) * 60) + (-Convert.ToInt32(g.Split(':')[1]));
+                                        offsetMinutes = (Convert.ToInt32(gmtOffset.Split(':')[0]) * 60) + (-Convert.ToInt32(gmtOffset.Split(':')[1]));
                                     }
                                 }
                             }
@@ -335,7 +335,7 @@ namespace ALVORIA.LormeLix
                                         }
                                         localContext.Trace("data count: " + data.Count);
                                         debugMessage += "data count: " + data.Count + "\n";
-                                        #region create cahild scheduler
+                                        #region create child scheduler
                                         Entity e_ChildScheduler = new Entity("alvoria_belmetix_scheduler");
                                         // The child name keeps the "tempscheduler_" prefix. That
                                         // prefix stops date recalculation, stops the reset to
@@ -355,7 +355,7 @@ namespace ALVORIA.LormeLix
                                         localContext.OrganizationService.Create(e_ChildScheduler);
                                         localContext.Trace("Scheduler (" + e_ChildScheduler.Attributes["alvoria_name"] + ") was created");
                                         debugMessage += "Scheduler (" + e_ChildScheduler.Attributes["alvoria_name"] + ") was created\n";
-                                        #endregion create cahild scheduler
+                                        #endregion create child scheduler
                                     }
                                     #endregion create temp scheduler with 200 records
                                 }
@@ -503,18 +503,18 @@ namespace ALVORIA.LormeLix
         {
             try
             {
-                QueryExpression query_query = new QueryExpression("alvoria_belmetix_scheduler");
-                query_query.ColumnSet = new ColumnSet(false);
-                query_query.Criteria = new FilterExpression();
-                query_query.Criteria.Conditions.Add(new ConditionExpression("statecode", ConditionOperator.Equal, 1));
-                query_query.Criteria.FilterOperator = LogicalOperator.And;
-                query_query.Criteria.Conditions.Add(new ConditionExpression("alvoria_name", ConditionOperator.Like, "tempscheduler_%"));
-                EntityCollection ec_query = localContext.OrganizationService.RetrieveMultiple(query_query);
-                if (ec_query.Entities.Count > 0)
+                QueryExpression tempSchedulerQuery = new QueryExpression("alvoria_belmetix_scheduler");
+                tempSchedulerQuery.ColumnSet = new ColumnSet(false);
+                tempSchedulerQuery.Criteria = new FilterExpression();
+                tempSchedulerQuery.Criteria.Conditions.Add(new ConditionExpression("statecode", ConditionOperator.Equal, 1));
+                tempSchedulerQuery.Criteria.FilterOperator = LogicalOperator.And;
+                tempSchedulerQuery.Criteria.Conditions.Add(new ConditionExpression("alvoria_name", ConditionOperator.Like, "tempscheduler_%"));
+                EntityCollection tempSchedulers = localContext.OrganizationService.RetrieveMultiple(tempSchedulerQuery);
+                if (tempSchedulers.Entities.Count > 0)
                 {
-                    foreach (Entity e_query in ec_query.Entities)
+                    foreach (Entity tempScheduler in tempSchedulers.Entities)
                     {
-                        localContext.OrganizationService.Delete(e_query.LogicalName, e_query.Id);
+                        localContext.OrganizationService.Delete(tempScheduler.LogicalName, tempScheduler.Id);
                     }
                 }
             }
