@@ -32,7 +32,7 @@ namespace Storage.CrmDataProvider.PluginBase
         /// int.MaxValue, so by default no depth is ever rejected; override MaxDepthFilter to set a
         /// real limit.
         /// </summary>
-        private readonly int _maxDepthFilter = 0x7FFFFFFF;
+        private readonly int _maxDepthFilter = int.MaxValue;
 
         /// <summary>
         /// Construtor da classe base
