@@ -20,7 +20,7 @@ namespace Storage.CrmDataProvider.PluginBase
         public ExecuteHandler(IOrganizationService serviceProvider, string inProductName = "Plugin")
         {
             // Product name must be set before the factory call, which reads ProductName.
-            _Setproduct(inProductName);
+            SetProductName(inProductName);
             // This overload performs no depth check.
             pluginManager = ContextManagement.PluginManagementFactory<T>(serviceProvider, this.ProductName, IsConfiguration);
         }
@@ -31,7 +31,7 @@ namespace Storage.CrmDataProvider.PluginBase
             {
                 // The tracing service fetched here is never used afterwards.
                 var tr = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
-                _Setproduct(inProductName);
+                SetProductName(inProductName);
                 pluginManager = ContextManagement.PluginManagementFactory<T>(serviceProvider, this.ProductName, IsConfiguration);
                 PluginManager.Information("Context Management Created is: " + pluginManager?.GetType().FullName);
                 PluginManager.Information("Plugin Name: " + this.GetType().FullName);
@@ -58,11 +58,11 @@ namespace Storage.CrmDataProvider.PluginBase
         /// <summary>
         /// Internal and virtual, so only this assembly can lower the depth limit.
         /// </summary>
-        internal virtual void SetMaxDepthFilter(int a) => _MaxDepthFilter = a;
+        internal virtual void SetMaxDepthFilter(int value) => _MaxDepthFilter = value;
         public string ProductName { get => _productName; }
-        private void _Setproduct(string a)
+        private void SetProductName(string productName)
         {
-            _productName = a;
+            _productName = productName;
         }
         public string DebugEntityName { get => _debugEntityName; set => _debugEntityName = value; }
         public T PluginManager { get => pluginManager; }
