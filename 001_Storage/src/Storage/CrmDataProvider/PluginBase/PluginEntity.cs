@@ -131,11 +131,11 @@ namespace Storage.CrmDataProvider.PluginBase
             queryEnt.ColumnSet = new ColumnSet(inAttributeName);
 
             // Executando e enviando para o dicionário
-            var lstEntities = this.PluginManagement.Service.RetrieveMultiple(queryEnt).Entities.FirstOrDefault();
+            var foundEntity = this.PluginManagement.Service.RetrieveMultiple(queryEnt).Entities.FirstOrDefault();
 
 
             // Null when no row matched.
-            var dicEntries = lstEntities?.Attributes;
+            var dicEntries = foundEntity?.Attributes;
 
             // The reloaded value is only returned; neither the source nor the custom attributes
             // are updated.
@@ -290,12 +290,12 @@ namespace Storage.CrmDataProvider.PluginBase
                 PluginManagement.Information("QUERY ON DEMAND: FETCH ATTRIBUTES");
                 // When DisablePluginCondition filters the row out, nothing is loaded and no error
                 // is raised.
-                var lstEntities = this.PluginManagement.Service.RetrieveMultiple(queryEnt).Entities.FirstOrDefault();
+                var foundEntity = this.PluginManagement.Service.RetrieveMultiple(queryEnt).Entities.FirstOrDefault();
 
 
                 // Fetched values go into the custom list, never into the source entity, so they
                 // are not written back to CRM; the key column, returned on every call, is set again.
-                var dicEntries = lstEntities?.Attributes;
+                var dicEntries = foundEntity?.Attributes;
 
                 // Inserir os atributos na classe
                 if (dicEntries != null)
