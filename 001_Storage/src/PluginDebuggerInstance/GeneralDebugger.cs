@@ -23,8 +23,8 @@ namespace PluginDebuggerInstance {
             {
                 Entity loglist;
                 int id = 0;
-                // 0x186A0 is 100000. The same number is hard-coded at the length check below and
-                // in addEntry, so all three must change together.
+                // 0x186A0 is 100000. The same number is hard-coded in addEntry, so both must change
+                // together.
                 int CharMaximum = 0x186A0; // = 100000; do not set this above 100,000 as there is an issue in displaying logstrings longer than that, messing up the overall order in the log-list
                 int logindex;
                 inPluginName += nameSuffix;
@@ -56,7 +56,7 @@ namespace PluginDebuggerInstance {
 
                     // If more than one chunk remains, a full chunk is taken. Otherwise the rest of
                     // the text is taken, so the last record may be shorter.
-                    if (inDebugmessage.Length > logindex + 100000) { //CharMaximum is an intended reducing the maximum logentry length to a value that allows to log the "stack trace" to the "alvoria_debuglog" entity / table.
+                    if (inDebugmessage.Length > logindex + CharMaximum) { //CharMaximum is an intended reducing the maximum logentry length to a value that allows to log the "stack trace" to the "alvoria_debuglog" entity / table.
                         loglist.Attributes.Add("alvoria_msg", inDebugmessage.ToString(logindex, CharMaximum));
                     }
                     else {
@@ -87,8 +87,8 @@ namespace PluginDebuggerInstance {
                     // The setting row is matched by its own name, and its linked engineering
                     // setting row is matched by the product name.
                     var query = new QueryExpression("alvoria_alvoria_engineering");
-                    LinkEntity l = query.AddLink("alvoria_alvoria_engineeringsetting_engineering", "alvoria_alvoria_engineeringid", "alvoria_alvoria_engineeringid");
-                    l.LinkCriteria.AddCondition("alvoria_name", ConditionOperator.Equal, productName);
+                    LinkEntity link = query.AddLink("alvoria_alvoria_engineeringsetting_engineering", "alvoria_alvoria_engineeringid", "alvoria_alvoria_engineeringid");
+                    link.LinkCriteria.AddCondition("alvoria_name", ConditionOperator.Equal, productName);
                     query.Criteria.AddCondition("alvoria_name", ConditionOperator.Equal, settingsName);
 
                     query.ColumnSet = new ColumnSet("alvoria_value");
