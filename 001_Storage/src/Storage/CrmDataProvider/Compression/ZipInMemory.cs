@@ -22,10 +22,9 @@ namespace Storage.CrmDataProvider.Compression
         public static MemoryStream Zip(MemoryStream inSource, string inEntryName = "content.txt", CompressionLevel compressionLevel = CompressionLevel.Optimal)
         {
             MemoryStream memoryStream = new MemoryStream();
-            ZipArchive zipArchive = null;
             // leaveOpen is true so the archive can be disposed, which writes the central
             // directory, without closing the returned stream.
-            using (zipArchive = new ZipArchive(memoryStream, ZipArchiveMode.Create, true))
+            using (ZipArchive zipArchive = new ZipArchive(memoryStream, ZipArchiveMode.Create, true))
             {
                 ZipArchiveEntry entry = zipArchive.CreateEntry(inEntryName, compressionLevel);
                 using (Stream zipEntryStream = entry.Open())
@@ -63,8 +62,7 @@ namespace Storage.CrmDataProvider.Compression
             var inputStream = new MemoryStream(inputData);
 
             //Actual unzip
-            ZipArchive dZip = null;
-            using (dZip = new ZipArchive(inputStream, ZipArchiveMode.Read, false))
+            using (ZipArchive dZip = new ZipArchive(inputStream, ZipArchiveMode.Read, false))
             {
                 foreach (ZipArchiveEntry filePart in dZip.Entries)
                 {
