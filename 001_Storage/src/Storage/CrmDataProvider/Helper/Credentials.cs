@@ -85,18 +85,18 @@ namespace Storage.CrmDataProvider.Helper
                 if (username.Contains(@"\"))
                 {
                     //Domain\User
-                    uName = username.Split(@"\".ToCharArray())[1].ToString();
+                    uName = username.Split(@"\".ToCharArray())[1];
                     // The first part becomes the domain and the second the user name: "A\b" gives
                     // domain "A" and name "b". Any parts after the second are dropped.
-                    uDomain = username.Split(@"\".ToCharArray())[0].ToString();
+                    uDomain = username.Split(@"\".ToCharArray())[0];
                 }
                 else if (username.Contains("@"))
                 {
                     //sAMAccountName@Domain
-                    uDomain = username.Split("@".ToCharArray())[1].ToString();
+                    uDomain = username.Split("@".ToCharArray())[1];
                     // The part before the at sign becomes the name and the part after it the
                     // domain: "x@y" gives name "x" and domain "y".
-                    uName = username.Split("@".ToCharArray())[0].ToString();
+                    uName = username.Split("@".ToCharArray())[0];
                 }
             }
             else
