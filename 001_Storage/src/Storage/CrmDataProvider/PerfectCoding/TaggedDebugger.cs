@@ -52,8 +52,8 @@ namespace Storage.CrmDataProvider.PerfectCoding
 				do
 				{
 					slot = inst;
-					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine)System.Delegate.Combine(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine>(ref this.OnWriteLogLineEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine updated = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine)System.Delegate.Combine(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine>(ref this.OnWriteLogLineEvent, updated, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
@@ -66,8 +66,8 @@ namespace Storage.CrmDataProvider.PerfectCoding
 				do
 				{
 					slot = inst;
-					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine)System.Delegate.Remove(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine>(ref this.OnWriteLogLineEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine updated = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine)System.Delegate.Remove(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLine>(ref this.OnWriteLogLineEvent, updated, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
@@ -82,8 +82,8 @@ namespace Storage.CrmDataProvider.PerfectCoding
 				do
 				{
 					slot = inst;
-					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension)System.Delegate.Combine(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension>(ref this.OnWriteLogLineExtensionEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension updated = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension)System.Delegate.Combine(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension>(ref this.OnWriteLogLineExtensionEvent, updated, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
@@ -94,8 +94,8 @@ namespace Storage.CrmDataProvider.PerfectCoding
 				do
 				{
 					slot = inst;
-					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension)System.Delegate.Remove(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension>(ref this.OnWriteLogLineExtensionEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension updated = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension)System.Delegate.Remove(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogLineExtension>(ref this.OnWriteLogLineExtensionEvent, updated, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
@@ -110,8 +110,8 @@ namespace Storage.CrmDataProvider.PerfectCoding
 				do
 				{
 					slot = inst;
-					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject)System.Delegate.Combine(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject>(ref this.OnWriteLogObjectEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject updated = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject)System.Delegate.Combine(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject>(ref this.OnWriteLogObjectEvent, updated, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
@@ -122,8 +122,8 @@ namespace Storage.CrmDataProvider.PerfectCoding
 				do
 				{
 					slot = inst;
-					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject)System.Delegate.Remove(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject>(ref this.OnWriteLogObjectEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject updated = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject)System.Delegate.Remove(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObject>(ref this.OnWriteLogObjectEvent, updated, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
@@ -138,8 +138,8 @@ namespace Storage.CrmDataProvider.PerfectCoding
 				do
 				{
 					slot = inst;
-					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension)System.Delegate.Combine(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension>(ref this.OnWriteLogObjectExtensionEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension updated = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension)System.Delegate.Combine(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension>(ref this.OnWriteLogObjectExtensionEvent, updated, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
@@ -150,8 +150,8 @@ namespace Storage.CrmDataProvider.PerfectCoding
 				do
 				{
 					slot = inst;
-					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension value2 = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension)System.Delegate.Remove(slot, value);
-					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension>(ref this.OnWriteLogObjectExtensionEvent, value2, slot);
+					Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension updated = (Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension)System.Delegate.Remove(slot, value);
+					inst = System.Threading.Interlocked.CompareExchange<Storage.CrmDataProvider.PerfectCoding.Debugger.WriteLogObjectExtension>(ref this.OnWriteLogObjectExtensionEvent, updated, slot);
 				}
 				while ((object)inst != (object)slot);
 			}
@@ -331,15 +331,15 @@ namespace Storage.CrmDataProvider.PerfectCoding
 				// property makes the call on the returned property throw.
 				case ("System.ServiceModel.FaultException`1[Microsoft.Xrm.Sdk.OrganizationServiceFault]"):
 					object errorInfo = null;
-					PropertyInfo myPropInfo1;
-					myPropInfo1 = inException.GetType().GetProperty("Detail", BindingFlags.Instance | BindingFlags.Public);
-					if (myPropInfo1 != null)
-						errorInfo = myPropInfo1.GetValue(inException, null);
+					PropertyInfo propInfo;
+					propInfo = inException.GetType().GetProperty("Detail", BindingFlags.Instance | BindingFlags.Public);
+					if (propInfo != null)
+						errorInfo = propInfo.GetValue(inException, null);
 					errorstring = string.Empty;
 					if (errorInfo != null)
 					{
-						myPropInfo1 = errorInfo.GetType().GetProperty("Message", BindingFlags.Instance | BindingFlags.Public);
-						errorstring = errorstring + "***" + myPropInfo1.GetValue(errorInfo, null).ToString();
+						propInfo = errorInfo.GetType().GetProperty("Message", BindingFlags.Instance | BindingFlags.Public);
+						errorstring = errorstring + "***" + propInfo.GetValue(errorInfo, null).ToString();
 					}
 					else
 						errorstring += "***(NO DETAIL)";
@@ -348,10 +348,10 @@ namespace Storage.CrmDataProvider.PerfectCoding
 					WriteToTargets(debug);
 					break;
 				case ("System.ServiceModel.FaultException`1[System.ServiceModel.ExceptionDetail]"):
-					myPropInfo1 = inException.GetType().GetProperty("HResult", BindingFlags.Instance | BindingFlags.Public);
-					if (myPropInfo1 != null)
+					propInfo = inException.GetType().GetProperty("HResult", BindingFlags.Instance | BindingFlags.Public);
+					if (propInfo != null)
 					{
-						Object myResult = myPropInfo1.GetValue(inException, null);
+						Object myResult = propInfo.GetValue(inException, null);
 						if (myResult != null)
 						{
 							errorstring = errorstring + "***HResult:" + myResult.ToString();
