@@ -36,7 +36,7 @@ namespace Storage.Plugins
 		{
 			// The worker constructor runs the whole pipeline and calls back into ExecutePlugin.
 			// The instance is not used after that.
-			DefaultWorker<PluginDataTI> inWP = new DefaultWorker<PluginDataTI>(serviceProvider, ExecutePlugin, System.Reflection.MethodBase.GetCurrentMethod().Name); // instance for the general framework
+			new DefaultWorker<PluginDataTI>(serviceProvider, ExecutePlugin, System.Reflection.MethodBase.GetCurrentMethod().Name); // instance for the general framework
 		}
 
 		public void ExecutePlugin(DefaultWorker<PluginDataTI> inWP)
@@ -348,11 +348,11 @@ namespace Storage.Plugins
 									{
 										inWP.Debugger?.Information("dictColumns != null " + dictColumns.ToString());
 										FilterExpression excludeFe = new FilterExpression(LogicalOperator.Or);
-										FilterExpression exclude2 = excludeFe.AddFilter(LogicalOperator.And);
+										FilterExpression unlistedEntitiesFilter = excludeFe.AddFilter(LogicalOperator.And);
 
 										foreach (var pTyped in dictColumns)
 										{
-											exclude2.AddCondition("entityname", ConditionOperator.NotEqual, pTyped.Key);
+											unlistedEntitiesFilter.AddCondition("entityname", ConditionOperator.NotEqual, pTyped.Key);
 
 											var filterCallerNumber = new FilterExpression(LogicalOperator.And);
 											filterCallerNumber.AddCondition("entityname", ConditionOperator.Equal, pTyped.Key);
@@ -679,9 +679,9 @@ namespace Storage.Plugins
 								inWP.Debugger?.Information($"{p.Key}: {p.Value?.GetType()}");
 								if (p.Value != null)
 								{
-									foreach (var p2 in p.Value.GetType().GetProperties())
+									foreach (var property in p.Value.GetType().GetProperties())
 									{
-										inWP.Debugger?.Information($"{p2.Name}: {p2.GetValue(p.Value)}");
+										inWP.Debugger?.Information($"{property.Name}: {property.GetValue(p.Value)}");
 									}
 								}
 								inWP.Debugger?.Information("*************p************");
@@ -783,20 +783,20 @@ namespace Storage.Plugins
 					node.ParentNode.RemoveChild(node);
 				}
 
-				XmlAttribute attr3 = docIn.CreateAttribute("name");
-				attr3.Value = "phonenumberId";
+				XmlAttribute attrName = docIn.CreateAttribute("name");
+				attrName.Value = "phonenumberId";
 
-				XmlAttribute attr4 = docIn.CreateAttribute("aggregate");
-				attr4.Value = "countcolumn";
+				XmlAttribute attrAggregate = docIn.CreateAttribute("aggregate");
+				attrAggregate.Value = "countcolumn";
 
-				XmlAttribute attr5 = docIn.CreateAttribute("alias");
-				attr5.Value = "NumberOfRolePlayers";
+				XmlAttribute attrAlias = docIn.CreateAttribute("alias");
+				attrAlias.Value = "NumberOfRolePlayers";
 
 				XmlElement nodeTemp = docIn.CreateElement("attribute");
 
-				nodeTemp.Attributes.Append(attr3);
-				nodeTemp.Attributes.Append(attr4);
-				nodeTemp.Attributes.Append(attr5);
+				nodeTemp.Attributes.Append(attrName);
+				nodeTemp.Attributes.Append(attrAggregate);
+				nodeTemp.Attributes.Append(attrAlias);
 
 				((XmlElement)(docIn.GetElementsByTagName("fetch")[0])).GetElementsByTagName("entity")[0].AppendChild(nodeTemp);
 			}
@@ -1227,11 +1227,11 @@ namespace Storage.Plugins
 			{
 				listResult = new List<string>();
 				inWP.Debugger?.Information("parm: " + inEntityString);
-				string strControlFlowValParameters1 = inWP.PluginManager[MethodBase.GetCurrentMethod().Name];
-				inWP.Debugger?.Information("val(0): " + strControlFlowValParameters1);
+				string strPhoneFieldsConfig = inWP.PluginManager[MethodBase.GetCurrentMethod().Name];
+				inWP.Debugger?.Information("val(0): " + strPhoneFieldsConfig);
 				// A missing parameter is treated as a configuration error rather than as an empty
 				// list, so it reaches the catch below.
-				if (string.IsNullOrWhiteSpace(strControlFlowValParameters1))
+				if (string.IsNullOrWhiteSpace(strPhoneFieldsConfig))
 				{
 					throw new System.Exception("fetching params from CRM did not work");
 				}
@@ -1239,7 +1239,7 @@ namespace Storage.Plugins
 				XmlDocument docConfig = new XmlDocument();
 				try
 				{
-					docConfig.LoadXml(strControlFlowValParameters1);
+					docConfig.LoadXml(strPhoneFieldsConfig);
 				}
 				catch (System.Exception ex)
 				{
