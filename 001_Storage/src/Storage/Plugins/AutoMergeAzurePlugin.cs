@@ -50,10 +50,8 @@ namespace Storage.Plugins
             // The OR filter matches any of the five setting names; the switch below compares names
             // in lower case.
             var filterGlobalSetting = new FilterExpression(LogicalOperator.Or);
-            var condition = new ConditionExpression("alvoria_name", ConditionOperator.Equal, "DebugFlagAzureMerge");
-            var condition2 = new ConditionExpression("alvoria_name", ConditionOperator.Equal, "ExecutionDelayAzureMerge");
-            filterGlobalSetting.AddCondition(condition);
-            filterGlobalSetting.AddCondition(condition2);
+            filterGlobalSetting.AddCondition(new ConditionExpression("alvoria_name", ConditionOperator.Equal, "DebugFlagAzureMerge"));
+            filterGlobalSetting.AddCondition(new ConditionExpression("alvoria_name", ConditionOperator.Equal, "ExecutionDelayAzureMerge"));
 
             filterGlobalSetting.AddCondition("alvoria_name", ConditionOperator.Equal, "AzureServiceName");
             filterGlobalSetting.AddCondition("alvoria_name", ConditionOperator.Equal, "UseNewPushRequestOn");
@@ -165,21 +163,20 @@ namespace Storage.Plugins
             inWP.Tag = proxyExtractor;
             proxyExtractor.localDebugger = inWP.Debugger;
             var callUrl = string.Empty;
-            var reply = string.Empty;
-            WebClient client;
-            string reply1;
-            WebClient client1;
-            string reply2;
-            WebClient client2;
-            byte[] pushData;
-            byte[] pushData1;
+            var pushReply = string.Empty;
+            WebClient pushClient;
+            string documentReply;
+            WebClient documentClient;
+            string retryReply;
+            WebClient retryClient;
+            byte[] documentReplyData;
+            byte[] retryReplyData;
             string otherService;
-            WebClient client3;
-            StreamReader strReader;
+            WebClient serviceClient;
             var sb = default(StringBuilder);
             var guidRoleId = Guid.Empty;
-            byte[] pushDataData;
-            byte[] pushDataData1;
+            byte[] pushReplyData;
+            byte[] serviceReplyData;
 
             try
             {
@@ -292,18 +289,18 @@ namespace Storage.Plugins
                                             throw new InvalidPluginExecutionException("Relative video url does not resolve to the configured endpoint - " + callUrl);
                                         }
                                         inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Starting to building call request - " + callUrl);
-                                        client = new KeepAliveWebClient();
+                                        pushClient = new KeepAliveWebClient();
                                         try
                                         {
                                             inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Just set WebClient");
-                                            pushDataData = client.DownloadData(callUrl);
-                                            reply = System.Text.Encoding.UTF8.GetString(pushDataData);
-                                            inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Call tp URL Finished.  URL  - " + callUrl + " Reply  - " + (reply.Substring(0, (reply.Length > 250) ? 250 : reply.Length)));
+                                            pushReplyData = pushClient.DownloadData(callUrl);
+                                            pushReply = System.Text.Encoding.UTF8.GetString(pushReplyData);
+                                            inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Call tp URL Finished.  URL  - " + callUrl + " Reply  - " + (pushReply.Substring(0, (pushReply.Length > 250) ? 250 : pushReply.Length)));
                                         }
                                         finally
                                         {
-                                            if (client != null)
-                                                ((IDisposable)client).Dispose();
+                                            if (pushClient != null)
+                                                pushClient.Dispose();
                                         }
                                         // The document call reuses the already-extended URL with
                                         // "&docid=" added, so the base needs an existing query
@@ -312,35 +309,35 @@ namespace Storage.Plugins
                                         {
                                             callUrl = callUrl + "&docid=" + _entityId;
                                             inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Starting to building document call request - " + callUrl);
-                                            client1 = new KeepAliveWebClient();
+                                            documentClient = new KeepAliveWebClient();
                                             try
                                             {
                                                 inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Just set WebClient");
-                                                pushData = client1.DownloadData(callUrl);
-                                                reply1 = System.Text.Encoding.UTF8.GetString(pushData);
-                                                inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Call tp URL Finished.  URL  - " + callUrl + " Reply  - " + (reply1.Substring(0, (reply1.Length > 250) ? 250 : reply1.Length)));
+                                                documentReplyData = documentClient.DownloadData(callUrl);
+                                                documentReply = System.Text.Encoding.UTF8.GetString(documentReplyData);
+                                                inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Call tp URL Finished.  URL  - " + callUrl + " Reply  - " + (documentReply.Substring(0, (documentReply.Length > 250) ? 250 : documentReply.Length)));
                                             }
                                             finally
                                             {
-                                                if (client1 != null)
-                                                    ((IDisposable)client1).Dispose();
+                                                if (documentClient != null)
+                                                    documentClient.Dispose();
                                             }
                                         }
                                     }
                                     catch (WebException we)
                                     {
                                         inWP.Debugger?.Information($@"About to call WebException - {we.Message}");
-                                        client2 = new KeepAliveWebClient();
+                                        retryClient = new KeepAliveWebClient();
                                         try
                                         {
-                                            pushData1 = client2.DownloadData(callUrl);
-                                            reply2 = System.Text.Encoding.UTF8.GetString(pushData1);
-                                            inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Retry call to URL Finished.  URL  - " + callUrl + " Reply  - " + (reply2.Substring(0, (reply2.Length > 250) ? 250 : reply2.Length)));
+                                            retryReplyData = retryClient.DownloadData(callUrl);
+                                            retryReply = System.Text.Encoding.UTF8.GetString(retryReplyData);
+                                            inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Retry call to URL Finished.  URL  - " + callUrl + " Reply  - " + (retryReply.Substring(0, (retryReply.Length > 250) ? 250 : retryReply.Length)));
                                         }
                                         finally
                                         {
-                                            if (client2 != null)
-                                                ((IDisposable)client2).Dispose();
+                                            if (retryClient != null)
+                                                retryClient.Dispose();
                                         }
                                     }
                
@@ -362,8 +359,8 @@ namespace Storage.Plugins
                             }
                             // Splitting on '~' with empty entries removed drops the trailing
                             // separator added during settings load.
-                            var params1 = otherService.Split(new[] { "~" }, StringSplitOptions.RemoveEmptyEntries);
-                            foreach (var addressEntry in params1)
+                            var serviceAddresses = otherService.Split(new[] { "~" }, StringSplitOptions.RemoveEmptyEntries);
+                            foreach (var addressEntry in serviceAddresses)
                             {
                                 inWP.Debugger?.Information("Starting to push out to other service - " + addressEntry.ToString());
 
@@ -388,16 +385,16 @@ namespace Storage.Plugins
 
                                     try
                                     {
-                                        client3 = new KeepAliveWebClient();
+                                        serviceClient = new KeepAliveWebClient();
                                         try
                                         {
-                                            pushDataData1 = client3.DownloadData(callingUrl);
-                                            var reply4 = System.Text.Encoding.UTF8.GetString(pushDataData1);
-                                            inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Call tp URL Finished.  URL  - " + addressEntry + " Reply  - " + (reply4.Substring(0, (reply4.Length > 250) ? 250 : reply4.Length)));
+                                            serviceReplyData = serviceClient.DownloadData(callingUrl);
+                                            var serviceReply = System.Text.Encoding.UTF8.GetString(serviceReplyData);
+                                            inWP.Debugger?.Information((DateTime.Now.ToString("O")) + " - Call tp URL Finished.  URL  - " + addressEntry + " Reply  - " + (serviceReply.Substring(0, (serviceReply.Length > 250) ? 250 : serviceReply.Length)));
                                         }
                                         finally
                                         {
-                                            ((IDisposable)client3).Dispose();
+                                            serviceClient.Dispose();
                                         }
                                     }
                                     catch (WebException ex)
