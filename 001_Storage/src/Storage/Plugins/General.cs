@@ -48,10 +48,10 @@ namespace Storage.Plugins
             int iCounter = 0;
             // Offset into the debug text of the chunk being written; it advances by 100000 each
             // pass, so a 250000-character message gives chunks at 0, 100000 and 200000.
-            int iCounter2 = 0;
+            int iChunkOffset = 0;
             inPluginName = inPluginName + nameSuffix;
             // An empty message creates no record at all, but the builder is still cleared below.
-            while (iCounter2 < inDebugmessage.Length)
+            while (iChunkOffset < inDebugmessage.Length)
             {
                 //This is the structure of the Logging entity
                 Entity entlog = new Entity("new_debugging");
@@ -82,14 +82,14 @@ namespace Storage.Plugins
                 entlog.Attributes.Add("new_requestid", inrequestID.ToString());
                 // The last chunk takes only what is left, so ToString never reads past the end of
                 // the builder.
-                if (inDebugmessage.Length > iCounter2 + 100000)
-                    entlog.Attributes.Add("new_value", inDebugmessage.ToString(iCounter2, 100000));
+                if (inDebugmessage.Length > iChunkOffset + 100000)
+                    entlog.Attributes.Add("new_value", inDebugmessage.ToString(iChunkOffset, 100000));
                 else
-                    entlog.Attributes.Add("new_value", inDebugmessage.ToString(iCounter2, inDebugmessage.Length - iCounter2));
+                    entlog.Attributes.Add("new_value", inDebugmessage.ToString(iChunkOffset, inDebugmessage.Length - iChunkOffset));
                 //This is the create log entity function
                 inservice.Create(entlog);
                 //Counter for the 100.000 characters block
-                iCounter2 = iCounter2 + 100000;
+                iChunkOffset = iChunkOffset + 100000;
                 //Counter for the split of Debugger into files this is important for writing the log file name
                 iCounter++;
             }
@@ -217,7 +217,6 @@ namespace Storage.Plugins
 
             // Rewind so the compressed bytes are read from the start.
             ms.Position = 0;
-            var outStream = new MemoryStream();
 
             byte[] compressed = new byte[ms.Length];
             ms.Read(compressed, 0, compressed.Length);
