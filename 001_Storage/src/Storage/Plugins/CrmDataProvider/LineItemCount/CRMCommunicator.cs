@@ -20,7 +20,7 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
         private List<Mainsettings> MainSettings;
         private IServiceProvider ServiceProvider;
 
-        private Guid guid;
+        private Guid requestId;
         /// <summary>
         /// Stays empty until set, so settings created by UpdateSettingsKey point at an empty
         /// product id unless the caller assigns it first.
@@ -33,7 +33,7 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
                                IServiceProvider inServiceProvider)
         {
             this.service = inIService;
-            guid = inRequestID;
+            requestId = inRequestID;
             this.MainSettings = inMainSettings;
             this.ServiceProvider = inServiceProvider;
         }
@@ -65,7 +65,7 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
         public string GetSettingFromCRM(string settingName, string defaultReturnValue, bool searchForSplitValues, string product = "RecordCounter")
         {
             IDebugger debugger = null;
-            if (Debugger.DebuggingIsActive) debugger = Debugger.PluginDebugger(guid).MethodEnter(MethodBase.GetCurrentMethod()); ; 
+            if (Debugger.DebuggingIsActive) debugger = Debugger.PluginDebugger(requestId).MethodEnter(MethodBase.GetCurrentMethod()); ; 
             string InnerTrace = string.Empty;
 
             int i;
@@ -166,7 +166,7 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
         private string GetSettingInternal(string name, string defaultValue, string product)
         {
             IDebugger debugger = null;
-            if (Debugger.DebuggingIsActive) debugger = Debugger.PluginDebugger(guid).MethodEnter(MethodBase.GetCurrentMethod());
+            if (Debugger.DebuggingIsActive) debugger = Debugger.PluginDebugger(requestId).MethodEnter(MethodBase.GetCurrentMethod());
             #region Hämta ett setting
 
             #region new linked query
@@ -184,10 +184,10 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
                 // a name containing % or _ would match more than one setting.
                 conditionSetting.Operator = Microsoft.Xrm.Sdk.Query.ConditionOperator.Like;
                 conditionSetting.Values.Add(name);
-                Microsoft.Xrm.Sdk.Query.ConditionExpression conditionGuid = new ConditionExpression();
-                conditionGuid.AttributeName = "df4ts_name";
-                conditionGuid.Operator = ConditionOperator.Like;
-                conditionGuid.Values.Add(product);
+                Microsoft.Xrm.Sdk.Query.ConditionExpression conditionProduct = new ConditionExpression();
+                conditionProduct.AttributeName = "df4ts_name";
+                conditionProduct.Operator = ConditionOperator.Like;
+                conditionProduct.Values.Add(product);
                 Microsoft.Xrm.Sdk.Query.ConditionExpression conditionActive = new ConditionExpression();
                 conditionActive.AttributeName = "statuscode";
                 // statuscode is numeric; 1 is the status reason "Active".
@@ -202,7 +202,7 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
                 Microsoft.Xrm.Sdk.Query.FilterExpression filterLink = new Microsoft.Xrm.Sdk.Query.FilterExpression();
                 // Product name and active status are tested on the linked product record, not on
                 // the setting itself.
-                filterLink.Conditions.Add(conditionGuid);
+                filterLink.Conditions.Add(conditionProduct);
                 filterLink.Conditions.Add(conditionActive);
 
                 querylinkedSetting = new Microsoft.Xrm.Sdk.Query.QueryExpression();
@@ -309,7 +309,7 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
         public bool UpdateSettingsKey(string setName, string value)
         {
             IDebugger debugger = null;
-            if (Debugger.DebuggingIsActive) debugger = Debugger.PluginDebugger(guid).MethodEnter(MethodBase.GetCurrentMethod());
+            if (Debugger.DebuggingIsActive) debugger = Debugger.PluginDebugger(requestId).MethodEnter(MethodBase.GetCurrentMethod());
             string InnerTrace = string.Empty;
             bool returnValue = false;
 
@@ -395,20 +395,20 @@ namespace Storage.Plugins.CrmDataProvider.LineItemCount
         public string Fetch(string fetch,bool throwError = false)
         {
             IDebugger debugger = null;
-            if (Debugger.DebuggingIsActive) debugger = Debugger.PluginDebugger(guid).MethodEnter(MethodBase.GetCurrentMethod());
+            if (Debugger.DebuggingIsActive) debugger = Debugger.PluginDebugger(requestId).MethodEnter(MethodBase.GetCurrentMethod());
             string InnerTrace = string.Empty;
             string result = null;
             try
             {
                 if (Debugger.DebuggingIsActive && debugger != null) debugger.Information("Fetch: " + fetch);
-                Microsoft.Crm.Sdk.Messages.ExecuteFetchRequest updateSettings = new Microsoft.Crm.Sdk.Messages.ExecuteFetchRequest();
-                updateSettings.FetchXml = fetch;
-                Microsoft.Crm.Sdk.Messages.ExecuteFetchResponse r;
-                 r = (Microsoft.Crm.Sdk.Messages.ExecuteFetchResponse)this.service.Execute(updateSettings);
+                Microsoft.Crm.Sdk.Messages.ExecuteFetchRequest fetchRequest = new Microsoft.Crm.Sdk.Messages.ExecuteFetchRequest();
+                fetchRequest.FetchXml = fetch;
+                Microsoft.Crm.Sdk.Messages.ExecuteFetchResponse fetchResponse;
+                 fetchResponse = (Microsoft.Crm.Sdk.Messages.ExecuteFetchResponse)this.service.Execute(fetchRequest);
 
-                if (r != null && !string.IsNullOrEmpty(r.FetchXmlResult)) 
+                if (fetchResponse != null && !string.IsNullOrEmpty(fetchResponse.FetchXmlResult)) 
                 {
-                    result = r.FetchXmlResult;
+                    result = fetchResponse.FetchXmlResult;
                     if (Debugger.DebuggingIsActive && debugger != null) debugger.Information("Fetch result: " + result);
                 }
                 else
