@@ -11,7 +11,7 @@ namespace Storage.Plugins.CheckLicense
         /// Debug output of an input parameter holding an entity: one line per attribute. Any other
         /// value throws, which AnalyseALVORIAName logs.
         /// </summary>
-        private void InitCrmProducts(DefaultWorker<ManagedConnection> inWP, KeyValuePair<string, object> inParameter)
+        private void DebugEntityParameter(DefaultWorker<ManagedConnection> inWP, KeyValuePair<string, object> inParameter)
         {
             foreach (var attribute in ((Entity)inParameter.Value).Attributes)
             {
@@ -22,7 +22,7 @@ namespace Storage.Plugins.CheckLicense
         /// <summary>
         /// Debug output of a shared variable: its type.
         /// </summary>
-        private void EntityModifier(DefaultWorker<ManagedConnection> inWP, KeyValuePair<string, object> inVariable)
+        private void DebugSharedVariable(DefaultWorker<ManagedConnection> inWP, KeyValuePair<string, object> inVariable)
         {
             inWP.Debugger?.Information(inVariable.Key + " is " + inVariable.Value?.GetType().FullName);
         }

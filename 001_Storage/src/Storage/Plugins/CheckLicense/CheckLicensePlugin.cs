@@ -363,7 +363,7 @@ namespace Storage.Plugins.CheckLicense
                     // attached.
                     if (lookFor["name"].found && inWP.Debugger != null)
                     {
-                        FetchAnalysis.AnalyseALVORIAName(inWP, InitCrmProducts, EntityModifier, 200);
+                        FetchAnalysis.AnalyseALVORIAName(inWP, DebugEntityParameter, DebugSharedVariable, 200);
                     }
 
                 }
@@ -396,7 +396,7 @@ namespace Storage.Plugins.CheckLicense
             string strReturn = "";
             // This stays true until the role map is built. It decides between the error element
             // and the report element, and it is the inverted return value.
-            bool buildinTonRel4 = true;
+            bool reportFailed = true;
             try
             {
                 StringBuilder retHTML = new StringBuilder();
@@ -486,7 +486,7 @@ namespace Storage.Plugins.CheckLicense
                         inWP.Debugger?.Error("CheckLicensePlugin._CommandCountUserInfo userRolesHTML unreachable: " + ex?.Message);
                         throw new Exception("CheckLicensePlugin._CommandCountUserInfo userRolesHTML unreachable: " + ex?.Message, ex);
                     }
-                    buildinTonRel4 = false;
+                    reportFailed = false;
                 }
                 catch (Exception ex)
                 {
@@ -499,7 +499,7 @@ namespace Storage.Plugins.CheckLicense
                 retHTML.Append(StringResources.GetString(-1797633167) + _ReturnElementName + StringResources.GetString(-1797633182));
                 retHTML.Append(StringResources.GetString(-1797633172) + _CommandCountUserInfo + StringResources.GetString(-1797633192));
 
-                if (buildinTonRel4)
+                if (reportFailed)
                 {
                     retHTML.Append(StringResources.GetString(-1797633211) + General.GetXmlEncodedString(strReturn, false) + StringResources.GetString(-1797633225));
                 }
@@ -516,7 +516,7 @@ namespace Storage.Plugins.CheckLicense
 
                 retHTML.Append(StringResources.GetString(-1797633129));
 
-                ((EntityCollection)inWP.PluginManager.Context.OutputParameters["BusinessEntityCollection"]).Entities[0].Attributes[StringResources.GetString(-1797633948)] = (object)(retHTML.ToString());
+                ((EntityCollection)inWP.PluginManager.Context.OutputParameters["BusinessEntityCollection"]).Entities[0].Attributes[StringResources.GetString(-1797633948)] = retHTML.ToString();
 
                 inWP.Debugger?.Information("CountUserHTML3:" + retHTML?.Length);
             }
@@ -526,8 +526,8 @@ namespace Storage.Plugins.CheckLicense
                 throw new Exception("GetBuildinTonReliability4Staff" + ex?.Message, ex);
             }
 
-            inWP.Debugger?.Information("vor !BuildinTonReliability4Staff2" + (!buildinTonRel4).ToString());
-            return !buildinTonRel4;
+            inWP.Debugger?.Information("vor !BuildinTonReliability4Staff2" + (!reportFailed).ToString());
+            return !reportFailed;
         }
 
 
@@ -551,10 +551,10 @@ namespace Storage.Plugins.CheckLicense
             Dictionary<string, string> moreProps = new Dictionary<string, string>();
             try
             {
-                XmlNodeList getLicenseCheckApi = xmlDocument.GetElementsByTagName("tenantIdentifierOrAADGuid");
-                if (getLicenseCheckApi.Count > 0 && !string.IsNullOrWhiteSpace(getLicenseCheckApi[0].InnerText))
+                XmlNodeList tenantNodes = xmlDocument.GetElementsByTagName("tenantIdentifierOrAADGuid");
+                if (tenantNodes.Count > 0 && !string.IsNullOrWhiteSpace(tenantNodes[0].InnerText))
                 {
-                    string tmlBaseUrl = getLicenseCheckApi[0].InnerText;
+                    string tmlBaseUrl = tenantNodes[0].InnerText;
 
                     XmlNodeList xl = xmlDocument.GetElementsByTagName(StringResources.GetString(-1797629387));
                     if (xl != null && xl.Count > 0 && !string.IsNullOrWhiteSpace(xl[0].InnerText))
@@ -631,21 +631,21 @@ namespace Storage.Plugins.CheckLicense
                                         object jssObj = jss.DeserializeObject(s);
                                         if (jssObj is Dictionary<string, object>)
                                         {
-                                            Dictionary<string, object> t1 = (Dictionary<string, object>)jssObj;
+                                            Dictionary<string, object> jsonObject = (Dictionary<string, object>)jssObj;
                                             // A single-key object such as {"error":{...}} is
                                             // unwrapped to its inner object. Objects with several
                                             // keys are used as they are. For an array, the first
                                             // element is used.
-                                            if (t1.Count == 1)
+                                            if (jsonObject.Count == 1)
                                             {
-                                                idObj = t1.Values.First() as Dictionary<string, object>;
+                                                idObj = jsonObject.Values.First() as Dictionary<string, object>;
                                             }
                                             else
-                                                idObj = t1;
+                                                idObj = jsonObject;
                                         }
-                                        else if (jssObj is object[] os)
+                                        else if (jssObj is object[] jsonArray)
                                         {
-                                            idObj = (Dictionary<string, object>)os[0];
+                                            idObj = (Dictionary<string, object>)jsonArray[0];
                                         }
 
                                         if (idObj != null)
@@ -754,7 +754,7 @@ namespace Storage.Plugins.CheckLicense
 
             string ret = retHTML.ToString();
             inWP.Debugger?.Information("CheckLicensePlugin.CheckTMLBase 4.3 test: " + ret);
-            ((EntityCollection)inWP.PluginManager.Context.OutputParameters["BusinessEntityCollection"]).Entities[0].Attributes[StringResources.GetString(-1797633948)] = (object)(ret);
+            ((EntityCollection)inWP.PluginManager.Context.OutputParameters["BusinessEntityCollection"]).Entities[0].Attributes[StringResources.GetString(-1797633948)] = ret;
 
             inWP.Debugger?.Information("CheckLicensePlugin.CheckTMLBase 4.5");
         }
