@@ -135,8 +135,8 @@ namespace Storage.Plugins.Common
         /// </summary>
         public static void FindCondition<T>(DefaultWorker<T> inWP, Dictionary<String, strConditions> dicConditions, Func<QueryExpression, Boolean> inFilterQuery = null)
         {
-            var tmpItemsFFetch = inWP.PluginManager.Context.InputParameters.Where(w => w.Value != null);
-            foreach (var tmpItem in tmpItemsFFetch)
+            var tmpItemsWithValue = inWP.PluginManager.Context.InputParameters.Where(w => w.Value != null);
+            foreach (var tmpItem in tmpItemsWithValue)
             {
                 try
                 {
@@ -144,11 +144,11 @@ namespace Storage.Plugins.Common
                     var tmpQ = tmpItem.Value as QueryExpression;
                     if (tmpQ == null)
                     {
-                        if (tmpItem.Value is FetchExpression tmpS)
+                        if (tmpItem.Value is FetchExpression tmpFetch)
                         {
                             var tmpResponse = inWP.PluginManager.Service.Execute(new FetchXmlToQueryExpressionRequest
                             {
-                                FetchXml = tmpS.Query
+                                FetchXml = tmpFetch.Query
                             }) as FetchXmlToQueryExpressionResponse;
 
                             tmpQ = tmpResponse?.Query;
