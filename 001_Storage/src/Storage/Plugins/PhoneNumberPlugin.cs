@@ -93,14 +93,14 @@ namespace Storage.Plugins
 										throw new System.Exception("Attribute must be specified " + strAttribute);
 									}
 
-									List<Guid> lRequestedCallerNumbers = new List<Guid>();
+									List<Guid> lRequestedRecordIds = new List<Guid>();
 									// All ids are parsed before any record is touched, so a single
 									// bad GUID rejects the whole list without partial processing.
 									foreach (XmlNode xNodeId in x.GetElementsByTagName("param")[0].ChildNodes)
 									{
 										try
 										{
-											lRequestedCallerNumbers.Add(new Guid(xNodeId.InnerText));
+											lRequestedRecordIds.Add(new Guid(xNodeId.InnerText));
 										}
 										catch (Exception ex)
 										{
@@ -109,12 +109,12 @@ namespace Storage.Plugins
 										}
 									}
 
-									inWP.Debugger?.Information("xNodeIds: " + lRequestedCallerNumbers.Count);
+									inWP.Debugger?.Information("xNodeIds: " + lRequestedRecordIds.Count);
 
 									Dictionary<Guid, string> dicErrors = new Dictionary<Guid, string>();
-									for (int iNode = 0; iNode < lRequestedCallerNumbers.Count; iNode++)
+									for (int iNode = 0; iNode < lRequestedRecordIds.Count; iNode++)
 									{
-										Guid xNodeId = lRequestedCallerNumbers[iNode];
+										Guid xNodeId = lRequestedRecordIds[iNode];
 										Tuple<bool, string> result = null;
 										// Runs up to RetryOnErrorCounter attempts and stops at the
 										// first success. If the counter is 0 or less, result stays
@@ -984,7 +984,7 @@ namespace Storage.Plugins
 				Debugger?.Information("number fields: " + inPrimaryEntityName + " " + numberFields.Count);
 				if (numberFields.Count > 0)
 				{
-					Entity eNumberField = null;
+					Entity eRecord = null;
 					try
 					{
 						Debugger?.Information("number fields: " + string.Join(";", numberFields.ToArray()));
@@ -992,13 +992,13 @@ namespace Storage.Plugins
 						// configured field does not exist on the entity), it falls back to all
 						// columns. GetAttributeValue then returns null for the unknown field,
 						// which leads to the delete branch.
-						eNumberField = inWP.PluginManager.Service.Retrieve(inPrimaryEntityName, inPrimaryEntityId, new ColumnSet(numberFields.ToArray()));
+						eRecord = inWP.PluginManager.Service.Retrieve(inPrimaryEntityName, inPrimaryEntityId, new ColumnSet(numberFields.ToArray()));
 					}
 					catch
 					{
 						try
 						{
-							eNumberField = inWP.PluginManager.Service.Retrieve(inPrimaryEntityName, inPrimaryEntityId, new ColumnSet(true));
+							eRecord = inWP.PluginManager.Service.Retrieve(inPrimaryEntityName, inPrimaryEntityId, new ColumnSet(true));
 						}
 						catch (Exception ex)
 						{
@@ -1014,7 +1014,7 @@ namespace Storage.Plugins
 					foreach (string strCurrentNumberField in numberFields)
 					{
 						// get unclean number
-						string strUnCleanPhoneNumber = eNumberField.GetAttributeValue<string>(strCurrentNumberField);
+						string strUnCleanPhoneNumber = eRecord.GetAttributeValue<string>(strCurrentNumberField);
 						Debugger?.Information("unclean phone number: " + strCurrentNumberField + " value: " + (strUnCleanPhoneNumber ?? "No value!!"));
 
 						// Empty or whitespace values skip cleaning and go to the delete branch
