@@ -36,7 +36,7 @@ namespace Storage.Plugins
 		{
 			// The worker constructor runs the whole pipeline and calls back into ExecutePlugin.
 			// The instance is not used after that.
-			DefaultWorker<PluginDataTI> inWP = new DefaultWorker<PluginDataTI>(serviceProvider, ExecutePlugin, System.Reflection.MethodBase.GetCurrentMethod().Name); // instance for the general framework
+			new DefaultWorker<PluginDataTI>(serviceProvider, ExecutePlugin, System.Reflection.MethodBase.GetCurrentMethod().Name); // instance for the general framework
 		}
 
 		public void ExecutePlugin(DefaultWorker<PluginDataTI> inWP)
@@ -93,14 +93,14 @@ namespace Storage.Plugins
 										throw new System.Exception("Attribute must be specified " + strAttribute);
 									}
 
-									List<Guid> lRequestedCallerNumbers = new List<Guid>();
+									List<Guid> lRequestedRecordIds = new List<Guid>();
 									// All ids are parsed before any record is touched, so a single
 									// bad GUID rejects the whole list without partial processing.
 									foreach (XmlNode xNodeId in x.GetElementsByTagName("param")[0].ChildNodes)
 									{
 										try
 										{
-											lRequestedCallerNumbers.Add(new Guid(xNodeId.InnerText));
+											lRequestedRecordIds.Add(new Guid(xNodeId.InnerText));
 										}
 										catch (Exception ex)
 										{
@@ -109,12 +109,12 @@ namespace Storage.Plugins
 										}
 									}
 
-									inWP.Debugger?.Information("xNodeIds: " + lRequestedCallerNumbers.Count);
+									inWP.Debugger?.Information("xNodeIds: " + lRequestedRecordIds.Count);
 
 									Dictionary<Guid, string> dicErrors = new Dictionary<Guid, string>();
-									for (int iNode = 0; iNode < lRequestedCallerNumbers.Count; iNode++)
+									for (int iNode = 0; iNode < lRequestedRecordIds.Count; iNode++)
 									{
-										Guid xNodeId = lRequestedCallerNumbers[iNode];
+										Guid xNodeId = lRequestedRecordIds[iNode];
 										Tuple<bool, string> result = null;
 										// Runs up to RetryOnErrorCounter attempts and stops at the
 										// first success. If the counter is 0 or less, result stays
@@ -348,11 +348,11 @@ namespace Storage.Plugins
 									{
 										inWP.Debugger?.Information("dictColumns != null " + dictColumns.ToString());
 										FilterExpression excludeFe = new FilterExpression(LogicalOperator.Or);
-										FilterExpression exclude2 = excludeFe.AddFilter(LogicalOperator.And);
+										FilterExpression unlistedEntitiesFilter = excludeFe.AddFilter(LogicalOperator.And);
 
 										foreach (var pTyped in dictColumns)
 										{
-											exclude2.AddCondition("entityname", ConditionOperator.NotEqual, pTyped.Key);
+											unlistedEntitiesFilter.AddCondition("entityname", ConditionOperator.NotEqual, pTyped.Key);
 
 											var filterCallerNumber = new FilterExpression(LogicalOperator.And);
 											filterCallerNumber.AddCondition("entityname", ConditionOperator.Equal, pTyped.Key);
@@ -679,9 +679,9 @@ namespace Storage.Plugins
 								inWP.Debugger?.Information($"{p.Key}: {p.Value?.GetType()}");
 								if (p.Value != null)
 								{
-									foreach (var p2 in p.Value.GetType().GetProperties())
+									foreach (var property in p.Value.GetType().GetProperties())
 									{
-										inWP.Debugger?.Information($"{p2.Name}: {p2.GetValue(p.Value)}");
+										inWP.Debugger?.Information($"{property.Name}: {property.GetValue(p.Value)}");
 									}
 								}
 								inWP.Debugger?.Information("*************p************");
@@ -783,20 +783,20 @@ namespace Storage.Plugins
 					node.ParentNode.RemoveChild(node);
 				}
 
-				XmlAttribute attr3 = docIn.CreateAttribute("name");
-				attr3.Value = "phonenumberId";
+				XmlAttribute attrName = docIn.CreateAttribute("name");
+				attrName.Value = "phonenumberId";
 
-				XmlAttribute attr4 = docIn.CreateAttribute("aggregate");
-				attr4.Value = "countcolumn";
+				XmlAttribute attrAggregate = docIn.CreateAttribute("aggregate");
+				attrAggregate.Value = "countcolumn";
 
-				XmlAttribute attr5 = docIn.CreateAttribute("alias");
-				attr5.Value = "NumberOfRolePlayers";
+				XmlAttribute attrAlias = docIn.CreateAttribute("alias");
+				attrAlias.Value = "NumberOfRolePlayers";
 
 				XmlElement nodeTemp = docIn.CreateElement("attribute");
 
-				nodeTemp.Attributes.Append(attr3);
-				nodeTemp.Attributes.Append(attr4);
-				nodeTemp.Attributes.Append(attr5);
+				nodeTemp.Attributes.Append(attrName);
+				nodeTemp.Attributes.Append(attrAggregate);
+				nodeTemp.Attributes.Append(attrAlias);
 
 				((XmlElement)(docIn.GetElementsByTagName("fetch")[0])).GetElementsByTagName("entity")[0].AppendChild(nodeTemp);
 			}
@@ -984,7 +984,7 @@ namespace Storage.Plugins
 				Debugger?.Information("number fields: " + inPrimaryEntityName + " " + numberFields.Count);
 				if (numberFields.Count > 0)
 				{
-					Entity eNumberField = null;
+					Entity eRecord = null;
 					try
 					{
 						Debugger?.Information("number fields: " + string.Join(";", numberFields.ToArray()));
@@ -992,13 +992,13 @@ namespace Storage.Plugins
 						// configured field does not exist on the entity), it falls back to all
 						// columns. GetAttributeValue then returns null for the unknown field,
 						// which leads to the delete branch.
-						eNumberField = inWP.PluginManager.Service.Retrieve(inPrimaryEntityName, inPrimaryEntityId, new ColumnSet(numberFields.ToArray()));
+						eRecord = inWP.PluginManager.Service.Retrieve(inPrimaryEntityName, inPrimaryEntityId, new ColumnSet(numberFields.ToArray()));
 					}
 					catch
 					{
 						try
 						{
-							eNumberField = inWP.PluginManager.Service.Retrieve(inPrimaryEntityName, inPrimaryEntityId, new ColumnSet(true));
+							eRecord = inWP.PluginManager.Service.Retrieve(inPrimaryEntityName, inPrimaryEntityId, new ColumnSet(true));
 						}
 						catch (Exception ex)
 						{
@@ -1014,7 +1014,7 @@ namespace Storage.Plugins
 					foreach (string strCurrentNumberField in numberFields)
 					{
 						// get unclean number
-						string strUnCleanPhoneNumber = eNumberField.GetAttributeValue<string>(strCurrentNumberField);
+						string strUnCleanPhoneNumber = eRecord.GetAttributeValue<string>(strCurrentNumberField);
 						Debugger?.Information("unclean phone number: " + strCurrentNumberField + " value: " + (strUnCleanPhoneNumber ?? "No value!!"));
 
 						// Empty or whitespace values skip cleaning and go to the delete branch
@@ -1227,11 +1227,11 @@ namespace Storage.Plugins
 			{
 				listResult = new List<string>();
 				inWP.Debugger?.Information("parm: " + inEntityString);
-				string strControlFlowValParameters1 = inWP.PluginManager[MethodBase.GetCurrentMethod().Name];
-				inWP.Debugger?.Information("val(0): " + strControlFlowValParameters1);
+				string strPhoneFieldsConfig = inWP.PluginManager[MethodBase.GetCurrentMethod().Name];
+				inWP.Debugger?.Information("val(0): " + strPhoneFieldsConfig);
 				// A missing parameter is treated as a configuration error rather than as an empty
 				// list, so it reaches the catch below.
-				if (string.IsNullOrWhiteSpace(strControlFlowValParameters1))
+				if (string.IsNullOrWhiteSpace(strPhoneFieldsConfig))
 				{
 					throw new System.Exception("fetching params from CRM did not work");
 				}
@@ -1239,7 +1239,7 @@ namespace Storage.Plugins
 				XmlDocument docConfig = new XmlDocument();
 				try
 				{
-					docConfig.LoadXml(strControlFlowValParameters1);
+					docConfig.LoadXml(strPhoneFieldsConfig);
 				}
 				catch (System.Exception ex)
 				{
