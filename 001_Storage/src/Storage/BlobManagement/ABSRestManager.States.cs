@@ -19,9 +19,9 @@ namespace Storage.BlobManagement
 			SortedList<string, string> sortedList = new SortedList<string, string>();
 			if (metadataList != null)
 			{
-				foreach (KeyValuePair<string, string> keyValuePair in metadataList)
+				foreach (KeyValuePair<string, string> metadata in metadataList)
 				{
-					sortedList.Add("x-ms-meta-" + keyValuePair.Key, keyValuePair.Value);
+					sortedList.Add("x-ms-meta-" + metadata.Key, metadata.Value);
 				}
 			}
 			if (!string.IsNullOrEmpty(contentType))
@@ -30,9 +30,9 @@ namespace Storage.BlobManagement
 			}
 			if (headers != null)
 			{
-				foreach (KeyValuePair<string, string> keyValuePair2 in headers)
+				foreach (KeyValuePair<string, string> header in headers)
 				{
-					sortedList[keyValuePair2.Key] = keyValuePair2.Value;
+					sortedList[header.Key] = header.Value;
 				}
 			}
 			string text = null;

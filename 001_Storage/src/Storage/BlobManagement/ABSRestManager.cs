@@ -53,22 +53,21 @@ namespace Storage.BlobManagement
 				}
 				catch (WebException ex)
 				{
-					string text2;
+					string text;
 					using (WebResponse response = ex.Response)
 					{
-						HttpWebResponse httpWebResponse2 = (HttpWebResponse)response;
+						HttpWebResponse httpWebResponse = (HttpWebResponse)response;
 						using (Stream responseStream = response.GetResponseStream())
 						{
 							using (StreamReader streamReader = new StreamReader(responseStream))
 							{
-								string text = streamReader.ReadToEnd();
-								text2 = text;
-								base.LastExceptionText += text2;
+								text = streamReader.ReadToEnd();
+								base.LastExceptionText += text;
 								base.Trace("BlobWrapper::DeleteFile", "WebException: " + base.LastExceptionText);
 							}
 						}
 					}
-					throw new Exception(text2, ex);
+					throw new Exception(text, ex);
 				}
 				return flag;
 			});
@@ -94,7 +93,7 @@ namespace Storage.BlobManagement
 			result = AzureBlobConnectionREST.Retry<byte[]>(delegate()
 			{
 				string text = null;
-				byte[] result2;
+				byte[] blobBytes;
 				try
 				{
 					base.Trace("ABSRestManager::GetBlob", "Start Request");
@@ -102,18 +101,18 @@ namespace Storage.BlobManagement
 					// The body is copied in 16 KiB pieces into memory. The result holds the whole
 					// blob, so its size is bounded only by available memory. Closing the response
 					// stream releases the connection.
-					byte[] array2 = new byte[16384];
+					byte[] buffer = new byte[16384];
 					base.Trace("ABSRestManager::GetBlob", "Start Reading Data");
 					using (responseStream)
 					using (MemoryStream memoryStream = new MemoryStream())
 					{
-						int num;
-						while ((num = responseStream.Read(array2, 0, array2.Length)) > 0)
+						int count;
+						while ((count = responseStream.Read(buffer, 0, buffer.Length)) > 0)
 						{
-							memoryStream.Write(array2, 0, num);
+							memoryStream.Write(buffer, 0, count);
 						}
 						base.Trace("ABSRestManager::GetBlob", "Finished Reading " + memoryStream.Length + " bytes");
-						result2 = memoryStream.ToArray();
+						blobBytes = memoryStream.ToArray();
 					}
 				}
 				catch (WebException ex)
@@ -121,9 +120,9 @@ namespace Storage.BlobManagement
 					using (WebResponse response = ex.Response)
 					{
 						HttpWebResponse httpWebResponse = (HttpWebResponse)response;
-						using (Stream responseStream2 = response.GetResponseStream())
+						using (Stream responseStream = response.GetResponseStream())
 						{
-							using (StreamReader streamReader = new StreamReader(responseStream2))
+							using (StreamReader streamReader = new StreamReader(responseStream))
 							{
 								text = streamReader.ReadToEnd();
 								base.LastExceptionText += text;
@@ -133,7 +132,7 @@ namespace Storage.BlobManagement
 					}
 					throw new Exception(text, ex);
 				}
-				return result2;
+				return blobBytes;
 			});
 			return result;
 		}
@@ -254,34 +253,34 @@ namespace Storage.BlobManagement
 						string.IsNullOrEmpty(inPrefix) ? string.Empty : string.Format("&prefix={0}", Uri.EscapeDataString(inPrefix)),
 						string.IsNullOrEmpty(inDelimiter) ? string.Empty : string.Format("&delimiter={0}", Uri.EscapeUriString(inDelimiter))
 					}), null, null, string.Empty, string.Empty).GetResponse() as HttpWebResponse).GetResponseStream();
-					byte[] array = new byte[16384];
+					byte[] buffer = new byte[16384];
 					this.Trace("ABSRestManager::EnumerateContainer", "Start Reading Data");
 					// Closing the response stream releases the connection.
 					using (responseStream)
 					using (MemoryStream memoryStream = new MemoryStream())
 					{
 						int count;
-						while ((count = responseStream.Read(array, 0, array.Length)) > 0)
+						while ((count = responseStream.Read(buffer, 0, buffer.Length)) > 0)
 						{
-							memoryStream.Write(array, 0, count);
+							memoryStream.Write(buffer, 0, count);
 						}
 						this.Trace("ABSRestManager::EnumerateContainer", "Finished Reading " + memoryStream.Length + " bytes");
 						// A UTF-8 byte order mark at the start of the listing response is skipped,
 						// so XDocument.Load starts at the XML itself. Without a mark, reading
 						// starts at position 0.
-						int num = 0;
-						bool flag = true;
+						int position = 0;
+						bool startsWithPreamble = true;
 						byte[] preamble = Encoding.UTF8.GetPreamble();
 						for (int i = 0; i < preamble.Length; i++)
 						{
 							byte b = preamble[i];
-							if (b != memoryStream.GetBuffer()[num])
+							if (b != memoryStream.GetBuffer()[position])
 							{
-								flag = false;
+								startsWithPreamble = false;
 							}
-							num++;
+							position++;
 						}
-						if (flag)
+						if (startsWithPreamble)
 						{
 							memoryStream.Position = (long)Encoding.UTF8.GetPreamble().Length;
 						}
@@ -313,23 +312,23 @@ namespace Storage.BlobManagement
 								results.Add(item);
 							}
 						}
-						foreach (XElement xelement2 in (from b in xdocument.Descendants("BlobPrefix")
+						foreach (XElement prefixElement in (from b in xdocument.Descendants("BlobPrefix")
 						where inBlobNodeFilter?.Invoke(b) ?? true
 						select b).ToArray<XElement>())
 						{
-							object value2 = xelement2.Value;
-							T item2 = default(T);
+							object prefixValue = prefixElement.Value;
+							T prefixItem = default(T);
 							if (typeof(T) == typeof(string))
 							{
-								item2 = (T)((object)value2);
+								prefixItem = (T)((object)prefixValue);
 							}
 							if (inBlobNodeResultSelector != null)
 							{
-								item2 = inBlobNodeResultSelector(xelement2);
+								prefixItem = inBlobNodeResultSelector(prefixElement);
 							}
-							if (item2 != null)
+							if (prefixItem != null)
 							{
-								results.Add(item2);
+								results.Add(prefixItem);
 							}
 						}
 					}
@@ -340,9 +339,9 @@ namespace Storage.BlobManagement
 					using (WebResponse response = ex.Response)
 					{
 						HttpWebResponse httpWebResponse = (HttpWebResponse)response;
-						using (Stream responseStream2 = response.GetResponseStream())
+						using (Stream responseStream = response.GetResponseStream())
 						{
-							using (StreamReader streamReader = new StreamReader(responseStream2))
+							using (StreamReader streamReader = new StreamReader(responseStream))
 							{
 								text = streamReader.ReadToEnd();
 								this.LastExceptionText += text;
@@ -355,9 +354,9 @@ namespace Storage.BlobManagement
 						BlobOperation = "ABSRestManager::EnumerateContainer"
 					};
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
-					throw ex2;
+					throw ex;
 				}
 				return result;
 			});
@@ -490,11 +489,11 @@ namespace Storage.BlobManagement
 			string extension = string.Empty;
 			// The extension is split at the last dot only when that dot is not the first
 			// character, so ".env" is kept whole as the base name.
-			int num = blobFileName.LastIndexOf('.');
-			if (num > 0)
+			int dotIndex = blobFileName.LastIndexOf('.');
+			if (dotIndex > 0)
 			{
-				blobFileName = inBlobFileName.Substring(0, num);
-				extension = inBlobFileName.Substring(num);
+				blobFileName = inBlobFileName.Substring(0, dotIndex);
+				extension = inBlobFileName.Substring(dotIndex);
 			}
 			// The listing is filtered by the base name as a prefix. If nothing starts with it, the
 			// name given is returned unchanged.
@@ -609,17 +608,17 @@ namespace Storage.BlobManagement
 				// The expected bytes are copied before the upload, because PutBlobBlocked moves
 				// the stream position forward.
 				byte[] origBytes = content.ToArray();
-				byte[] array = new byte[content.Length - content.Position];
-				Array.Copy(origBytes, content.Position, array, 0L, content.Length - content.Position);
-				string s = string.Empty;
+				byte[] expectedBytes = new byte[content.Length - content.Position];
+				Array.Copy(origBytes, content.Position, expectedBytes, 0L, content.Length - content.Position);
+				string blobAddress = string.Empty;
 				try
 				{
-					if (this.PutBlobBlocked((container == null) ? base.ABSDefaultContainer : container, blob, content, out s, inContentType, metadataList, headers))
+					if (this.PutBlobBlocked((container == null) ? base.ABSDefaultContainer : container, blob, content, out blobAddress, inContentType, metadataList, headers))
 					{
 						byte[] downloaded = this.GetBlob((container == null) ? base.ABSDefaultContainer : container, blob);
-						if (downloaded != null && ByteArrayComparer.AreEqual(downloaded, array))
+						if (downloaded != null && ByteArrayComparer.AreEqual(downloaded, expectedBytes))
 						{
-							outBlobAddress = s;
+							outBlobAddress = blobAddress;
 							return true;
 						}
 					}
@@ -665,28 +664,28 @@ namespace Storage.BlobManagement
 					sortedList.Add("x-ms-blob-type", "BlockBlob");
 					if (metadataList != null)
 					{
-						foreach (KeyValuePair<string, string> keyValuePair in metadataList)
+						foreach (KeyValuePair<string, string> metadata in metadataList)
 						{
-							sortedList.Add("x-ms-meta-" + keyValuePair.Key, keyValuePair.Value);
+							sortedList.Add("x-ms-meta-" + metadata.Key, metadata.Value);
 						}
 					}
 					if (headers != null)
 					{
-						foreach (KeyValuePair<string, string> keyValuePair2 in headers)
+						foreach (KeyValuePair<string, string> header in headers)
 						{
-							if (sortedList.ContainsKey(keyValuePair2.Key))
+							if (sortedList.ContainsKey(header.Key))
 							{
-								sortedList[keyValuePair2.Key] = keyValuePair2.Value;
+								sortedList[header.Key] = header.Value;
 							}
 							else
 							{
-								sortedList.Add(keyValuePair2.Key, keyValuePair2.Value);
+								sortedList.Add(header.Key, header.Value);
 							}
 						}
 					}
 					// Each block is at most 4194304 bytes (4 MiB). A 10 MiB body becomes three
 					// blocks of 4, 4 and 2 MiB with block numbers 000000, 000001 and 000002.
-					int num = 4194304;
+					int blockSize = 4194304;
 					// A new GUID is made on every run of this delegate, so blocks from one attempt
 					// never share an id with blocks from another attempt on the same blob.
 					string blockIdBase = Guid.NewGuid().ToString("N") + "-";
@@ -699,23 +698,23 @@ namespace Storage.BlobManagement
 					{
 						requestBody.Seek(0L, SeekOrigin.Begin);
 					}
-					int num2 = 0;
+					int blockNumber = 0;
 					string format = "comp=block&blockid={0}";
-					List<string> list = new List<string>();
+					List<string> blockIds = new List<string>();
 					// This is the size of the next block: the remaining byte count, capped at the
 					// block size. When it reaches 0 the loop ends, so an empty body sends no
 					// blocks and flag stays false.
-					int num3 = (int)((requestBody.Length - requestBody.Position < (long)num) ? (requestBody.Length - requestBody.Position) : ((long)num));
-					while (num3 > 0)
+					int blockLength = (int)((requestBody.Length - requestBody.Position < (long)blockSize) ? (requestBody.Length - requestBody.Position) : ((long)blockSize));
+					while (blockLength > 0)
 					{
-						byte[] array = new byte[num3];
-						requestBody.Read(array, 0, num3);
-						MemoryStream requestBody2 = new MemoryStream(array);
+						byte[] blockBytes = new byte[blockLength];
+						requestBody.Read(blockBytes, 0, blockLength);
+						MemoryStream blockBody = new MemoryStream(blockBytes);
 						// The block number is padded to six digits so every block id of one blob
 						// has the same length, which the service requires. Example:
 						// "<guid>-000007" is then Base64-encoded.
-						string text2 = (blockIdBase + num2.ToString().PadLeft(6, '0')).ToBase64(Encoding.UTF8, false);
-						HttpWebRequest httpWebRequest = this.CreateRestRequestStringBuilder("PUT", container + "/" + blob, requestBody2, sortedList, string.Empty, string.Empty, string.Format(format, text2));
+						string blockId = (blockIdBase + blockNumber.ToString().PadLeft(6, '0')).ToBase64(Encoding.UTF8, false);
+						HttpWebRequest httpWebRequest = this.CreateRestRequestStringBuilder("PUT", container + "/" + blob, blockBody, sortedList, string.Empty, string.Empty, string.Format(format, blockId));
 						// Each block request overwrites this value, so the address returned is the
 						// address of the last block request made.
 						blobAddress = httpWebRequest.Address.ToString();
@@ -737,12 +736,12 @@ namespace Storage.BlobManagement
 						}
 						// Block ids are collected in upload order, and that order becomes the
 						// order used when the block list is committed.
-						list.Add(text2);
+						blockIds.Add(blockId);
 						flag = true;
-						num2++;
-						num3 = (int)((requestBody.Length - requestBody.Position < (long)num) ? (requestBody.Length - requestBody.Position) : ((long)num));
+						blockNumber++;
+						blockLength = (int)((requestBody.Length - requestBody.Position < (long)blockSize) ? (requestBody.Length - requestBody.Position) : ((long)blockSize));
 					}
-					SortedList<string, string> headers2 = new SortedList<string, string>
+					SortedList<string, string> blockListHeaders = new SortedList<string, string>
 					{
 						{
 							"x-ms-blob-content-type",
@@ -751,20 +750,20 @@ namespace Storage.BlobManagement
 					};
 					// Each block id gets its own element, in upload order.
 					StringBuilder stringBuilder = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?><BlockList>");
-					stringBuilder.Append(string.Join("", list.Select(id => "<Uncommitted>" + id + "</Uncommitted>").ToArray()));
+					stringBuilder.Append(string.Join("", blockIds.Select(id => "<Uncommitted>" + id + "</Uncommitted>").ToArray()));
 					stringBuilder.Append("</BlockList>");
-					MemoryStream requestBody3 = new MemoryStream(Encoding.ASCII.GetBytes(stringBuilder.ToString()));
-					HttpWebResponse httpWebResponse2 = this.CreateRestRequestStringBuilder("PUT", container + "/" + blob, requestBody3, headers2, string.Empty, string.Empty, "comp=blocklist").GetResponse() as HttpWebResponse;
-					if (httpWebResponse2 != null)
+					MemoryStream blockListBody = new MemoryStream(Encoding.ASCII.GetBytes(stringBuilder.ToString()));
+					HttpWebResponse blockListResponse = this.CreateRestRequestStringBuilder("PUT", container + "/" + blob, blockListBody, blockListHeaders, string.Empty, string.Empty, "comp=blocklist").GetResponse() as HttpWebResponse;
+					if (blockListResponse != null)
 					{
-						httpWebResponse2.Close();
+						blockListResponse.Close();
 					}
 				}
 				catch (WebException ex)
 				{
 					using (WebResponse response = ex.Response)
 					{
-						HttpWebResponse httpWebResponse3 = (HttpWebResponse)response;
+						HttpWebResponse httpWebResponse = (HttpWebResponse)response;
 						using (Stream responseStream = response.GetResponseStream())
 						{
 							using (StreamReader streamReader = new StreamReader(responseStream))
@@ -780,9 +779,9 @@ namespace Storage.BlobManagement
 						BlobOperation = "WebException"
 					};
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
-					this.Trace("Exception", "WebException: " + ex2.Message);
+					this.Trace("Exception", "WebException: " + ex.Message);
 					throw;
 				}
 				return flag;
