@@ -33,10 +33,9 @@ namespace Storage.BlobManagement
 		public bool DeleteBlob(string container, string blob)
 		{
 			base.LastExceptionText = string.Empty;
-			bool result;
 			// The whole request, including reading the error body, is the unit handed to Retry. An
 			// exception thrown here carries the service's error text as its message.
-			result = AzureBlobConnectionREST.Retry<bool>(delegate()
+			return AzureBlobConnectionREST.Retry<bool>(delegate()
 			{
 				bool flag = false;
 				try
@@ -71,7 +70,6 @@ namespace Storage.BlobManagement
 				}
 				return flag;
 			});
-			return result;
 		}
 
 		public byte[] GetBlob(string blob)
@@ -89,8 +87,7 @@ namespace Storage.BlobManagement
 			// so it holds only this call's errors.
 			base.LastExceptionText = string.Empty;
 			base.Trace("ABSRestManager::GetBlob", container + "/" + blob);
-			byte[] result;
-			result = AzureBlobConnectionREST.Retry<byte[]>(delegate()
+			return AzureBlobConnectionREST.Retry<byte[]>(delegate()
 			{
 				string text = null;
 				byte[] blobBytes;
@@ -134,7 +131,6 @@ namespace Storage.BlobManagement
 				}
 				return blobBytes;
 			});
-			return result;
 		}
 
 		public SortedList<string, string> GetBlobProperties(string blob)
@@ -282,7 +278,7 @@ namespace Storage.BlobManagement
 						}
 						if (startsWithPreamble)
 						{
-							memoryStream.Position = (long)Encoding.UTF8.GetPreamble().Length;
+							memoryStream.Position = Encoding.UTF8.GetPreamble().Length;
 						}
 						else
 						{
@@ -301,7 +297,7 @@ namespace Storage.BlobManagement
 							T item = default(T);
 							if (typeof(T) == typeof(string))
 							{
-								item = (T)((object)value);
+								item = (T)value;
 							}
 							if (inBlobNodeResultSelector != null)
 							{
@@ -320,7 +316,7 @@ namespace Storage.BlobManagement
 							T prefixItem = default(T);
 							if (typeof(T) == typeof(string))
 							{
-								prefixItem = (T)((object)prefixValue);
+								prefixItem = (T)prefixValue;
 							}
 							if (inBlobNodeResultSelector != null)
 							{
@@ -507,8 +503,7 @@ namespace Storage.BlobManagement
 			// pattern is tried only once something with the prefix exists.
 			while (list.Where((BlobFile s) => s.ItemId.Equals(blobFileName + string.Format(inSeedPattern, seed) + extension, StringComparison.CurrentCultureIgnoreCase)).FirstOrDefault<BlobFile>() != null)
 			{
-				long num2 = seed;
-				seed = num2 + 1L;
+				seed++;
 			}
 			return blobFileName + string.Format(inSeedPattern, seed) + extension;
 		}
@@ -704,7 +699,7 @@ namespace Storage.BlobManagement
 					// This is the size of the next block: the remaining byte count, capped at the
 					// block size. When it reaches 0 the loop ends, so an empty body sends no
 					// blocks and flag stays false.
-					int blockLength = (int)((requestBody.Length - requestBody.Position < (long)blockSize) ? (requestBody.Length - requestBody.Position) : ((long)blockSize));
+					int blockLength = (int)((requestBody.Length - requestBody.Position < blockSize) ? (requestBody.Length - requestBody.Position) : blockSize);
 					while (blockLength > 0)
 					{
 						byte[] blockBytes = new byte[blockLength];
@@ -739,7 +734,7 @@ namespace Storage.BlobManagement
 						blockIds.Add(blockId);
 						flag = true;
 						blockNumber++;
-						blockLength = (int)((requestBody.Length - requestBody.Position < (long)blockSize) ? (requestBody.Length - requestBody.Position) : ((long)blockSize));
+						blockLength = (int)((requestBody.Length - requestBody.Position < blockSize) ? (requestBody.Length - requestBody.Position) : blockSize);
 					}
 					SortedList<string, string> blockListHeaders = new SortedList<string, string>
 					{
