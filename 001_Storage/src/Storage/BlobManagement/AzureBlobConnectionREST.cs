@@ -469,21 +469,21 @@ namespace Storage.BlobManagement
             {
                 // Values from the Request URI
                 // In blob service only - append the values for comp, maxresults, marker, prefix, and timeout, if present.
-                var values2 = address.ParseQueryString();
+                var queryValues = address.ParseQueryString();
 
-                foreach (string str in values2.Keys)
+                foreach (string str in queryValues.Keys)
                 {
-                    var list = new List<string>(values2.GetValues(str));
+                    var list = new List<string>(queryValues.GetValues(str));
                     list.Sort();
-                    var builder2 = new StringBuilder();
-                    foreach (object obj2 in list)
+                    var valueBuilder = new StringBuilder();
+                    foreach (object value in list)
                     {
-                        builder2.Append((builder2.Length > 0) ? "," : String.Empty);
-                        builder2.Append(obj2);
+                        valueBuilder.Append((valueBuilder.Length > 0) ? "," : String.Empty);
+                        valueBuilder.Append(value);
                     }
                     // A parameter without a name has a null key and is kept as null instead of
                     // being lowercased.
-                    values.Add((str == null) ? str : str.ToLowerInvariant(), builder2.ToString().Trim(','));
+                    values.Add((str == null) ? str : str.ToLowerInvariant(), valueBuilder.ToString().Trim(','));
                 }
             }
 
