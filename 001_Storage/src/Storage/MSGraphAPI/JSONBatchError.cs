@@ -39,7 +39,7 @@ namespace Storage.MSGraphAPI
             if (oItem == null)
                 return false;
             else
-                return Equals(oItem as JSONBatchError);
+                return Equals(oItem);
         }
 
     }

@@ -19,16 +19,16 @@ namespace Storage.MSGraphAPI
         /// </summary>
         public static explicit operator JSONGenericError(string inJson)
         {
-            JSONGenericError garb = null;
+            JSONGenericError result = null;
             try
             {
-                garb = (JSONGenericError)roSerializer.ReadObject(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(inJson)));
+                result = (JSONGenericError)roSerializer.ReadObject(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(inJson)));
             }
             catch
             {
                 // not right object; eat the error
             }
-            return garb;
+            return result;
         }
     }
 }

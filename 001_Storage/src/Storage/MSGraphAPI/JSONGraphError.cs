@@ -20,17 +20,17 @@ namespace Storage.MSGraphAPI
         /// </summary>
         public static explicit operator JSONGraphError(string inJson)
         {
-            JSONGraphError garb = null;
+            JSONGraphError result = null;
             try
             {
-                garb = (JSONGraphError)roSerializer.ReadObject(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(inJson)));
+                result = (JSONGraphError)roSerializer.ReadObject(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(inJson)));
             }
             catch
             {
                 // not right object discard it
             }
 
-            return garb;
+            return result;
         }
     }
 }
