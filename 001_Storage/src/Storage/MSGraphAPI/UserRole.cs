@@ -23,8 +23,8 @@ namespace Storage.MSGraphAPI
             Spare7 = 1 << 6,
         }
 
-        const string licRelText = "irrelevant";
-        const string licIrrelText = "Licensing relevant";
+        const string licIrrelText = "irrelevant";
+        const string licRelText = "Licensing relevant";
         private eRoleTypes _licType;
 
         /// <summary>
