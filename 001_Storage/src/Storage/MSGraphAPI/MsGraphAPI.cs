@@ -257,19 +257,19 @@ namespace Storage.MSGraphAPI
                         }
                         // The token request goes through the same three-attempt retry as the data
                         // calls. Only the final failure text reaches the exception.
-                        Tuple<bool, string> testResult = MsGraphAPI.SendWithRetries(requestCall, this.ExternalDebuggerGuid, null, false, externalDebugger, null);
-                        if (testResult.Item1)
+                        Tuple<bool, string> tokenResult = MsGraphAPI.SendWithRetries(requestCall, this.ExternalDebuggerGuid, null, false, externalDebugger, null);
+                        if (tokenResult.Item1)
                         {
                             // The response string is turned into an AuthenticationResult by that
                             // type's conversion from string. The cached result is only set after a
                             // successful call.
-                            this.authenticationResult = (AuthenticationResult)testResult.Item2;
+                            this.authenticationResult = (AuthenticationResult)tokenResult.Item2;
                         }
                         else
                         {
                             // This is rethrown from the catch below and wrapped a second time, so
                             // the message carries both prefixes.
-                            throw new Exception("GetAccessToken - CallToGraph from plugin for tenant: " + string.Format(MsGraphAPI.logonUri, this.TenantId.ToString(StringResources.GetString(-1797607242))) + " - Failed: " + testResult.Item2);
+                            throw new Exception("GetAccessToken - CallToGraph from plugin for tenant: " + string.Format(MsGraphAPI.logonUri, this.TenantId.ToString(StringResources.GetString(-1797607242))) + " - Failed: " + tokenResult.Item2);
                         }
                     }
                     catch (Exception er)
@@ -2240,7 +2240,7 @@ namespace Storage.MSGraphAPI
         internal static Tuple<bool, string> SendWithRetries(Func<HttpRequestMessage> requestCall, Guid debuggerGuid, MemoryStream postData, bool fireAndForget, IDebugger debug, Action<HttpRequestMessage> requestConfiguration)
         {
             int i = 0;
-            string wastedResult = null;
+            string errorText = null;
             // Each request gets at most three attempts. A one-second pause follows every failed
             // attempt, including the last, so a call that fails throughout blocks for about three
             // seconds plus the time spent waiting on responses.
@@ -2264,7 +2264,7 @@ namespace Storage.MSGraphAPI
                         // inside SendRequest) keeps the earlier message instead of wiping it. The
                         // final failure tuple therefore carries the last known error text, or null
                         // if none was ever seen.
-                        wastedResult = requestResult.Item2 ?? wastedResult;
+                        errorText = requestResult.Item2 ?? errorText;
                         i++;
                     }
                     else
@@ -2276,24 +2276,24 @@ namespace Storage.MSGraphAPI
                 {
                     // Exceptions are concatenated onto the collected text, so after three thrown
                     // attempts the message holds all three exception messages back to back.
-                    wastedResult += fx.Message;
+                    errorText += fx.Message;
                     i++;
                 }
                 System.Threading.Thread.Sleep(1000);
             }
-            return new Tuple<bool, string>(false, wastedResult);
+            return new Tuple<bool, string>(false, errorText);
         }
         /// <summary>
         /// Send a HTTPRequestMessage and return a value pair with a boolean value indicating a known managable status and a string wrapper
         /// </summary>
-        /// <param name="requestPostData"></param>
+        /// <param name="request"></param>
         /// <param name="debuggerGuid"></param>
         /// <param name="postData"></param>
         /// <param name="fireAndForget"></param>
         /// <param name="debug"></param>
         /// <param name="requestConfiguration"></param>
         /// <returns></returns>
-        internal static Tuple<bool, string> SendRequest(HttpRequestMessage requestPostData, Guid debuggerGuid, MemoryStream postData, bool fireAndForget, IDebugger debug, Action<HttpRequestMessage> requestConfiguration)
+        internal static Tuple<bool, string> SendRequest(HttpRequestMessage request, Guid debuggerGuid, MemoryStream postData, bool fireAndForget, IDebugger debug, Action<HttpRequestMessage> requestConfiguration)
         {
             IDebugger internalDebug = null;
             if (debuggerGuid != Guid.Empty)
@@ -2308,7 +2308,7 @@ namespace Storage.MSGraphAPI
             {
                 if (Debugger.DebuggingIsActive && internalDebug != null)
                 {
-                    internalDebug.Information("Calling: " + requestPostData?.Method + " " + requestPostData?.RequestUri);
+                    internalDebug.Information("Calling: " + request?.Method + " " + request?.RequestUri);
                 }
                 try
                 {
@@ -2317,19 +2317,19 @@ namespace Storage.MSGraphAPI
                         // The whole buffer is sent regardless of the stream position. The JSON
                         // content type is forced on every request that has a body, which the batch
                         // and token requests rely on.
-                        requestPostData.Content = new ByteArrayContent(postData.ToArray(), 0, (int)postData.Length);
-                        requestPostData.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+                        request.Content = new ByteArrayContent(postData.ToArray(), 0, (int)postData.Length);
+                        request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                     }
                     if (requestConfiguration != null)
                     {
-                        requestConfiguration.Invoke(requestPostData);
+                        requestConfiguration.Invoke(request);
                     }
-                    var TestResult = MsGraphAPI.httpClient.SendAsync(requestPostData).Result;
+                    var response = MsGraphAPI.httpClient.SendAsync(request).Result;
                     // Any status below 400 counts as success, so 1xx, 2xx and 3xx bodies all go
                     // back to the caller as a result to be parsed.
-                    if ((int)TestResult.StatusCode < 400)
+                    if ((int)response.StatusCode < 400)
                     {
-                        string returnVal = TestResult.Content.ReadAsStringAsync().Result;
+                        string returnVal = response.Content.ReadAsStringAsync().Result;
                         if (Debugger.DebuggingIsActive && internalDebug != null)
                         {
                             internalDebug.Information("Response body: " + returnVal?.Length);
@@ -2340,7 +2340,7 @@ namespace Storage.MSGraphAPI
                     // to the (false, null) return below.
                     if (!fireAndForget)
                     {
-                        string error = TestResult.Content.ReadAsStringAsync().Result;
+                        string error = response.Content.ReadAsStringAsync().Result;
                         if (Debugger.DebuggingIsActive && internalDebug != null)
                         {
                             internalDebug.Information(StringResources.GetString(-1797647257) + error);
