@@ -4,7 +4,7 @@ namespace Storage.BlobManagement
 {
     public class BlobException : Exception
     {
-        private string m_blobOperator;
+        private string m_blobOperation;
 
         public BlobException()
         { }
@@ -21,8 +21,8 @@ namespace Storage.BlobManagement
 
         public string BlobOperation
         {
-            get { return m_blobOperator; }
-            set { m_blobOperator = value; }
+            get { return m_blobOperation; }
+            set { m_blobOperation = value; }
         }
 
         /// <summary>
