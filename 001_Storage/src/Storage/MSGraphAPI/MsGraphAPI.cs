@@ -383,14 +383,14 @@ namespace Storage.MSGraphAPI
             }
             try
             {
-                Microsoft.Xrm.Sdk.Query.QueryExpression exConnections = new Microsoft.Xrm.Sdk.Query.QueryExpression("ae_smtp")
+                Microsoft.Xrm.Sdk.Query.QueryExpression smtpDomainQuery = new Microsoft.Xrm.Sdk.Query.QueryExpression("ae_smtp")
                 {
                     ColumnSet = new Microsoft.Xrm.Sdk.Query.ColumnSet("ae_name")
                 };
-                exConnections.Criteria.AddCondition(StringResources.GetString(-1797599199), Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal, false);
-                exConnections.Criteria.AddCondition("statuscode", Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal, 0);
+                smtpDomainQuery.Criteria.AddCondition(StringResources.GetString(-1797599199), Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal, false);
+                smtpDomainQuery.Criteria.AddCondition("statuscode", Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal, 0);
                 // Only active ae_smtp rows are read, and only their first page.
-                List<string> domains = new List<string>(inMC.RetrieveMultiple(exConnections).Entities.Select(s => s.GetAttributeValue<string>("ae_name")));
+                List<string> domains = new List<string>(inMC.RetrieveMultiple(smtpDomainQuery).Entities.Select(s => s.GetAttributeValue<string>("ae_name")));
                 if (debug != null)
                 {
                     debug.Information("Mail domains relevant for team member licensing: " + domains.Count);
@@ -469,15 +469,15 @@ namespace Storage.MSGraphAPI
                     debug.Information("Count users within AAD based on crm users & applicable domains: " + enumerated);
                 }
 
-                Microsoft.Xrm.Sdk.Query.QueryExpression exConnections = new Microsoft.Xrm.Sdk.Query.QueryExpression("ae_smtp")
+                Microsoft.Xrm.Sdk.Query.QueryExpression smtpDomainQuery = new Microsoft.Xrm.Sdk.Query.QueryExpression("ae_smtp")
                 {
                     ColumnSet = new Microsoft.Xrm.Sdk.Query.ColumnSet("ae_name")
                 };
 
-                exConnections.Criteria.AddCondition(StringResources.GetString(-1797599199), Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal, false);
-                exConnections.Criteria.AddCondition("statuscode", Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal, 0);
+                smtpDomainQuery.Criteria.AddCondition(StringResources.GetString(-1797599199), Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal, false);
+                smtpDomainQuery.Criteria.AddCondition("statuscode", Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal, 0);
 
-                Microsoft.Xrm.Sdk.EntityCollection exCol = inMC.RetrieveMultiple(exConnections);
+                Microsoft.Xrm.Sdk.EntityCollection exCol = inMC.RetrieveMultiple(smtpDomainQuery);
                 List<string> domains = new List<string>(exCol.Entities.Select(s => s.GetAttributeValue<string>("ae_name")));
                 if (debug != null)
                 {
@@ -518,9 +518,9 @@ namespace Storage.MSGraphAPI
                     // the first page had no mismatch.
                     while (exCol.MoreRecords)
                     {
-                        exConnections.PageInfo.PagingCookie = exCol.PagingCookie;
-                        exConnections.PageInfo.PageNumber++;
-                        exCol = inMC.RetrieveMultiple(exConnections);
+                        smtpDomainQuery.PageInfo.PagingCookie = exCol.PagingCookie;
+                        smtpDomainQuery.PageInfo.PageNumber++;
+                        exCol = inMC.RetrieveMultiple(smtpDomainQuery);
                         notInAAD = exCol.Entities.Where(e => AADDomains.Contains(e.GetAttributeValue<string>("ae_name")) == false);
                         if (notInAAD.Count() > 0)
                         {
