@@ -291,7 +291,7 @@ namespace Storage.CrmDataProvider
                     {
                         // Falls back to a global user debugger only when debugging is active and
                         // no local debugger was assigned.
-                        dbg = localDebugger ?? PerfectCoding.Debugger.UserDebugger.abm(StringResources.GetString(-1797599182), null);
+                        dbg = localDebugger ?? PerfectCoding.Debugger.UserDebugger.GetDebugger(StringResources.GetString(-1797599182), null);
                     }
                     _msGraphCache = new MsGraphCache((Func<Microsoft.Xrm.Sdk.Query.QueryBase, Microsoft.Xrm.Sdk.EntityCollection>)(qb =>
                     {

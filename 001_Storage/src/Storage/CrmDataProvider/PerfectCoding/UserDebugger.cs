@@ -45,9 +45,6 @@ namespace Storage.CrmDataProvider.PerfectCoding {
         public IDebugger Debugger(string memberName, object parent) {
             return this.CreateDebugger(memberName, parent);
         }
-        public IDebugger abm(string memberName, object parent) {
-            return this.CreateDebugger(memberName, parent);
-        }
         public IDebugger InBetweenGetDebugMember(string memberName) {
             return this.CreateDebugger(memberName, null);
         }
