@@ -8,101 +8,101 @@ internal sealed partial class FormattedValueElement
 	/// The value formatters, named after the types they format, and the attribute formatters of
 	/// lookups and dates.
 	/// </summary>
-	private sealed partial class Formatters2
+	private sealed partial class Formatters
 	{
 		// object
-		public string ht(object value, CultureInfo culture)
+		public string FormatObject(object value, CultureInfo culture)
 		{
 			return Convert.ToString(value, culture);
 		}
 
 		// Money: the amount in the culture's currency format
-		public string hu(object value, CultureInfo culture)
+		public string FormatMoney(object value, CultureInfo culture)
 		{
 			return ((Money)value).Value.ToString("C", culture);
 		}
 
 		// Guid
-		public string hv(object value, CultureInfo culture)
+		public string FormatGuid(object value, CultureInfo culture)
 		{
 			return ((Guid)value).ToString("B");
 		}
 
 		// DateTime
-		public string hw(object value, CultureInfo culture)
+		public string FormatDateTime(object value, CultureInfo culture)
 		{
 			return ((DateTime)value).ToString("s", culture);
 		}
 
 		// EntityReference: the id
-		public string hx(object value, CultureInfo culture)
+		public string FormatEntityReference(object value, CultureInfo culture)
 		{
 			return ((EntityReference)value).Id.ToString("B");
 		}
 
 		// OptionSetValue
-		public string hy(object value, CultureInfo culture)
+		public string FormatOptionSetValue(object value, CultureInfo culture)
 		{
 			return ((OptionSetValue)value).Value.ToString(culture);
 		}
 
 		// bool as 1 or 0
-		public string hz(object value, CultureInfo culture)
+		public string FormatBool(object value, CultureInfo culture)
 		{
 			return (bool)value ? "1" : "0";
 		}
 
 		// decimal; the inner text of a Money value comes here too
-		public string ia(object value, CultureInfo culture)
+		public string FormatDecimal(object value, CultureInfo culture)
 		{
 			return (value is Money money ? money.Value : (decimal)value).ToString(culture);
 		}
 
 		// AliasedValue: its value
-		public string ib(object value, CultureInfo culture)
+		public string FormatAliasedValue(object value, CultureInfo culture)
 		{
-			return ht(((AliasedValue)value).Value, culture);
+			return FormatObject(((AliasedValue)value).Value, culture);
 		}
 
 		// EntityReference attributes: logical name, id, name, row version
-		public string ic(object value, CultureInfo culture)
+		public string FormatLogicalName(object value, CultureInfo culture)
 		{
 			return ((EntityReference)value).LogicalName;
 		}
 
-		public string ie(object value, CultureInfo culture)
+		public string FormatId(object value, CultureInfo culture)
 		{
 			return ((EntityReference)value).Id.ToString();
 		}
 
-		public string ig(object value, CultureInfo culture)
+		public string FormatName(object value, CultureInfo culture)
 		{
 			return ((EntityReference)value).Name;
 		}
 
-		public string ih(object value, CultureInfo culture)
+		public string FormatRowVersion(object value, CultureInfo culture)
 		{
 			return ((EntityReference)value).RowVersion;
 		}
 
 		// DateTime attributes: date and time
-		public string ii(object value, CultureInfo culture)
+		public string FormatDate(object value, CultureInfo culture)
 		{
 			return ((DateTime)value).ToString("d", culture);
 		}
 
-		public string ij(object value, CultureInfo culture)
+		public string FormatTime(object value, CultureInfo culture)
 		{
 			return ((DateTime)value).ToString("t", culture);
 		}
 
 		// key and value of an attribute source
-		public string ht(AttributeSource source)
+		public string LabelOf(AttributeSource source)
 		{
 			return source.GetLabel();
 		}
 
-		public Func<string> atm(AttributeSource source)
+		public Func<string> ValueFactoryOf(AttributeSource source)
 		{
 			return source.GetValueFactory();
 		}
@@ -113,7 +113,7 @@ internal sealed partial class FormattedValueElement
 		/// <summary>
 		/// The attribute text: the pair's formatter applied to the owner's value.
 		/// </summary>
-		public string im()
+		public string GetText()
 		{
 			return pair.Value(owner.GetValue().Value, owner.GetResultSet()?.GetCulture());
 		}

@@ -8,20 +8,20 @@ using Storage.CrmDataProvider.WebService;
 internal sealed partial class FormattedValueElement : ValueElement<System.Collections.Generic.KeyValuePair<string, object>>
 {
 	[System.Serializable]
-	private sealed partial class Formatters2
+	private sealed partial class Formatters
 	{
-		public static readonly FormattedValueElement.Formatters2 Instance;
+		public static readonly FormattedValueElement.Formatters Instance;
 
 		public static System.Func<AttributeSource, string> keySelector;
 
 		public static System.Func<AttributeSource, System.Func<string>> valueSelector;
 
-		static Formatters2()
+		static Formatters()
 		{
-			Instance = new FormattedValueElement.Formatters2();
+			Instance = new FormattedValueElement.Formatters();
 		}
 
-		public Formatters2()
+		public Formatters()
 		{
 		}
 	}
@@ -43,39 +43,39 @@ internal sealed partial class FormattedValueElement : ValueElement<System.Collec
 	{
 		{
 			typeof(object),
-			FormattedValueElement.Formatters2.Instance.ht
+			FormattedValueElement.Formatters.Instance.FormatObject
 		},
 		{
 			typeof(Microsoft.Xrm.Sdk.Money),
-			FormattedValueElement.Formatters2.Instance.hu
+			FormattedValueElement.Formatters.Instance.FormatMoney
 		},
 		{
 			typeof(Guid),
-			FormattedValueElement.Formatters2.Instance.hv
+			FormattedValueElement.Formatters.Instance.FormatGuid
 		},
 		{
 			typeof(DateTime),
-			FormattedValueElement.Formatters2.Instance.hw
+			FormattedValueElement.Formatters.Instance.FormatDateTime
 		},
 		{
 			typeof(Microsoft.Xrm.Sdk.EntityReference),
-			FormattedValueElement.Formatters2.Instance.hx
+			FormattedValueElement.Formatters.Instance.FormatEntityReference
 		},
 		{
 			typeof(Microsoft.Xrm.Sdk.OptionSetValue),
-			FormattedValueElement.Formatters2.Instance.hy
+			FormattedValueElement.Formatters.Instance.FormatOptionSetValue
 		},
 		{
 			typeof(bool),
-			FormattedValueElement.Formatters2.Instance.hz
+			FormattedValueElement.Formatters.Instance.FormatBool
 		},
 		{
 			typeof(decimal),
-			FormattedValueElement.Formatters2.Instance.ia
+			FormattedValueElement.Formatters.Instance.FormatDecimal
 		},
 		{
 			typeof(Microsoft.Xrm.Sdk.AliasedValue),
-			FormattedValueElement.Formatters2.Instance.ib
+			FormattedValueElement.Formatters.Instance.FormatAliasedValue
 		}
 	};
 
@@ -97,19 +97,19 @@ internal sealed partial class FormattedValueElement : ValueElement<System.Collec
 			{
 				{
 					StringResources.GetString(-1797640019),
-					FormattedValueElement.Formatters2.Instance.ic
+					FormattedValueElement.Formatters.Instance.FormatLogicalName
 				},
 				{
 					StringResources.GetString(-1797640037),
-					FormattedValueElement.Formatters2.Instance.ie
+					FormattedValueElement.Formatters.Instance.FormatId
 				},
 				{
 					StringResources.GetString(-1797607177),
-					FormattedValueElement.Formatters2.Instance.ig
+					FormattedValueElement.Formatters.Instance.FormatName
 				},
 				{
 					StringResources.GetString(-1797640058),
-					FormattedValueElement.Formatters2.Instance.ih
+					FormattedValueElement.Formatters.Instance.FormatRowVersion
 				}
 			}
 		},
@@ -129,11 +129,11 @@ internal sealed partial class FormattedValueElement : ValueElement<System.Collec
 			{
 				{
 					StringResources.GetString(-1797640051),
-					FormattedValueElement.Formatters2.Instance.ii
+					FormattedValueElement.Formatters.Instance.FormatDate
 				},
 				{
 					StringResources.GetString(-1797639816),
-					FormattedValueElement.Formatters2.Instance.ij
+					FormattedValueElement.Formatters.Instance.FormatTime
 				}
 			}
 		}
@@ -146,7 +146,7 @@ internal sealed partial class FormattedValueElement : ValueElement<System.Collec
 
 	protected System.Type GetValueType()
 	{
-		if ((object)valueType == null)
+		if (valueType == null)
 		{
 			valueType = GetValue().Value?.GetType();
 		}
@@ -183,20 +183,18 @@ internal sealed partial class FormattedValueElement : ValueElement<System.Collec
 	[System.Runtime.CompilerServices.SpecialName]
 	protected override System.Collections.Generic.Dictionary<string, System.Func<string>> GetAttributeGetters()
 	{
-		if (attributeGetters == null && GetValueType() != (System.Type)null && attributeFormatters.ContainsKey(GetValueType()))
+		if (attributeGetters == null && GetValueType() != null && attributeFormatters.ContainsKey(GetValueType()))
 		{
-			System.Func<KeyValuePair<string, System.Func<object, CultureInfo, string>>, AttributeSource> func = CreateAttributeSource;
-			IEnumerable<KeyValuePair<string, System.Func<object, CultureInfo, string>>> source = attributeFormatters[GetValueType()];
-			attributeGetters = new System.Collections.Generic.Dictionary<string, System.Func<string>>(source.Select(func).ToDictionary(FormattedValueElement.Formatters2.keySelector ?? (FormattedValueElement.Formatters2.keySelector = FormattedValueElement.Formatters2.Instance.ht), FormattedValueElement.Formatters2.valueSelector ?? (FormattedValueElement.Formatters2.valueSelector = FormattedValueElement.Formatters2.Instance.atm)));
+			attributeGetters = new System.Collections.Generic.Dictionary<string, System.Func<string>>(attributeFormatters[GetValueType()].Select(CreateAttributeSource).ToDictionary(FormattedValueElement.Formatters.keySelector ?? (FormattedValueElement.Formatters.keySelector = FormattedValueElement.Formatters.Instance.LabelOf), FormattedValueElement.Formatters.valueSelector ?? (FormattedValueElement.Formatters.valueSelector = FormattedValueElement.Formatters.Instance.ValueFactoryOf)));
 		}
 		return attributeGetters;
 	}
 
-	private AttributeSource CreateAttributeSource(System.Collections.Generic.KeyValuePair<string, System.Func<object, System.Globalization.CultureInfo, string>> A_1)
+	private AttributeSource CreateAttributeSource(System.Collections.Generic.KeyValuePair<string, System.Func<object, System.Globalization.CultureInfo, string>> pair)
 	{
 		FormattedValueElement.LookupClosure closure = new FormattedValueElement.LookupClosure();
 		closure.owner = this;
-		closure.pair = A_1;
-		return new AttributeSource(closure.pair.Key, closure.im);
+		closure.pair = pair;
+		return new AttributeSource(closure.pair.Key, closure.GetText);
 	}
 }
