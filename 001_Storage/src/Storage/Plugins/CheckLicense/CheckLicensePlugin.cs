@@ -955,7 +955,7 @@ namespace Storage.Plugins.CheckLicense
                         checkRolesOnly=true;
                     }
 
-                    LicenseReportBuilder2 gqh = new LicenseReportBuilder2(inWP, result, product, useLegacyAPICalls);
+                    LicenseStatusReportBuilder gqh = new LicenseStatusReportBuilder(inWP, result, product, useLegacyAPICalls);
                     sb = gqh.BuildReport(checkRolesOnly);
                 }
 

@@ -13,7 +13,7 @@ using System.Text;
 /// row is an object[5]: [0] label, [1] granted or actual value, [2] required or expected value, [3]
 /// status text, [4] row key used in the rendered markup.
 /// </summary>
-internal sealed class LicenseReportBuilder2
+internal sealed class LicenseStatusReportBuilder
 {
     private Storage.CrmDataProvider.PluginBase.DefaultWorker<ManagedConnection> _worker;
     private Storage.CrmDataProvider.Licensing.LicenseResult _licenseResult;
@@ -45,7 +45,7 @@ internal sealed class LicenseReportBuilder2
     /// </summary>
     private bool? _isTrial;
 
-    public LicenseReportBuilder2(DefaultWorker<ManagedConnection> worker, LicenseResult licenseResult, eProduct product, bool includeRoleInfo)
+    public LicenseStatusReportBuilder(DefaultWorker<ManagedConnection> worker, LicenseResult licenseResult, eProduct product, bool includeRoleInfo)
     {
         _worker = worker;
         _connection = _worker.Tag;
