@@ -93,51 +93,51 @@ internal sealed class LicenseStatusReportBuilder
     {
         // LicenseRequestInfo may be null here, but CollectRows reads it without a check, so the
         // Azure flag only guards this expression.
-        var flag = _licenseResult.LicenseRequestInfo != null && _licenseResult.LicenseRequestInfo.LicenseSource == LicenseRequiredInformation.eLicenseSource.Azure;
-        CollectRows(flag);
+        var isAzureSource = _licenseResult.LicenseRequestInfo != null && _licenseResult.LicenseRequestInfo.LicenseSource == LicenseRequiredInformation.eLicenseSource.Azure;
+        CollectRows(isAzureSource);
         var stringBuilder = new StringBuilder();
         AppendRows(stringBuilder, _mainRows, suppressRequired);
         AppendRows(stringBuilder, _infoRows, false);
         AppendRows(stringBuilder, _stateRows, false);
         stringBuilder.Append(StringResources.GetString(-1797542127));
-        if (flag)
+        if (isAzureSource)
         {
             stringBuilder.Append(StringResources.GetString(-1797542136));
             // The null-conditional chain yields a nullable bool. A missing worker or tag counts as
             // false.
-            var flag2 = _worker?.Tag?.UseMsGraphCache;
-            if (flag2.GetValueOrDefault())
+            var useMsGraphCache = _worker?.Tag?.UseMsGraphCache;
+            if (useMsGraphCache.GetValueOrDefault())
             {
                 stringBuilder.Append(StringResources.GetString(-1797541936));
             }
         }
         if (_includeRoleInfo)
         {
-            var flag3 = _connection?.CountUsersWithSecurityRolesOnly;
-            if (flag3.GetValueOrDefault())
+            var countUsersWithRolesOnly = _connection?.CountUsersWithSecurityRolesOnly;
+            if (countUsersWithRolesOnly.GetValueOrDefault())
             {
                 stringBuilder.Append(StringResources.GetString(-1797541964));
                 // If reading AppModuleRoles throws, the error is logged and a single Guid.Empty is
                 // shown instead. This keeps the report readable and marks the failure visibly in
                 // the output.
-                List<Guid> list = null;
+                List<Guid> appModuleRoles = null;
                 try
                 {
-                    list = _connection.AppModuleRoles;
+                    appModuleRoles = _connection.AppModuleRoles;
                 }
                 catch (Exception exception)
                 {
                     _worker?.Debugger?.Error(StringResources.GetString(-1797542000), exception);
-                    list = new List<Guid> {
+                    appModuleRoles = new List<Guid> {
           Guid.Empty
         };
                 }
                 // A null or empty role list adds nothing to the report.
-                if (list != null && list.Count > 0)
+                if (appModuleRoles != null && appModuleRoles.Count > 0)
                 {
-                    var text = string.Join(StringResources.GetString(-1797611165), list);
-                    _worker?.Debugger?.Information(StringResources.GetString(-1797542798) + text);
-                    stringBuilder.Append(StringResources.GetString(-1797542811) + text + StringResources.GetString(-1797542825));
+                    var roleList = string.Join(StringResources.GetString(-1797611165), appModuleRoles);
+                    _worker?.Debugger?.Information(StringResources.GetString(-1797542798) + roleList);
+                    stringBuilder.Append(StringResources.GetString(-1797542811) + roleList + StringResources.GetString(-1797542825));
                 }
             }
         }
