@@ -17,7 +17,7 @@ internal sealed class LicenseReportBuilder
     IEnumerable<IGrouping<String, DataContainer>> adminUsersExpiring;
     IEnumerable<IGrouping<String, DataContainer>> expiredUsers;
     ManagedConnection connection;
-    String rolesSeparator;
+    String columnSeparator;
     #endregion
 
     #region Internal Methods
@@ -25,19 +25,19 @@ internal sealed class LicenseReportBuilder
     /// Constructor of the class
     /// </summary>
     /// <param name="connection">Autheticated connection to the target organization</param>
-    /// <param name="membersT">Expiring licenses of the members</param>
-    /// <param name="adminT">Expiring licenses of the admins</param>
-    /// <param name="expiredT">Expired licenses</param>
+    /// <param name="expiringMembers">Expiring licenses of the members</param>
+    /// <param name="expiringAdmins">Expiring licenses of the admins</param>
+    /// <param name="expired">Expired licenses</param>
     /// <param name="separator">Column separator of the report</param>
-    internal LicenseReportBuilder(ManagedConnection connection, IEnumerable<IGrouping<String, DataContainer>> membersT, IEnumerable<IGrouping<String, DataContainer>> adminT,
-        IEnumerable<IGrouping<String, DataContainer>> expiredT, String separator = ";")
+    internal LicenseReportBuilder(ManagedConnection connection, IEnumerable<IGrouping<String, DataContainer>> expiringMembers, IEnumerable<IGrouping<String, DataContainer>> expiringAdmins,
+        IEnumerable<IGrouping<String, DataContainer>> expired, String separator = ";")
     {
-        memberUsersExpiring = membersT;
-        adminUsersExpiring = adminT;
-        this.expiredUsers = expiredT;
+        memberUsersExpiring = expiringMembers;
+        adminUsersExpiring = expiringAdmins;
+        this.expiredUsers = expired;
         this.connection = connection;
         // Falls back to ";" when the separator is blank or three or more characters long.
-        this.rolesSeparator = !string.IsNullOrWhiteSpace(separator) && separator.Length < 3 ? separator : ";";
+        this.columnSeparator = !string.IsNullOrWhiteSpace(separator) && separator.Length < 3 ? separator : ";";
     }
 
     /// <summary>
@@ -55,7 +55,7 @@ internal sealed class LicenseReportBuilder
         StringBuilder builder = new StringBuilder();
         // The header count covers only the member group set; the admin and expired sets are not
         // counted.
-        builder.AppendLine(String.Concat(new object[] { "License (", memberUsersExpiring?.Count(), ")", rolesSeparator, "Admin", rolesSeparator, "Expired", rolesSeparator, "Member", rolesSeparator, "Guest", rolesSeparator, "Licensing Roles" }));
+        builder.AppendLine(String.Concat(new object[] { "License (", memberUsersExpiring?.Count(), ")", columnSeparator, "Admin", columnSeparator, "Expired", columnSeparator, "Member", columnSeparator, "Guest", columnSeparator, "Licensing Roles" }));
 
         // Sections are written in this order: members, admins, expired; each row marks its admin
         // and expired flags.
@@ -74,7 +74,7 @@ internal sealed class LicenseReportBuilder
             foreach (IGrouping<String, DataContainer> g in users)
             {
                 List<string> roles = new List<string>();
-                int count = 0;
+                int members = 0;
                 int guests = 0;
                 // When the first item carries a graph user, only that user's roles are reported
                 // and the rest of the group is ignored.
@@ -102,19 +102,19 @@ internal sealed class LicenseReportBuilder
                             // Member user for this entity
                             roles.Add(dn + " (Member)");
                             role.SetType(UserRole.eRoleTypes.Other);
-                            count++;
+                            members++;
                         }
                     }
                 }
                 else
                 {
-                    foreach (DataContainer entity1 in g)
+                    foreach (DataContainer userRecord in g)
                     {
                         Boolean isGuestUser = false;
                         // Read failures leave the record treated as a member.
                         try
                         {
-                            isGuestUser = entity1.Contains("userid.osp_requestedusertype") ? ((AliasedValue)entity1["userid.osp_requestedusertype"]).Value?.ToString() == "B2B" : false;
+                            isGuestUser = userRecord.Contains("userid.osp_requestedusertype") ? ((AliasedValue)userRecord["userid.osp_requestedusertype"]).Value?.ToString() == "B2B" : false;
                         }
                         catch (Exception) { }
 
@@ -122,7 +122,7 @@ internal sealed class LicenseReportBuilder
                         try
                         {
                             // A missing or empty organisation name is reported as "GLOBAL".
-                            licenseOwner = entity1.Contains("org.name") ? ((AliasedValue)entity1["org.name"]).Value?.ToString() : null;
+                            licenseOwner = userRecord.Contains("org.name") ? ((AliasedValue)userRecord["org.name"]).Value?.ToString() : null;
                         }
                         catch (Exception) { }
                         if (String.IsNullOrEmpty(licenseOwner))
@@ -136,15 +136,15 @@ internal sealed class LicenseReportBuilder
                         else
                         {
                             roles.Add(licenseOwner + " (Member)");
-                            count++;
+                            members++;
                         }
                     }
                 }
 
                 // Roles are joined with ',' under the default ';' separator and with ';' under any
                 // other, so the list stays in its one cell.
-                String klass = this.rolesSeparator != ";" ? ";" : ",";
-                builder.AppendLine(String.Concat(new object[] { g.Key, rolesSeparator, isAdmin ? "Yes" : "No", rolesSeparator, isExpired ? "Yes" : "No", rolesSeparator, count, rolesSeparator, guests, rolesSeparator, string.Join(klass, roles) }));
+                String roleListSeparator = this.columnSeparator != ";" ? ";" : ",";
+                builder.AppendLine(String.Concat(new object[] { g.Key, columnSeparator, isAdmin ? "Yes" : "No", columnSeparator, isExpired ? "Yes" : "No", columnSeparator, members, columnSeparator, guests, columnSeparator, string.Join(roleListSeparator, roles) }));
             }
         }
     }
