@@ -2,11 +2,11 @@ using System.Collections.Generic;
 using System.Xml;
 using Storage.CrmDataProvider.WebService;
 
-internal abstract class ValueElement<T0> : System.Xml.XmlElement
+internal abstract class ValueElement<T> : System.Xml.XmlElement
 {
 	private readonly Storage.CrmDataProvider.WebService.ResultSet resultSet;
 
-	private T0 data;
+	private T data;
 
 	protected System.Collections.Generic.Dictionary<string, System.Func<string>> attributeGetters;
 
@@ -21,19 +21,19 @@ internal abstract class ValueElement<T0> : System.Xml.XmlElement
 		return resultSet;
 	}
 
-	protected internal ValueElement(string name, T0 data, System.Xml.XmlDocument document)
+	protected internal ValueElement(string name, T data, System.Xml.XmlDocument document)
 		: base(elementPrefix, name, elementNamespace, document)
 	{
 		resultSet = (Storage.CrmDataProvider.WebService.ResultSet)document;
 		SetValue(data);
 	}
 
-	protected T0 GetValue()
+	protected T GetValue()
 	{
 		return data;
 	}
 
-	protected void SetValue(T0 value)
+	protected void SetValue(T value)
 	{
 		if (!(data?.Equals(value) ?? false))
 		{
