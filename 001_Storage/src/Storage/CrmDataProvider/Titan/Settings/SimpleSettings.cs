@@ -1199,7 +1199,7 @@ namespace Storage.CrmDataProvider.Titan.Settings
         }
         public static T GetAttribute<T>(ManagedConnection inMC, eProduct inProduct, string inAttributeName, T inDefaultValue = default(T))
         {
-            EntityCollection settin;
+            EntityCollection settingsResult;
             QueryExpression settingsQuery;
 
             try
@@ -1211,19 +1211,19 @@ namespace Storage.CrmDataProvider.Titan.Settings
                 filter.AddCondition(alvoria_setting.Fields.alvoria_name, ConditionOperator.Equal, ((eProductDisplayName)inProduct).ToString());
                 filter.AddCondition(alvoria_setting.Fields.alvoria_productType, ConditionOperator.Equal, eProductType.server.ToString());
 
-                settin = inMC.CrmCommunicator.RetrieveMultiple(settingsQuery);
+                settingsResult = inMC.CrmCommunicator.RetrieveMultiple(settingsQuery);
                 // The attribute is read from the first matching product record only. A missing
                 // attribute gives the default.
-                if (settin.Entities.Count > 0 && settin.Entities[0].Contains(inAttributeName))
+                if (settingsResult.Entities.Count > 0 && settingsResult.Entities[0].Contains(inAttributeName))
                 {
                     try
                     {
                         if (typeof(T) == typeof(string))
                         {
-                            return (T)(object)settin.Entities[0].Attributes[inAttributeName].ToString();
+                            return (T)(object)settingsResult.Entities[0].Attributes[inAttributeName].ToString();
                         }
                         else
-                            return (T)System.ComponentModel.TypeDescriptor.GetConverter(typeof(T)).ConvertFromString(settin.Entities[0].Attributes[inAttributeName].ToString());
+                            return (T)System.ComponentModel.TypeDescriptor.GetConverter(typeof(T)).ConvertFromString(settingsResult.Entities[0].Attributes[inAttributeName].ToString());
                     }
                     catch
                     {
