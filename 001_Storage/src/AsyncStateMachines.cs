@@ -24,9 +24,9 @@ internal static class AsyncStateMachines
 		private IEnumerableSource<int> source;
 
 		[System.Diagnostics.DebuggerHidden]
-		public IntAsyncStateA(int A_1)
+		public IntAsyncStateA(int state)
 		{
-			this.state = A_1;
+			this.state = state;
 			this.initialThreadId = Thread.CurrentThread.ManagedThreadId;
 		}
 	}
@@ -42,9 +42,9 @@ internal static class AsyncStateMachines
 		private int argument;
 
 		[System.Diagnostics.DebuggerHidden]
-		public IntAsyncStateB(int A_1)
+		public IntAsyncStateB(int state)
 		{
-			this.state = A_1;
+			this.state = state;
 			this.initialThreadId = Thread.CurrentThread.ManagedThreadId;
 		}
 	}
@@ -66,9 +66,9 @@ internal static class AsyncStateMachines
 		private IEnumerableSource<int> source;
 
 		[System.Diagnostics.DebuggerHidden]
-		public IntAsyncStateC(int A_1)
+		public IntAsyncStateC(int state)
 		{
-			this.state = A_1;
+			this.state = state;
 			this.initialThreadId = Thread.CurrentThread.ManagedThreadId;
 		}
 	}
