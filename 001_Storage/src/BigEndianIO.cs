@@ -32,21 +32,21 @@ internal static class BigEndianIO
     /// </summary>
     private static byte Read(Stream st)
     {
-        var buffer = st.ReadByte();
-        if (buffer == -1)
+        var value = st.ReadByte();
+        if (value == -1)
         {
             throw new InvalidOperationException(string.Format("Can't read data at {0}", st.Position));
         }
-        return (byte)buffer;
+        return (byte)value;
     }
 
     /// <summary>
     /// Returns false when one Read call gives fewer than eight bytes, even if more data would
     /// follow.
     /// </summary>
-    public static bool TryReadEightBytes(Stream st, out byte[] dimensions)
+    public static bool TryReadEightBytes(Stream st, out byte[] bytes)
     {
-        dimensions = new byte[8];
-        return st.Read(dimensions,0,8) == 8;
+        bytes = new byte[8];
+        return st.Read(bytes,0,8) == 8;
     }
 }

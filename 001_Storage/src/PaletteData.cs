@@ -14,7 +14,7 @@ internal sealed class PaletteData
 
 	public Storage.CrmDataProvider.Graphics.Pixel GetPixel(int index)
 	{
-		int num = index * 3;
-		return new Storage.CrmDataProvider.Graphics.Pixel(this.GetBytes()[num], this.GetBytes()[num + 1], this.GetBytes()[num + 2], byte.MaxValue, isGray: false);
+		int offset = index * 3;
+		return new Storage.CrmDataProvider.Graphics.Pixel(this.GetBytes()[offset], this.GetBytes()[offset + 1], this.GetBytes()[offset + 2], byte.MaxValue, isGray: false);
 	}
 }

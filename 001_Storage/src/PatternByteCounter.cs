@@ -48,8 +48,8 @@ internal static class PatternByteCounter
         var pixelGroupStartPos = VerticalPixelOrderContent[group + 1];
         // Rows left over after full 8-row blocks; only offsets below this count in the partial
         // block.
-        var reminder = header.Height % 8;
-        if (reminder == 0)
+        var remainder = header.Height % 8;
+        if (remainder == 0)
         {
             return pixelGroupStartPos.Length * (header.Height / 8);
         }
@@ -57,7 +57,7 @@ internal static class PatternByteCounter
         var sum = 0;
         for (var i = 0; i < pixelGroupStartPos.Length; i++)
         {
-            if (pixelGroupStartPos[i] < reminder)
+            if (pixelGroupStartPos[i] < remainder)
                 sum++;
         }
         return pixelGroupStartPos.Length * (header.Height / 8) + sum;
@@ -69,9 +69,9 @@ internal static class PatternByteCounter
     public static int CountWidthBytes(ImageHeader header, int group)
     {
         var pixelGroupStartPos = HorizontalPixelOrderContent[group + 1];
-        var reminder = header.Width % 8;
+        var remainder = header.Width % 8;
 
-        if (reminder == 0)
+        if (remainder == 0)
         {
             return pixelGroupStartPos.Length * (header.Width / 8);
         }
@@ -79,7 +79,7 @@ internal static class PatternByteCounter
         var sum = 0;
         for (var i = 0; i < pixelGroupStartPos.Length; i++)
         {
-            if (pixelGroupStartPos[i] < reminder)
+            if (pixelGroupStartPos[i] < remainder)
                 sum++;
         }
 
@@ -90,13 +90,13 @@ internal static class PatternByteCounter
     /// Converts a row and column index within a pass to image coordinates: block index times 8 plus
     /// the offset chosen by the index modulo offsets per block.
     /// </summary>
-    public static PNGPoint MapToPngPoint(ImageHeader header, int bytePosition, int rowIndex, int columnIndex)
+    public static PNGPoint MapToPngPoint(ImageHeader header, int group, int rowIndex, int columnIndex)
     {
-        var pixelGroupXarr = HorizontalPixelOrderContent[bytePosition + 1];
-        var pixelGroupYarr = VerticalPixelOrderContent[bytePosition + 1];
-        var xOffset = rowIndex % pixelGroupYarr.Length;
-        var yOffset = columnIndex % pixelGroupXarr.Length;
+        var pixelGroupXarr = HorizontalPixelOrderContent[group + 1];
+        var pixelGroupYarr = VerticalPixelOrderContent[group + 1];
+        var rowOffsetIndex = rowIndex % pixelGroupYarr.Length;
+        var columnOffsetIndex = columnIndex % pixelGroupXarr.Length;
         var part = 8 * (rowIndex / pixelGroupYarr.Length);
-        return new PNGPoint((8 * (columnIndex / pixelGroupXarr.Length)) + pixelGroupXarr[yOffset], part +  pixelGroupYarr[xOffset]);
+        return new PNGPoint((8 * (columnIndex / pixelGroupXarr.Length)) + pixelGroupXarr[columnOffsetIndex], part +  pixelGroupYarr[rowOffsetIndex]);
     }
 }

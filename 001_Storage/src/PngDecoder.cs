@@ -21,17 +21,17 @@ internal static class PngDecoder
 		{
 			throw new System.ArgumentException(string.Format(StringResources.GetString(-1797607440), signature));
 		}
-		byte[] data = new byte[4];
-		Storage.CrmDataProvider.Graphics.ImageHeader imageHeader = PngDecoder.ReadImageHeader(stream, data);
+		byte[] crc = new byte[4];
+		Storage.CrmDataProvider.Graphics.ImageHeader imageHeader = PngDecoder.ReadImageHeader(stream, crc);
 		PaletteData palette = null;
-		bool flag = false;
-		using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
+		bool endReached = false;
+		using (System.IO.MemoryStream imageData = new System.IO.MemoryStream())
 		{
-			using (System.IO.MemoryStream memoryStream2 = new System.IO.MemoryStream())
+			using (System.IO.MemoryStream compressedData = new System.IO.MemoryStream())
 			{
 				while (PngDecoder.TryReadChunkHeader(stream, out var chunkHeader))
 				{
-					if (flag)
+					if (endReached)
 					{
 						throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797607494), chunkHeader));
 					}
@@ -40,11 +40,11 @@ internal static class PngDecoder
 					{
 						throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608322), chunkHeader.Length, chunkHeader, available));
 					}
-					byte[] array = new byte[chunkHeader.Length];
-					int num = stream.Read(array, 0, array.Length);
-					if (num != array.Length)
+					byte[] chunkData = new byte[chunkHeader.Length];
+					int bytesRead = stream.Read(chunkData, 0, chunkData.Length);
+					if (bytesRead != chunkData.Length)
 					{
-						throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608322), chunkHeader.Length, chunkHeader, num));
+						throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608322), chunkHeader.Length, chunkHeader, bytesRead));
 					}
 					if (chunkHeader.IsCritical)
 					{
@@ -55,46 +55,46 @@ internal static class PngDecoder
 							{
 								throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608419), chunkHeader.Length));
 							}
-							palette = new PaletteData(array);
+							palette = new PaletteData(chunkData);
 						}
 						else if (name == StringResources.GetString(-1797608405))
 						{
-							memoryStream2.Write(array, 0, array.Length);
+							compressedData.Write(chunkData, 0, chunkData.Length);
 						}
 						else if (name == StringResources.GetString(-1797608426))
 						{
-							flag = true;
+							endReached = true;
 						}
 						else
 						{
 							throw new System.NotSupportedException(string.Format(StringResources.GetString(-1797608240), chunkHeader));
 						}
 					}
-					num = stream.Read(data, 0, data.Length);
-					if (num != 4)
+					bytesRead = stream.Read(crc, 0, crc.Length);
+					if (bytesRead != 4)
 					{
-						throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608304), num));
+						throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608304), bytesRead));
 					}
-					int num2 = (int)Storage.CrmDataProvider.Graphics.Crc32.Calculate(System.Text.Encoding.ASCII.GetBytes(chunkHeader.Name), array);
-					int num3 = (data[0] << 24) | (data[1] << 16) | (data[2] << 8) | data[3];
-					if (num2 != num3)
+					int computedCrc = (int)Storage.CrmDataProvider.Graphics.Crc32.Calculate(System.Text.Encoding.ASCII.GetBytes(chunkHeader.Name), chunkData);
+					int storedCrc = (crc[0] << 24) | (crc[1] << 16) | (crc[2] << 8) | crc[3];
+					if (computedCrc != storedCrc)
 					{
-						throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608087), num2, num3, chunkHeader.Name));
+						throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608087), computedCrc, storedCrc, chunkHeader.Name));
 					}
-					visitor?.Visit(stream, imageHeader, chunkHeader, array, data);
+					visitor?.Visit(stream, imageHeader, chunkHeader, chunkData, crc);
 				}
-				memoryStream2.Flush();
-				memoryStream2.Seek(2L, System.IO.SeekOrigin.Begin);
-				using (System.IO.Compression.DeflateStream deflateStream = new System.IO.Compression.DeflateStream((System.IO.Stream)memoryStream2, CompressionMode.Decompress))
+				compressedData.Flush();
+				compressedData.Seek(2L, System.IO.SeekOrigin.Begin);
+				using (System.IO.Compression.DeflateStream deflateStream = new System.IO.Compression.DeflateStream(compressedData, CompressionMode.Decompress))
 				{
-					deflateStream.CopyTo((System.IO.Stream)memoryStream);
+					deflateStream.CopyTo(imageData);
 					deflateStream.Close();
 				}
 			}
-			byte[] array2 = memoryStream.ToArray();
-			Storage.CrmDataProvider.Graphics.PNGPixelSample pNGPixelSample = PngFilter.CreatePixelSample(imageHeader);
-			array2 = PngFilter.UnfilterImage(array2, imageHeader, pNGPixelSample.bytesPerPixel, pNGPixelSample.samplesPerPixel);
-			return new Storage.CrmDataProvider.Graphics.Png(imageHeader, new PixelReader(array2, pNGPixelSample.bytesPerPixel, imageHeader.Width, imageHeader.InterlaceMethod, palette, imageHeader.ColorType));
+			byte[] pixelData = imageData.ToArray();
+			Storage.CrmDataProvider.Graphics.PNGPixelSample pixelSample = PngFilter.CreatePixelSample(imageHeader);
+			pixelData = PngFilter.UnfilterImage(pixelData, imageHeader, pixelSample.bytesPerPixel, pixelSample.samplesPerPixel);
+			return new Storage.CrmDataProvider.Graphics.Png(imageHeader, new PixelReader(pixelData, pixelSample.bytesPerPixel, imageHeader.Width, imageHeader.InterlaceMethod, palette, imageHeader.ColorType));
 		}
 	}
 
@@ -111,13 +111,13 @@ internal static class PngDecoder
 		{
 			return false;
 		}
-		int num = BigEndianIO.ReadInt32At(data, 0);
-		string @string = System.Text.Encoding.ASCII.GetString(data, 4, 4);
-		header = new Storage.CrmDataProvider.Graphics.ChunkHeader(position, num, @string);
+		int length = BigEndianIO.ReadInt32At(data, 0);
+		string name = System.Text.Encoding.ASCII.GetString(data, 4, 4);
+		header = new Storage.CrmDataProvider.Graphics.ChunkHeader(position, length, name);
 		return true;
 	}
 
-	private static Storage.CrmDataProvider.Graphics.ImageHeader ReadImageHeader(System.IO.Stream stream, byte[] data)
+	private static Storage.CrmDataProvider.Graphics.ImageHeader ReadImageHeader(System.IO.Stream stream, byte[] crc)
 	{
 		if (!TryReadChunkHeader(stream, out var header))
 		{
@@ -131,24 +131,24 @@ internal static class PngDecoder
 		{
 			throw new System.ArgumentException(string.Format(StringResources.GetString(-1797608031), header));
 		}
-		byte[] array = new byte[13];
-		int num = stream.Read(array, 0, array.Length);
-		if (num != 13)
+		byte[] headerData = new byte[13];
+		int bytesRead = stream.Read(headerData, 0, headerData.Length);
+		if (bytesRead != 13)
 		{
-			throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608861), num));
+			throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608861), bytesRead));
 		}
-		num = stream.Read(data, 0, data.Length);
-		if (num != 4)
+		bytesRead = stream.Read(crc, 0, crc.Length);
+		if (bytesRead != 4)
 		{
-			throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608304), num));
+			throw new System.InvalidOperationException(string.Format(StringResources.GetString(-1797608304), bytesRead));
 		}
-		int width = BigEndianIO.ReadInt32At(array, 0);
-		int height = BigEndianIO.ReadInt32At(array, 4);
-		byte bitDepth = array[8];
-		byte colorType = array[9];
-		byte compressionMethod = array[10];
-		byte filterMethod = array[11];
-		byte interlaceMethod = array[12];
+		int width = BigEndianIO.ReadInt32At(headerData, 0);
+		int height = BigEndianIO.ReadInt32At(headerData, 4);
+		byte bitDepth = headerData[8];
+		byte colorType = headerData[9];
+		byte compressionMethod = headerData[10];
+		byte filterMethod = headerData[11];
+		byte interlaceMethod = headerData[12];
 		return new Storage.CrmDataProvider.Graphics.ImageHeader(width, height, bitDepth, (Storage.CrmDataProvider.Graphics.ColorType)colorType, (Storage.CrmDataProvider.Graphics.CompressionMethod)compressionMethod, (Storage.CrmDataProvider.Graphics.FilterMethod)filterMethod, (Storage.CrmDataProvider.Graphics.InterlaceMethod)interlaceMethod);
 	}
 }

@@ -73,7 +73,7 @@ namespace Storage.CrmDataProvider.Graphics
         /// <summary>
         /// Calculates the CRC32 of the given data
         /// </summary>        
-        public static uint Calculate(byte[] data, byte[] data2)
+        public static uint Calculate(byte[] data, byte[] followingData)
         {
             uint c = 0xffffffffu;
             uint index = 0;
@@ -83,9 +83,9 @@ namespace Storage.CrmDataProvider.Graphics
                 c = (c >> 8) ^ Table[index];
             }
 
-            for (int n = 0; n < data2.Length; n++)
+            for (int n = 0; n < followingData.Length; n++)
             {
-                index = (c ^ data2[n]) & 0xff;
+                index = (c ^ followingData[n]) & 0xff;
                 c = (c >> 8) ^ Table[index];
             }
 
