@@ -955,8 +955,8 @@ namespace Storage.Plugins.CheckLicense
                         checkRolesOnly=true;
                     }
 
-                    LicenseStatusReportBuilder gqh = new LicenseStatusReportBuilder(inWP, result, product, useLegacyAPICalls);
-                    sb = gqh.BuildReport(checkRolesOnly);
+                    LicenseStatusReportBuilder reportBuilder = new LicenseStatusReportBuilder(inWP, result, product, useLegacyAPICalls);
+                    sb = reportBuilder.BuildReport(checkRolesOnly);
                 }
 
                 if (errMessage == null)
